@@ -13,6 +13,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using SkiaSharp;
 using Norsavio.Core;
+using Rect = Avalonia.Rect;
 
 namespace Norsavio;
 

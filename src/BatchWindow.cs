@@ -30,7 +30,7 @@ public static class BatchWindow
         var level = new ComboBox { ItemsSource = new[] { "Stark (kleinste Datei)", "Mittel", "Leicht (beste Qualität)" }, SelectedIndex = 1 };
         var wm = new TextBox { Text = L.T("ENTWURF") };
         var terms = new TextBox { Watermark = "Begriffe, mit ; getrennt" };
-        var em = new CheckBox { Content = "E-Mail" }, iban = new CheckBox { Content = "IBAN" }, tel = new CheckBox { Content = "Telefon" };
+        CheckBox em = new CheckBox { Content = "E-Mail" }, iban = new CheckBox { Content = "IBAN" }, tel = new CheckBox { Content = "Telefon" };
         var fmt = new ComboBox { ItemsSource = new[] { "png", "jpg" }, SelectedIndex = 0 };
         var pw = new TextBox { PasswordChar = '•', Watermark = "optional, für geschützte PDFs" };
         var opts = Ui.Grid2();

@@ -11,6 +11,7 @@ using Norsavio.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia.Input.Platform;
 
 namespace Norsavio;
 

@@ -409,7 +409,6 @@ public partial class MainWindow : Window
         catch{return "";}
     }
 
-    record AiChatAnswer(string Reply,AiAction? Action,bool NeedsDocumentText);
 
     static AiChatAnswer ParseChatAnswer(string raw)
     {

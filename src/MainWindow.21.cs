@@ -8,10 +8,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Core;
 using Norsavio.Auth;
 using Norsavio.Core;
-using Norsavio.Core.Document;
 
 namespace Norsavio;
 

@@ -11,8 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Norsavio.Auth;
-using Norsavio.Backend;
-using Norsavio.Services;
 
 #endregion
 

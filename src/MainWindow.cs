@@ -35,7 +35,6 @@ public partial class MainWindow : Window
     private byte[]? _aiChatContextBytes;
     private string _aiChatFilteredContext = "";
 
-    private static bool WinDark => !Theme.IsLight;
     /// <summary>
     /// True when the environment variable is set to "1" or one of the AI dialog arguments was
     /// passed on the command line.

@@ -1,4 +1,4 @@
-using PdfTools;
+using static Norsavio.Core.PdfTools;
 
 namespace Norsavio.Core
 {

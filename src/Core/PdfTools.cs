@@ -71,9 +71,9 @@ public static class PdfTools
         {
             foreach (var w in items)
             {
-                double ox = X(w.BL.x), oy = Y(w.BL.y);
-                double ax = X(w.BR.x) - ox, ay = Y(w.BR.y) - oy;
-                double ux = X(w.TL.x) - ox, uy = Y(w.TL.y) - oy;              // "up" = TL - BL
+                double ox = X(w.BL.X), oy = Y(w.BL.Y);
+                double ax = X(w.BR.X) - ox, ay = Y(w.BR.Y) - oy;
+                double ux = X(w.TL.X) - ox, uy = Y(w.TL.Y) - oy;              // "up" = TL - BL
                 double len    = Math.Sqrt(ax * ax + ay * ay);                  // word width
                 double height = Math.Sqrt(ux * ux + uy * uy);                  // character height
                 // Quads under half a point wide or high would give a near-zero scale or a

@@ -268,9 +268,9 @@ public sealed class EstPipelineItem
     /// </summary>
     public EstClassification Classification { get; set; } = new(
         FolderId: "unsortiert", ObjectName: null, Confidence: 0.0,
-        Summary: "Sortieren aus.", NeedsReview: false,
-        Alternatives: Array.Empty<EstAlternative>(), SenderGuess: null,
-        Intent: "skip");
+        Reason: "Sortieren aus.", NeedsReview: false,
+        Alternatives: Array.Empty<EstAlternative>(), Sender: null,
+        Source: "skip");
     public string RelativePath { get; set; } = "";
     public bool NeedsReview => Classification.NeedsReview;
     public byte[]? Bytes { get; set; }

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Norsavio.Core.Ai;
-using Norsavio.Core.KiFilter;
+using KiFilter;
 
 namespace Norsavio.Core.EstSort;
 
