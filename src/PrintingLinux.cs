@@ -76,11 +76,13 @@ public static class PrintingLinux
             p.StandardError.ReadToEnd();
             p.WaitForExit();
             if (p.ExitCode != 0) return true;
-            // Eine Zeile zur Option „sides“ zeigt Doppelseitendruck an.
+            // Eine Zeile zur Option „sides“ (IPP) oder „Duplex“ (PPD-Treiber) zeigt Doppelseitendruck an.
             foreach (string line in s.Split('\n'))
             {
                 string t = line.TrimStart();
-                if (t.StartsWith("sides/", StringComparison.OrdinalIgnoreCase)
+                if (t.StartsWith("Duplex/", StringComparison.OrdinalIgnoreCase)
+                    || t.StartsWith("Duplex:", StringComparison.OrdinalIgnoreCase)
+                    || t.StartsWith("sides/", StringComparison.OrdinalIgnoreCase)
                     || t.StartsWith("sides:", StringComparison.OrdinalIgnoreCase)
                     || t.StartsWith("sides=", StringComparison.OrdinalIgnoreCase)
                     || t.StartsWith("sides ", StringComparison.OrdinalIgnoreCase)

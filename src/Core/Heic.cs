@@ -20,7 +20,7 @@ public static class Heic
     private const string Lib = "libheif";
 
     [DllImport(Lib)]
-    private static extern nint heif_init(nint p);
+    private static extern HeifError heif_init(nint p);
 
     [DllImport(Lib)]
     private static extern nint heif_context_alloc();
