@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         _checkedAt = DateTime.Now;
         try
         {
-            _update = await Updater.CheckAsync(AppInfo.Version, FeedArg);
+            _update = await Updater.CheckAsync(FeedArg);
             UpdateStatusButton();
             return _update;
         }
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         Updater.Info? u;
         // Unlike `SilentCheck`, `_update` keeps its old value when the check throws, because the
         // assignment never happens.
-        try { u = _update = await Updater.CheckAsync(AppInfo.Version, FeedArg); }
+        try { u = _update = await Updater.CheckAsync(FeedArg); }
         catch (Exception ex)
         {
             // Stumme Prüfung (Start/Takt) meldet Fehler nicht als Dialog.

@@ -163,7 +163,7 @@ public partial class MainWindow : Window
             var cfg = AppConfig.Load();
             await MkSession.SignInAsync(cfg.SsoEnabled
                 ? new SsoMkAuthProvider(allowInteractive: true)
-                : new MkAuthService());
+                : new MkAuthService(), cts.Token);
             if (waitWin != null) waitWin.Close();
             var name = MkSession.DisplayName;
             var exp = MkSession.EntitlementExpiresAt;
