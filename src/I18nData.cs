@@ -746,6 +746,14 @@ internal static class I18nData
         Rückseite (leer)	Back side (blank)
         Systemdialog …	System dialog …
         Vorschau nicht möglich: {0}	Preview not possible: {0}
+        Ungerade Seiten	Odd pages
+        Gerade Seiten	Even pages
+        Graustufen	Grayscale
+        Seiten pro Blatt	Pages per sheet
+        Skalierung	Scaling
+        An Seite anpassen	Fit to page
+        Originalgröße	Actual size
+        Prozent	Percent
         Der macOS-Druckdialog konnte nicht geöffnet werden.	The macOS print dialog could not be opened.
         Der macOS-Druckdialog konnte nicht geöffnet werden: {0}	The macOS print dialog could not be opened: {0}
         Die temporäre PDF-Datei für den Systemdialog konnte nicht geschrieben werden: {0}	The temporary PDF file for the system dialog could not be written: {0}
