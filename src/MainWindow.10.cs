@@ -485,7 +485,7 @@ public partial class MainWindow : Window
             // Block frisch bestimmen (Objektnummern der gerenderten Datei).
             var live = engine.TextBlocks(b.Page).FirstOrDefault(x => x.Objects.SequenceEqual(b.Objects))
                        ?? throw new InvalidOperationException("Der Absatz wurde inzwischen verändert.");
-            engine.ReplaceBlock(live, edit.Value.Text, edit.Value.Style, edit.Value.Size);
+            engine.ReplaceBlock(live, edit.Value.Text, edit.Value.Style, edit.Value.Width);
             Commit(engine.SaveCopy(), "Text geändert (Rückgängig mit Strg+Z)", pv.Index);
             _hoverBlock = null;
             WinTextClearSelection();

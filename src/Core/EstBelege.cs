@@ -560,7 +560,7 @@ public static class EstBelege
             // Points to pixels at 72 points per inch: an A4 width of 595 pt at 200 dpi gives 1652
             // px; at least 1 px.
             var w = (int)Math.Max(1, wpt * dpi / 72.0); var h = (int)Math.Max(1, hpt * dpi / 72.0);
-            var png = doc.RenderEx(i, w, h, useAnnots: true, opaque: true);
+            var png = doc.RenderEx(i, w, h, annots: true, printFlag: true);
             images.Add((i, PdfTools.EncodeJpeg(png, w, h, quality)));
         }
 

@@ -253,7 +253,7 @@ public static class Export
             // Page size is in points (1/72 inch), so an A4 width of 595 pt at 150 dpi gives 1239
             // pixels.
             int w = (int)(pw * dpi / 72.0), h = (int)(ph * dpi / 72.0);
-            var img = e.RenderEx(p, w, h, keepAnnotations: true, keepText: false);
+            var img = e.RenderEx(p, w, h, annots: true, printFlag: false);
             // Any format other than "jpg" is written as PNG.
             string path = Path.Combine(dir, $"{baseName}_S{p + 1}.{(format == "jpg" ? "jpg" : "png")}");
             File.WriteAllBytes(path, format == "jpg"
@@ -284,7 +284,7 @@ public static class Export
             // Background is rendered at twice the point size (144 dpi) for sharper display; CSS
             // scales it back to the page box.
             int w = (int)(pw * 2.0), hgt = (int)(ph * 2.0);
-            var bg = bgDoc.RenderEx(p, w, hgt, keepAnnotations: true, keepText: false);
+            var bg = bgDoc.RenderEx(p, w, hgt, annots: true, printFlag: false);
             string b64 = Convert.ToBase64String(PdfTools.EncodePng(bg, w, hgt));
             h.Append($@"<div class=""pg"" id=""seite{p + 1}"" style=""width:{F(pw)}pt;height:{F(ph)}pt"">");
             h.Append($"<img alt=\"\" src=\"data:image/png;base64,{b64}\">\n");
