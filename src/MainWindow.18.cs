@@ -73,9 +73,8 @@ public partial class MainWindow : Window
 
     static void ApplyMkUi(MenuItem? statusItem, MenuItem? login, MenuItem? logout, ref MkUiState s)
     {
-        // This simplifies to pro && !signed, so the status line only shows for pro users who are
-        // not signed in.
-        bool showStatus = (s.signed || s.pro) && !s.signed;
+        // The status line shows for a signed-in account and for pro without sign-in.
+        bool showStatus = s.signed || s.pro;
         if (statusItem != null)
         {
             statusItem.Header = s.status;
