@@ -210,8 +210,8 @@ public partial class MainWindow : Window
         rReset.Click += (_, _) => { _ibWerte.Clear(); _ibHaken.Clear();
             // Resets to the form defaults: a checkbox is only ticked when its default is exactly
             // "1", and other fields without a default stay empty instead of being set to null.
-            foreach (var p in Infoblatt.Formular) if (p.Art == Infoblatt.PosArt.Haken && p.Standard == "1") _ibHaken.Add(p.Id);
-                else if (p.Art != Infoblatt.PosArt.Haken && p.Standard != null) _ibWerte[p.Id] = p.Standard;
+            foreach (var p in Infoblatt.Formular) if (p.Art == Infoblatt.Art.Haken && p.Standard == "1") _ibHaken.Add(p.Id);
+                else if (p.Art != Infoblatt.Art.Haken && p.Standard != null) _ibWerte[p.Id] = p.Standard;
             // The dialog is reopened so that the reset values are shown; the button and
             // InfoblattReset_Click carry out the same reset.
             WinOpenInfoblattDialog(); };
@@ -225,8 +225,8 @@ public partial class MainWindow : Window
         _ibWerte.Clear(); _ibHaken.Clear();
         foreach (var p in Infoblatt.Formular)
         {
-            if (p.Art == Infoblatt.PosArt.Haken && p.Standard == "1") _ibHaken.Add(p.Id);
-            else if (p.Art != Infoblatt.PosArt.Haken && p.Standard != null) _ibWerte[p.Id] = p.Standard;
+            if (p.Art == Infoblatt.Art.Haken && p.Standard == "1") _ibHaken.Add(p.Id);
+            else if (p.Art != Infoblatt.Art.Haken && p.Standard != null) _ibWerte[p.Id] = p.Standard;
         }
         WinOpenInfoblattDialog();
     }

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         WinOpenInvoiceSplitDialog();
         await ZeigeInvSeite(idx);
     }
-    void PasszBox(ToggleButton cb, InvoiceSplit inv, int idx, object? sender, RoutedEventArgs e)
+    void PasszBox(ToggleButton cb, Norsavio.Core.InvoiceSplitResult inv, int idx, object? sender, RoutedEventArgs e)
     {
         bool wantedPass = cb.IsChecked.GetValueOrDefault();
         // Returns when the box already matches the state, so reapplying IsChecked during a rebuild
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         inv.Rebuild();
         WinOpenInvoiceSplitDialog();
     }
-    void WinCutClicked(InvoiceSplit inv, int cutAt, object? sender, RoutedEventArgs e)
+    void WinCutClicked(Norsavio.Core.InvoiceSplitResult inv, int cutAt, object? sender, RoutedEventArgs e)
     {
         if (inv.Cuts.Contains(cutAt)) inv.Cuts.Remove(cutAt);
         else                              inv.Cuts.Add(cutAt);

@@ -62,10 +62,10 @@ public partial class MainWindow : Window
 
     private void AddEstDemo()
     {
-        ave("ESt_2024_Anlage_Vorsorge.pdf", 12, 6_400_000L, 440_000L);
-        ave("ESt_2024_Belege_Arbeitsmittel.pdf", 9, 5_800_000L, 390_000L);
-        ave("ESt_2024_Reisekosten.pdf", 14, 11_200_000L, 520_000L);
-        ave("ESt_2024_Spendenbescheinigung.pdf", 3, 1_400_000L, 310_000L);
+        AddEstFile("ESt_2024_Anlage_Vorsorge.pdf", 12, 6_400_000L, 440_000L);
+        AddEstFile("ESt_2024_Belege_Arbeitsmittel.pdf", 9, 5_800_000L, 390_000L);
+        AddEstFile("ESt_2024_Reisekosten.pdf", 14, 11_200_000L, 520_000L);
+        AddEstFile("ESt_2024_Spendenbescheinigung.pdf", 3, 1_400_000L, 310_000L);
     }
 
     private async Task AddEstFiles()
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         // and go straight to saving.
         if (_estItems == null)
         {
-            await Busy(L.T("Belege werden getrennt und geprüft …"));
+            await ShowEstBusy(L.T("Belege werden getrennt und geprüft …"));
             try
             {
                 // Splitting replaces _estFiles, so it must finish before PrepareEstItems reads
@@ -301,7 +301,8 @@ public partial class MainWindow : Window
                     catch { /* OCR im Zweifel kaputt = kein Text, nicht die Sortierung */ }
                 }
             }
-            items.Add(new Norsavio.Core.EstSort.EstPipelineItem { Name = f.Name, Text = text ?? "", Bytes = bytes });
+            // Split parts have no path of their own; their name and position make the key unique.
+            items.Add(new Norsavio.Core.EstSort.EstPipelineItem { Name = f.Name, SourcePath = f.Path ?? $"{f.Name}#{items.Count}", Text = text ?? "", Bytes = bytes });
         }
 
         // KI-Schalter: der Nutzer schaltet mit dem Feature, solange die Datenfreigabe gilt.

@@ -256,4 +256,7 @@ public partial class MainWindow : Window
         }
         AddAiMessage(false, result, null);
     }
+
+    private void Mk_InvoiceSplit_Click(object? s, RoutedEventArgs e) => WinOpenInvoiceSplitDialog();
+    private void Mk_EstReceipts_Click(object? s, RoutedEventArgs e) => WinOpenElsterDialog();
 }

@@ -226,15 +226,15 @@ public partial class MainWindow : Window
         void Aus(string ziel, string quelle, decimal wert)
         { if (_telvimexAus.TryGetValue(ziel, out var t)) t.Text = IstLeer(_telvimexEin, quelle) ? "–" : Norsavio.Core.TelvimexBeleg.Fmt(wert); }
 
-        // Every field in Felder gets an entry, with 0 for a missing box, so Berechne always sees
-        // the full key set.
-        var inhalt = new Dictionary<string, decimal>();
-        foreach (var f in Norsavio.Core.TelvimexBeleg.Felder)
-            inhalt[f] = _telvimexEin.TryGetValue(f, out var t) ? Norsavio.Core.TelvimexBeleg.Chf(t.Text) : 0m;
+        var inhalt = TelvimexInhalt();
         var erg = Norsavio.Core.TelvimexBeleg.Berechne(inhalt);
         _telvimexErg = erg;
         Aus("pk_rente_ag_out", "pk_rente_an", erg.PkRenteAg);
         Aus("zv_rente_ag_out", "zv_rente_an", erg.ZvRenteAg);
+        // The employer amounts read from the statement have no input box; they are shown as read.
+        foreach (var f in Norsavio.Core.TelvimexBeleg.Felder)
+            if (!_telvimexEin.ContainsKey(f) && _telvimexAus.TryGetValue(f, out var ag))
+                ag.Text = inhalt[f] != 0 ? Norsavio.Core.TelvimexBeleg.Fmt(inhalt[f]) : "–";
 
         if (_telvimexErgebnisTb != null) _telvimexErgebnisTb.Text = "CHF " + Norsavio.Core.TelvimexBeleg.Fmt(erg.Ueberobligatorium);
 
@@ -330,13 +330,14 @@ public partial class MainWindow : Window
             if (_telvimexRohText != null) _telvimexRohText.Text = text;
             if (_telvimexHinweisTb != null) { _telvimexHinweisTb.Text = hinweis; _telvimexHinweisTb.IsVisible = hinweis.Length > 0; }
 
-            // Only keys that have an input box in _telvimexEin are taken over; parsed values for any
-            // other keys are dropped. Each value is shown in Fmt form, and that same text is
-            // stored in _telvimexWerte so a rebuilt dialog shows it again.
+            // Each value is stored in Fmt form in _telvimexWerte so a rebuilt dialog shows it
+            // again; keys with an input box in _telvimexEin also fill that box.
             var (werte, name, jahr) = Norsavio.Core.TelvimexBeleg.Parse(text);
             foreach (var kv in werte)
-                if (_telvimexEin.TryGetValue(kv.Key, out var c))
-                { c.Text = Norsavio.Core.TelvimexBeleg.Fmt(kv.Value); _telvimexWerte[kv.Key] = c.Text!; }
+            {
+                _telvimexWerte[kv.Key] = Norsavio.Core.TelvimexBeleg.Fmt(kv.Value);
+                if (_telvimexEin.TryGetValue(kv.Key, out var c)) c.Text = _telvimexWerte[kv.Key];
+            }
 
             // Klarnamen + Jahr nur überschreiben, wenn das Telvimex-Blatt sie verrät
             if (!string.IsNullOrEmpty(name) && _telvimexNameBox != null) _telvimexNameBox.Text = name;
@@ -357,11 +358,22 @@ public partial class MainWindow : Window
 
     // ── Kopieren / Zurücksetzen ──
 
-    private async Task TelvimexKopieren()
+    /// <summary>
+    /// Every field in Felder gets an entry: the employee amounts from their boxes, the employer
+    /// amounts as read from the statement, 0 when missing, so Berechne always sees the full key set.
+    /// </summary>
+    private Dictionary<string, decimal> TelvimexInhalt()
     {
         var inhalt = new Dictionary<string, decimal>();
         foreach (var f in Norsavio.Core.TelvimexBeleg.Felder)
-            inhalt[f] = _telvimexEin.TryGetValue(f, out var t) ? Norsavio.Core.TelvimexBeleg.Chf(t.Text) : 0m;
+            inhalt[f] = _telvimexEin.TryGetValue(f, out var t) ? Norsavio.Core.TelvimexBeleg.Chf(t.Text)
+                : _telvimexWerte.TryGetValue(f, out var w) ? Norsavio.Core.TelvimexBeleg.Chf(w) : 0m;
+        return inhalt;
+    }
+
+    private async Task TelvimexKopieren()
+    {
+        var inhalt = TelvimexInhalt();
         var erg = Norsavio.Core.TelvimexBeleg.Berechne(inhalt);
         var text = Norsavio.Core.TelvimexBeleg.AlsText(inhalt, erg, _telvimexName, _telvimexJahr);
         try
@@ -395,5 +407,20 @@ public partial class MainWindow : Window
         // The dialog is opened again so the whole page, including the source line and status, is
         // built from the cleared state.
         WinOpenTelvimexDialog();
+    }
+
+    /// <summary>Druckt den Beitragsnachweis in der Ansicht des Web-Werkzeugs (Seite „telvimex“), nur auf dem Mac.</summary>
+    private async Task DruckDialogZeigenAsync(string art)
+    {
+        if (!OperatingSystem.IsMacOS()) { TelvimexStatus(L.T("Die Druckansicht aus der Web-Vorlage gibt es bisher nur auf dem Mac."), fehler: true); return; }
+        TelvimexStatus(L.T("Erzeuge Druckansicht …"));
+        try
+        {
+            var js = WebPrint.JsTelvimex(_telvimexWerte, _telvimexName ?? "", _telvimexJahr ?? "");
+            var pdf = await WebPrint.Pdf(WebAssets.Verzeichnis(), "telvimex", js);
+            TelvimexStatus("");
+            await new PrintingMacBackend().ShowSystemDialog(pdf, art);
+        }
+        catch (Exception ex) { TelvimexStatus(ex.Message, fehler: true); }
     }
 }

@@ -387,7 +387,7 @@ public partial class MainWindow
             section.Child = box;
             panel.Children.Add(section);
         }
-        ShowToolDialog(L.T("Infoblatt für Sekretariat"), L.T("Angaben fürs Sekretariat erfassen und das Blatt als PDF drucken."), 820, panel, L.T("Blatt als PDF …"), IbAlsPdf, IbFusszeile);
+        ShowToolDialog(L.T("Infoblatt für Sekretariat"), L.T("Angaben fürs Sekretariat erfassen und das Blatt als PDF drucken."), 820, panel, L.T("Blatt als PDF …"), IbAlsPdf, InfoblattResetBar);
     }
 
     private async System.Threading.Tasks.Task IbAlsPdf()

@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
+using Norsavio.Core;
 
 namespace Norsavio;
 
@@ -24,7 +28,7 @@ public partial class MainWindow
         listCol.Children.Add(Txt(_eqSales.Count + _eqDivs.Count == 0
             ? L.T("Keine Belege ausgewählt")
             : string.Format(L.T("{0} Verkaufs-, {1} Dividendenbestätigungen"), _eqSales.Count, _eqDivs.Count), 13, bold: true));
-        var status = Txt(_eqStatus, 11.5, secondary: true);
+        var status = Txt(_eqStatus, 11.5, muted: true);
         status.IsVisible = _eqStatus.Length > 0;
         if (_eqFehler) status.Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#B91C1C"));
         listCol.Children.Add(status);
@@ -90,7 +94,7 @@ public partial class MainWindow
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 10 };
                 var txtCol = new StackPanel { Spacing = 1 };
                 txtCol.Children.Add(Txt(string.Format(L.T("Zeile {0}: {1}"), z.Zeile, L.T(z.Text)), 12.5));
-                txtCol.Children.Add(Txt(z.Herkunft, 10.5, secondary: true));
+                txtCol.Children.Add(Txt(z.Herkunft, 10.5, muted: true));
                 row.Children.Add(txtCol);
                 var betrag = Txt(Core.Equatex.Fmt(z.Betrag) + " EUR", 13, bold: true);
                 betrag.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
@@ -116,7 +120,7 @@ public partial class MainWindow
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10 };
         row.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         var summe = new StackPanel { Spacing = 0 };
-        summe.Children.Add(Txt(L.T("Gewinn aus Aktienveräußerungen"), 10.5, secondary: true));
+        summe.Children.Add(Txt(L.T("Gewinn aus Aktienveräußerungen"), 10.5, muted: true));
         var z = Core.Equatex.GewinnZerlegung(_eqSales, kursCHF, kursUSD);
         summe.Children.Add(Txt("EUR " + Core.Equatex.Fmt(z.Gewinn), 17, bold: true));
         row.Children.Add(summe);
@@ -163,12 +167,12 @@ public partial class MainWindow
         StackPanel Block(string titel, Dictionary<int, double> kurse)
         {
             var col = new StackPanel { Spacing = 4 };
-            col.Children.Add(Txt(titel, 11.5, secondary: true));
+            col.Children.Add(Txt(titel, 11.5, muted: true));
             var grid = new WrapPanel { ItemWidth = 132, ItemHeight = 46 };
             foreach (var jahr in kurse.Keys.OrderByDescending(k => k).ToList())
             {
                 var feld = new StackPanel { Spacing = 1, Margin = new Avalonia.Thickness(0, 0, 6, 4) };
-                feld.Children.Add(Txt(jahr.ToString(), 10.5, secondary: true));
+                feld.Children.Add(Txt(jahr.ToString(), 10.5, muted: true));
                 var box = new TextBox { Classes = { "pfinput" } };
                 box.Text = kurse[jahr].ToString("0.0000", CultureInfo.GetCultureInfo("de-DE"));
                 box.Width = 118;
@@ -194,7 +198,172 @@ public partial class MainWindow
 
         var a = new StackPanel { Spacing = 8 };
         a.Children.Add(Block(L.T("CHF: EUR je CHF (N-Gre)"), _eqKurseCHF));
-        a.Children.Add(Block(L.T(""), _eqKurseUSD));
+        a.Children.Add(Block(L.T("USD: USD je EUR (EZB-Jahresdurchschnitt)"), _eqKurseUSD));
         return a;
+    }
+
+    /// <summary>Die Anlage-KAP-Werte in die Zwischenablage.</summary>
+    private async Task EqKopieren()
+    {
+        var (zeilen, vollstaendig) = Core.Equatex.AnlageKap(_eqSales, _eqDivs, _eqKurseCHF, _eqKurseUSD);
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine(L.T("Anlage KAP"));
+        foreach (var z in zeilen)
+            sb.AppendLine(string.Format(L.T("Zeile {0}: {1}"), z.Zeile, L.T(z.Text)) + "\t" + Core.Equatex.Fmt(z.Betrag) + " EUR");
+        sb.AppendLine(L.T("Gewinn aus Aktienveräußerungen") + "\t" + Core.Equatex.Fmt(Core.Equatex.GewinnZerlegung(_eqSales, _eqKurseCHF, _eqKurseUSD).Gewinn) + " EUR");
+        if (!vollstaendig) sb.AppendLine(L.T("Für einzelne Tranchen fehlt der Jahreskurs – die Beträge sind unvollständig."));
+        try
+        {
+            var top = TopLevel.GetTopLevel(this);
+            if (top?.Clipboard == null) throw new InvalidOperationException("no clipboard");
+            await top.Clipboard.SetTextAsync(sb.ToString());
+            _eqStatus = L.T("Werte in die Zwischenablage kopiert."); _eqFehler = false;
+        }
+        catch { _eqStatus = L.T("Kopieren nicht möglich – bitte die Werte von Hand übernehmen."); _eqFehler = true; }
+        WinOpenEquatexDialog();
+    }
+
+    private async Task EqAusAktivemTab()
+    {
+        if (!AktivesDokumentAlsPdf(out var bytes, out var name))
+        {
+            _eqStatus = L.T("Kein Dokument offen – bitte eine Datei wählen."); _eqFehler = true;
+            WinOpenEquatexDialog();
+            return;
+        }
+        await EqLesen(new List<(string, byte[])> { (name, bytes) });
+    }
+
+    /// <summary>Einzelne PDFs, eine Sammel-PDF oder ein ZIP mit PDFs.</summary>
+    private async Task EqBelegeWaehlen()
+    {
+        var pfade = await PickFiles(L.T("Verkaufs- und Dividendenbestätigungen"), true,
+            new FilePickerFileType(L.T("Belege (PDF, ZIP)")) { Patterns = new[] { "*.pdf", "*.zip" } });
+        if (pfade.Count == 0) return;
+        var belege = new List<(string, byte[])>();
+        foreach (var pfad in pfade)
+        {
+            var name = System.IO.Path.GetFileName(pfad);
+            if (!pfad.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                try { belege.Add((name, await System.IO.File.ReadAllBytesAsync(pfad))); }
+                catch (Exception ex) { _eqMeldungen.Add($"{name}: {ex.Message}"); }
+                continue;
+            }
+            try
+            {
+                using var zip = System.IO.Compression.ZipFile.OpenRead(pfad);
+                foreach (var e in zip.Entries.Where(e => e.FullName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)))
+                {
+                    using var st = e.Open();
+                    using var ms = new System.IO.MemoryStream();
+                    await st.CopyToAsync(ms);
+                    belege.Add(($"{name}/{e.Name}", ms.ToArray()));
+                }
+            }
+            catch (Exception ex) { _eqMeldungen.Add($"{name}: {string.Format(L.T("ZIP nicht lesbar ({0})."), ex.Message)}"); }
+        }
+        await EqLesen(belege);
+    }
+
+    /// <summary>Liest die Belege nacheinander; derselbe Verkauf / dieselbe Dividende zählt einmal.</summary>
+    private async Task EqLesen(List<(string Name, byte[] Pdf)> belege)
+    {
+        _eqLaeuft = true; _eqFehler = false;
+        _eqStatus = L.T("Belege werden gelesen …");
+        WinOpenEquatexDialog();
+        int verkaeufe = 0, dividenden = 0, fehler = 0;
+        string? ersterFehler = null;
+        try
+        {
+            for (int i = 0; i < belege.Count; i++)
+            {
+                var (name, pdf) = belege[i];
+                _eqStatus = string.Format(L.T("Beleg {0}/{1}"), i + 1, belege.Count);
+                WinOpenEquatexDialog();
+                try
+                {
+                    var beleg = await Task.Run(() => Core.Equatex.LiesPdf(pdf, name));
+                    verkaeufe += beleg.Verkaeufe.Count; dividenden += beleg.Dividenden.Count;
+                    Core.Equatex.Aufnehmen(beleg, _eqSales, _eqDivs, _eqMeldungen);
+                }
+                catch (Exception ex) { fehler++; ersterFehler ??= ex.Message; _eqMeldungen.Add($"{name}: {ex.Message}"); }
+            }
+        }
+        finally { _eqLaeuft = false; }
+        // Only a run in which no document could be read at all counts as failed.
+        _eqFehler = belege.Count == 0 || fehler == belege.Count;
+        _eqStatus = _eqFehler
+            ? string.Format(L.T("Belege konnten nicht gelesen werden: {0}"), ersterFehler ?? "–")
+            : string.Format(L.T("{0} Verkaufs- und {1} Dividendenbestätigungen ausgewertet."), verkaeufe, dividenden);
+        WinOpenEquatexDialog();
+    }
+
+    static string EqBetrag(double? v) => v is double d ? Core.Equatex.Fmt(d) : "–";
+
+    /// <summary>Verkäufe eines Jahres: eine Zeile je Tranche, das Kaufjahr ist änderbar.</summary>
+    private Control EqVerkaufTabelle(List<Core.Equatex.Sale> sales, Dictionary<int, double> kursCHF, Dictionary<int, double> kursUSD)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1.3*,*,*,1.2*,1.2*,1.2*,1.2*"), ColumnSpacing = 8, RowSpacing = 3 };
+        (Grid grid, int row) tab = (grid, 0);
+        AddRow7(new[] { L.T("Datum"), L.T("Kaufjahr"), L.T("Stück"), L.T("AK CHF"), L.T("Erlös EUR"), L.T("AK EUR"), L.T("Gewinn EUR") }, false, true, ref tab);
+        double stueck = 0, akChf = 0, erloes = 0, ak = 0, gewinn = 0;
+        foreach (var s in sales)
+            foreach (var t in s.Tranchen)
+            {
+                var (e, a, g) = Core.Equatex.TrancheEur(s, t, kursCHF, kursUSD);
+                stueck += t.Stueck ?? 0; akChf += t.Kostengrundlage ?? 0;
+                erloes += e ?? 0; ak += a ?? 0; gewinn += g ?? 0;
+                AddRow7(new[] { s.Verkaufsdatum ?? "–", "", EqBetrag(t.Stueck), EqBetrag(t.Kostengrundlage), EqBetrag(e), EqBetrag(a), EqBetrag(g) }, false, false, ref tab);
+                var jahrBox = new TextBox { Classes = { "pfinput" }, Text = t.Kaufjahr?.ToString() ?? "", Width = 70, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
+                var tr = t;
+                jahrBox.LostFocus += (_, _) =>
+                {
+                    int? neu = int.TryParse(jahrBox.Text?.Trim(), out var j) && j > 1900 && j < 2200 ? j : null;
+                    if (neu == tr.Kaufjahr || _eqLaeuft) return;
+                    tr.Kaufjahr = neu;
+                    WinOpenEquatexDialog();
+                };
+                Grid.SetRow(jahrBox, tab.row - 1); Grid.SetColumn(jahrBox, 1);
+                grid.Children.Add(jahrBox);
+            }
+        AddRow7(new[] { L.T("Summe"), "", Core.Equatex.Fmt(stueck), Core.Equatex.Fmt(akChf), Core.Equatex.Fmt(erloes), Core.Equatex.Fmt(ak), Core.Equatex.Fmt(gewinn) }, true, false, ref tab);
+        return new Border { Classes = { "pfmockpanel" }, CornerRadius = new Avalonia.CornerRadius(10), Padding = new Avalonia.Thickness(12, 9), Child = grid };
+    }
+
+    /// <summary>Dividenden eines Jahres mit Bruttobetrag in EUR und anrechenbarer Quellensteuer.</summary>
+    private Control EqDividendenTabelle(List<Core.Equatex.Dividende> divs, Dictionary<int, double> kursCHF, Dictionary<int, double> kursUSD)
+    {
+        var col = new StackPanel { Spacing = 4 };
+        col.Children.Add(Txt(L.T("Dividenden"), 12, bold: true));
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1.6*,*,*,*,*,*,*"), ColumnSpacing = 8, RowSpacing = 3 };
+        (Grid grid, int row) tab = (grid, 0);
+        AddRow7(new[] { L.T("Titel"), L.T("Datum"), L.T("Brutto CHF"), L.T("Steuer CHF"), L.T("Netto CHF"), L.T("Brutto EUR"), L.T("anrechenbar") }, false, true, ref tab);
+        double brutto = 0, steuer = 0, netto = 0, bruttoEur = 0, anrechenbar = 0;
+        foreach (var d in divs)
+        {
+            var (b, a) = Core.Equatex.DividendeEur(d, kursCHF, kursUSD);
+            brutto += d.BruttoCHF ?? 0; steuer += d.SteuerCHF ?? 0; netto += d.NettoCHF ?? 0;
+            bruttoEur += b ?? 0; anrechenbar += a ?? 0;
+            var titel = (d.Instrument ?? d.Datei) + (d.Art == "Neuanlage" ? " (" + L.T("Neuanlage") + ")" : "");
+            AddRow7(new[] { titel, d.Zahlungsdatum ?? "–", EqBetrag(d.BruttoCHF), EqBetrag(d.SteuerCHF), EqBetrag(d.NettoCHF), EqBetrag(b), EqBetrag(a) }, false, false, ref tab);
+        }
+        AddRow7(new[] { L.T("Summe"), "", Core.Equatex.Fmt(brutto), Core.Equatex.Fmt(steuer), Core.Equatex.Fmt(netto), Core.Equatex.Fmt(bruttoEur), Core.Equatex.Fmt(anrechenbar) }, true, false, ref tab);
+        col.Children.Add(grid);
+        return new Border { Classes = { "pfmockpanel" }, CornerRadius = new Avalonia.CornerRadius(10), Padding = new Avalonia.Thickness(12, 9), Child = col };
+    }
+
+    /// <summary>Druckt die Auswertung in der Ansicht des Web-Werkzeugs (Seite „valdanex“).</summary>
+    private async Task EqDrucken(Dictionary<int, double> kursCHF, Dictionary<int, double> kursUSD)
+    {
+        if (!OperatingSystem.IsMacOS()) { Info(L.T("Die Druckansicht aus der Web-Vorlage gibt es bisher nur auf dem Mac.")); return; }
+        Info(L.T("Erzeuge Druckansicht …"));
+        try
+        {
+            var js = WebPrint.JsEquatex(_eqSales, _eqDivs, kursCHF, kursUSD);
+            var pdf = await WebPrint.Pdf(WebAssets.Verzeichnis(), "valdanex", js);
+            await new PrintingMacBackend().ShowSystemDialog(pdf, L.T("Equatex-Aktien"));
+        }
+        catch (Exception ex) { await Error(ex); }
     }
 }

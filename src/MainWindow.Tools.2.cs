@@ -48,7 +48,7 @@ public partial class MainWindow
             cb.IsCheckedChanged += (_, _) =>
             {
                 set(cb.IsChecked == true);
-                if (relayout) RenderTools();
+                if (relayout) WinOpenElsterDialog();
             };
             options.Children.Add(cb);
             return cb;
@@ -71,7 +71,7 @@ public partial class MainWindow
                     ? L.T("An: Belege, die die Regeln nicht sicher zuordnen, prüft zusätzlich die KI der Kanzlei – Text vorher pseudonymisiert.")
                     : L.T("Aus: es geht nichts an einen KI-Anbieter, die Zuordnung läuft rein nach Regeln."))
                 : L.T("KI ist nicht freigegeben – die Zuordnung läuft rein nach Regeln."),
-            10.5, italic: true));
+            10.5, muted: true));
         b.Children.Add(options);
         if (_estCompress)
         {
@@ -134,25 +134,25 @@ public partial class MainWindow
             }
             if (i < 0)
             {
-                Cell(Txt(L.T("Datei"), 10.5, italic: true), 0);
-                Cell(Txt(L.T("Seiten"), 10.5, italic: true), 1);
-                Cell(Txt(L.T("Aktuell"), 10.5, italic: true), 2);
-                Cell(Txt("", 10.5, italic: true), 3);
-                Cell(Txt(_estResults != null ? L.T("Nachher") : L.T("Erwartet"), 10.5, italic: true), 4);
-                Cell(Txt(L.T("Ziel"), 10.5, italic: true), 5);
+                Cell(Txt(L.T("Datei"), 10.5, muted: true), 0);
+                Cell(Txt(L.T("Seiten"), 10.5, muted: true), 1);
+                Cell(Txt(L.T("Aktuell"), 10.5, muted: true), 2);
+                Cell(Txt("", 10.5, muted: true), 3);
+                Cell(Txt(_estResults != null ? L.T("Nachher") : L.T("Erwartet"), 10.5, muted: true), 4);
+                Cell(Txt(L.T("Ziel"), 10.5, muted: true), 5);
                 continue;
             }
             var f = _estFiles[i];
             var nameCell = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
             nameCell.Children.Add(LIcon("file-text", 14, 1.7, f.Ok == false ? "#B45309" : "#6B7280"));
-            var nameText = Txt(f.Name, 11.5, italic: false);
+            var nameText = Txt(f.Name, 11.5);
             nameText.TextTrimming = TextTrimming.CharacterEllipsis; nameText.TextWrapping = TextWrapping.NoWrap;
             nameCell.Children.Add(nameText);
             Cell(nameCell, 0);
-            Cell(Txt(f.Pages + " " + L.T("S."), 11.5, italic: true), 1);
-            Cell(Txt(EstBelege.FormatSize(f.Size), 11.5, bold: f.Ok == false, italic: false, color: f.Ok == false ? "#B45309" : null), 2);
-            Cell(Txt("→", 12, italic: true), 3);
-            Cell(Txt(EstBelege.FormatSize(f.AfterSize > 0 ? f.AfterSize : f.Estimate), 11.5, italic: false, color: "#15803D"), 4);
+            Cell(Txt(f.Pages + " " + L.T("S."), 11.5, muted: true), 1);
+            Cell(Txt(EstBelege.FormatSize(f.Size), 11.5, bold: f.Ok == false, color: f.Ok == false ? "#B45309" : null), 2);
+            Cell(Txt("→", 12, muted: true), 3);
+            Cell(Txt(EstBelege.FormatSize(f.AfterSize > 0 ? f.AfterSize : f.Estimate), 11.5, color: "#15803D"), 4);
             // A measured output size wins over the estimate. A value of 0 means no output has been
             // measured yet.
             var estimate = f.AfterSize > 0 ? f.AfterSize : f.Estimate;
@@ -171,7 +171,7 @@ public partial class MainWindow
             ToolTip.SetTip(rm, L.T("Beleg entfernen"));
             // Removing a file discards the undo list, run results and review items, because all of
             // them describe the old file set.
-            rm.Click += (_, _) => { _estFiles.Remove(f); _estLastWritten = new(); _estResults = null; _estItems = null; RenderTools(); };
+            rm.Click += (_, _) => { _estFiles.Remove(f); _estLastWritten = new(); _estResults = null; _estItems = null; WinOpenElsterDialog(); };
             Cell(rm, 6);
         }
         b.Children.Add(new Border { Classes = { "pfmockpanel" }, Child = table });
@@ -179,8 +179,8 @@ public partial class MainWindow
         // This mirrors the card logic: result sizes once a run exists, otherwise estimates.
         var totalExpectedF = _estResults != null ? _estResults.Sum(r => r.Size) : _estFiles.Sum(f => f.Estimate);
         var sum = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(2, 2, 2, 0) };
-        sum.Children.Add(Txt(string.Format(L.T("{0} Belege · {1} Seiten"), _estFiles.Count, _estFiles.Sum(f => f.Pages)), 11.5, italic: true));
-        var summaryText = Txt(EstBelege.FormatSize(totalBefore2) + "  →  " + EstBelege.FormatSize(totalExpectedF), 12.5, bold: true, italic: false);
+        sum.Children.Add(Txt(string.Format(L.T("{0} Belege · {1} Seiten"), _estFiles.Count, _estFiles.Sum(f => f.Pages)), 11.5, muted: true));
+        var summaryText = Txt(EstBelege.FormatSize(totalBefore2) + "  →  " + EstBelege.FormatSize(totalExpectedF), 12.5, bold: true);
         summaryText.HorizontalAlignment = HorizontalAlignment.Right; Grid.SetColumn(summaryText, 1);
         sum.Children.Add(summaryText);
         b.Children.Add(sum);
@@ -192,14 +192,14 @@ public partial class MainWindow
             b.Children.Add(un);
         }
         var add = new Button { Content = L.T("Dateien hinzufügen …"), Classes = { "pfbtn" }, HorizontalAlignment = HorizontalAlignment.Left };
-        add.Click += (_, _) => WinAddEstFiles();
+        add.Click += (_, _) => _ = AddEstFiles();
         b.Children.Add(add);
-        b.Children.Add(Txt(L.T("Belege können auch hierher gezogen werden."), 11, italic: true));
+        b.Children.Add(Txt(L.T("Belege können auch hierher gezogen werden."), 11, muted: true));
         EnableEstDrop(b);
         var ocr = new CheckBox { Content = new TextBlock { Text = L.T("Texterkennung für gescannte Seiten (OCR, Deutsch)"), TextWrapping = TextWrapping.Wrap }, IsChecked = _estOcr, Margin = new Thickness(1, 0, 0, 0) };
         ocr.IsCheckedChanged += (_, _) => _estOcr = ocr.IsChecked == true;
         b.Children.Add(ocr);
-        b.Children.Add(Txt(L.T("Hinweis: Die Komprimierung läuft vollständig lokal. Nichts wird hochgeladen."), 11, italic: true));
+        b.Children.Add(Txt(L.T("Hinweis: Die Komprimierung läuft vollständig lokal. Nichts wird hochgeladen."), 11, muted: true));
         if (_estItems != null)
         {
             var reviewSection = Section(L.T("Zu prüfen"));
@@ -209,12 +209,12 @@ public partial class MainWindow
             // dialog is rebuilt, so settled items drop out.
             var items = EstPipeline.ReviewItems(_estItems);
             if (items.Count == 0)
-                b.Children.Add(Txt(L.T("Keine Belege zur Prüfung."), 11.5, italic: true));
+                b.Children.Add(Txt(L.T("Keine Belege zur Prüfung."), 11.5, muted: true));
             else
                 foreach (var item in items)
                     b.Children.Add(BuildEstReviewCard(item));
         }
-        _estStatus = Txt(_estRunning ? L.T("Komprimiere …") : "", 11.5, italic: true);
+        _estStatus = Txt(_estRunning ? L.T("Komprimiere …") : "", 11.5, muted: true);
         _estBar = new ProgressBar { Minimum = 0, Maximum = 1, Value = 0, IsVisible = _estRunning, Height = 6 };
         b.Children.Add(_estBar);
         b.Children.Add(_estStatus);
@@ -251,14 +251,14 @@ public partial class MainWindow
     private Control BuildEstReviewCard(EstPipelineItem item)
     {
         var panel = new StackPanel { Spacing = 4 };
-        panel.Children.Add(Txt(item.Name, 12.5, bold: true, italic: false));
+        panel.Children.Add(Txt(item.Name, 12.5, bold: true));
         var preview = EstPreview(item.Text);
         if (!string.IsNullOrEmpty(preview))
-            panel.Children.Add(Txt(preview, 11, italic: true));
+            panel.Children.Add(Txt(preview, 11, muted: true));
         // Confidence is taken as a fraction from 0 to 1 and shown as a rounded percent. For
         // example, 0.847 becomes 85.
         var conf = (int)Math.Round(item.Classification.Confidence * 100);
-        panel.Children.Add(Txt($"{L.T("Konfidenz")}: {conf}%  ·  {L.T("Grund")}: {item.Classification.Reason}", 11, italic: true));
+        panel.Children.Add(Txt($"{L.T("Konfidenz")}: {conf}%  ·  {L.T("Grund")}: {item.Classification.Reason}", 11, muted: true));
 
         var row = new WrapPanel();
         var candidates = new List<(string Kind, string FolderId, string Label)>();
@@ -282,10 +282,10 @@ public partial class MainWindow
             {
                 // The object name always comes from the primary classification, even when an
                 // alternative folder is picked.
-                _estItems = EstPipeline.ApplyUserDecision(_estItems ?? new(), item.SourcePath, L.T(kind), fid, item.Classification.ObjectName);
+                _estItems = EstPipeline.ApplyUserDecision(_estItems ?? new(), item.SourcePath, L.T(kind), fid, item.Classification.ObjectName, _estOpts);
                 _estReviewAnchor = null;
                 _estBelegSelected.Remove(item.Name);
-                RenderTools();
+                WinOpenElsterDialog();
             };
             row.Children.Add(pick);
         }
@@ -297,10 +297,26 @@ public partial class MainWindow
             _estItems = EstPipeline.ApplyUserDecision(_estItems ?? new(), item.SourcePath, item.Classification.Kind, EstFolders.Other, "");
             _estReviewAnchor = null;
             _estBelegSelected.Remove(item.Name);
-            RenderTools();
+            WinOpenElsterDialog();
         };
         row.Children.Add(skip);
         panel.Children.Add(row);
         return new Border { Classes = { "pfmockpanel" }, Padding = new Thickness(12, 9), Margin = new Thickness(0, 0, 0, 4), Child = panel };
+    }
+
+    /// <summary>Deletes the files the last run wrote and shows the dialog again.</summary>
+    private async Task UndoLastEstRun()
+    {
+        var dateien = _estLastWritten.ToList();
+        int geloescht = 0;
+        foreach (var pfad in dateien)
+        {
+            try { if (System.IO.File.Exists(pfad)) { System.IO.File.Delete(pfad); geloescht++; } }
+            catch (Exception ex) { await Error(ex); }
+        }
+        _estLastWritten = new();
+        _estResults = null;
+        Info(string.Format(L.T("{0} Datei(en) des letzten Laufs gelöscht."), geloescht));
+        WinOpenElsterDialog();
     }
 }

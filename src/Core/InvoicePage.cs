@@ -47,7 +47,7 @@ public sealed class InvoiceFeatures
     public string? Number;
 
     /// <summary>Seitennummerierung „Seite n/m".</summary>
-    public (int Aktuell, int Gesamt)? PageNumber;
+    public (int Current, int Total)? PageNumber;
 
     /// <summary>Kopfüberschrift wie „RECHNUNG"/„Invoice" erkannt.</summary>
     public bool HeadlineInvoice;

@@ -55,7 +55,7 @@ public static class TelvimexBeleg
 
         decimal zvKsp = W("zv_plus_sparen_an") + W("zv_plus_sparen_ag")
             + W("zv_plus_risiko_an") + W("zv_plus_risiko_ag");
-        decimal ueberAg = pkRenteAg + W("") + bonusAg + zvRenteAg + zvKsp;
+        decimal ueberAg = pkRenteAg + W("pk_ksp_ag") + bonusAg + zvRenteAg + zvKsp;
 
         decimal oblAn = W("obl_alter_an") + W("obl_risiko_an");
         decimal oblAg = W("obl_alter_ag") + W("obl_risiko_ag");

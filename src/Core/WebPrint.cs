@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using Equatex;
+using static Norsavio.Core.Equatex;
 
 namespace Norsavio.Core;
 

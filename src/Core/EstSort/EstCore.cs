@@ -9,6 +9,9 @@ public sealed record EstFolder(string Id, string DisplayName, bool AllowsObjects
 
 public static class EstFolders
 {
+    /// <summary>Folder of skipped receipts, the same as EstSorter.Skip and EstPipeline.Skip use.</summary>
+    public const string Other = "unsortiert";
+
     /// <summary>
     /// The first entry is the fallback folder that TryById returns on failure, so it must stay
     /// first.
@@ -261,6 +264,8 @@ public sealed class EstPipelineOptions
 public sealed class EstPipelineItem
 {
     public string Name { get; set; } = "";
+    /// <summary>Key of the receipt, unique within one run (the file path, or the name for split parts).</summary>
+    public string SourcePath { get; set; } = "";
     public string Text { get; set; } = "";
     /// <summary>
     /// The default means sorting was skipped: it points to the unsorted folder with zero confidence

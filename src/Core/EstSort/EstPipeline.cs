@@ -102,6 +102,23 @@ public static class EstPipeline
         item.RelativePath = EstFolders.RelativePath(item.Classification.FolderId, item.Classification.ObjectName);
     }
 
+    /// <summary>
+    /// Applies the user's choice to the item with <paramref name="sourcePath"/>: EstFolders.Other
+    /// skips it, any other folder accepts it there (with options carrying a Learned store, the
+    /// sender is remembered). Either way the item leaves review. <paramref name="kind"/> only
+    /// tells what was chosen.
+    /// </summary>
+    public static List<EstPipelineItem> ApplyUserDecision(List<EstPipelineItem> items, string sourcePath, string kind,
+        string folderId, string? objectName, EstPipelineOptions? options = null)
+    {
+        ArgumentNullException.ThrowIfNull(items);
+        var item = items.FirstOrDefault(i => i.SourcePath == sourcePath);
+        if (item is null) return items;
+        if (folderId == EstFolders.Other) Skip(item);
+        else Accept(item, folderId, objectName, options);
+        return items;
+    }
+
     public static void Skip(EstPipelineItem item)
     {
         ArgumentNullException.ThrowIfNull(item);

@@ -19,7 +19,11 @@ public sealed record EstClassification(
     bool NeedsReview,
     IReadOnlyList<EstAlternative> Alternatives,
     string? Sender,
-    string Source);
+    string Source)
+{
+    /// <summary>How the folder was found ("rule", "learned", "address", "ai", "filter", "skip", "error").</summary>
+    public string Kind => Source;
+}
 
 public sealed class EstSortOptions
 {
@@ -151,6 +155,9 @@ public static class EstSorter
         return new EstClassification(folder.Id, obj, confidence, "Vom Nutzer bestätigt.", false,
             Array.Empty<EstAlternative>(), current.Sender, "learned");
     }
+
+    /// <summary>The id when it names one of the fixed folders, else null (a new object).</summary>
+    public static string? FixedFolderId(string id) => EstFolders.TryById(id, out var f) ? f.Id : null;
 
     public static EstClassification Skip(EstClassification current) =>
         new(Unsortiert, null, 0, "Übersprungen.", false, Array.Empty<EstAlternative>(), current.Sender, "skip");
