@@ -6,7 +6,7 @@ namespace Norsavio;
 public interface IPrintBackend
 {
     List<string> Printers();
-    string DefaultPrinter();
+    string? DefaultPrinter();
     PaperInfo Paper(string printer, PrintOrientation orientation);
     bool SupportsDuplex(string printer);
     bool HasSettingsDialog { get; }

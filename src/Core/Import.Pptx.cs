@@ -128,7 +128,7 @@ public static partial class Import
                 ?? (bullets && ppr?.GetFirstChild<A.NoBullet>() == null ? "•" : null);
             if (bullet != null && hasText)
             {
-                toks.Insert(0, new Tok(bullet, Font(null, size, false, false), XBrushes.Black, false));
+                toks.Insert(0, new Tok(bullet + " ", Font(null, size, false, false), XBrushes.Black, false));
                 indent = 18 * level;
             }
             string? algn = ppr?.Alignment?.InnerText;
