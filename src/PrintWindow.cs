@@ -65,16 +65,17 @@ public static class PrintWindow
         // Labels and controls in a two-column grid, as in the program's forms.
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowSpacing = 8, ColumnSpacing = 12 };
         int row = 0;
-        void Row(string? label, Control c)
+        // Without a label a control sits under the one above; a wide one spans both columns.
+        void Row(string? label, Control c, bool wide = false)
         {
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
             if (label != null)
             {
                 var l = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetRow(l, row); grid.Children.Add(l);
-                Grid.SetColumn(c, 1);
             }
-            else Grid.SetColumnSpan(c, 2);
+            if (wide) Grid.SetColumnSpan(c, 2);
+            else Grid.SetColumn(c, 1);
             Grid.SetRow(c, row++); grid.Children.Add(c);
         }
         Row("Drucker", printerBox);
@@ -105,7 +106,7 @@ public static class PrintWindow
         MoreRow("Seiten pro Blatt", perSheetBox);
         MoreRow("Skalierung", scaleBox, percent);
         var expander = new Expander { Header = "Weitere Optionen", Content = more, HorizontalAlignment = HorizontalAlignment.Stretch };
-        Row(null, expander);
+        Row(null, expander, wide: true);
 
         // Preview: one side of a sheet, with its paper line and the sheet navigation.
         var image = new Image { Stretch = Stretch.Uniform };
