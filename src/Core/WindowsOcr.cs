@@ -31,7 +31,7 @@ public static class WindowsOcr
         $bitmap = Await ($decoder.GetSoftwareBitmapAsync([Windows.Graphics.Imaging.BitmapPixelFormat]::Bgra8, [Windows.Graphics.Imaging.BitmapAlphaMode]::Premultiplied)) ([Windows.Graphics.Imaging.SoftwareBitmap])
         $engine = $null
         foreach ($tag in $env:NORSAVIO_OCR_LANG.Split(',')) {
-            $lang = New-Object Windows.Globalization.Language $tag
+            $lang = [Windows.Globalization.Language]::new($tag)
             if ([Windows.Media.Ocr.OcrEngine]::IsLanguageSupported($lang)) { $engine = [Windows.Media.Ocr.OcrEngine]::TryCreateFromLanguage($lang); break }
         }
         if ($null -eq $engine) { $engine = [Windows.Media.Ocr.OcrEngine]::TryCreateFromUserProfileLanguages() }
