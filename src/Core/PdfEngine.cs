@@ -558,7 +558,9 @@ public sealed unsafe class PdfEngine : IDisposable
             }
             uint cr = 0, cg = 0, cb = 0, ca = 255;
             FPDFPageObj_GetFillColor(o, &cr, &cg, &cb, &ca);
-            bool upright = Math.Abs(m.B) < 1e-3 && Math.Abs(m.C) < 1e-3 && m.A > 0 && m.D > 0;
+            // Upright: not turned or mirrored (a slant, as ReplaceBlock writes for italic, is allowed).
+            bool upright = Math.Abs(m.B) < 1e-3 && m.A > 0 && m.D > 0;
+            if (upright && m.C / m.D > 0.05) italic = true;
             res.Add(new TextObj(i, text, new Rect(l, b, r, t), m.F, upright, FamilyOf(family, baseName), size,
                 bold, italic, (ca << 24) | (cr << 16) | (cg << 8) | cb));
         }
@@ -644,26 +646,17 @@ public sealed unsafe class PdfEngine : IDisposable
                 double y = block.Box.T - ascent, step = style.Size * style.LineSpacing;
                 foreach (var (words, last) in lines)
                 {
-                    if (words.Length > 0)
+                    // One object per word: a space glyph written into the text would read back
+                    // as U+00A0 (the embedded font maps both to one glyph).
+                    double left = block.Box.L, gap = Width(" ");
+                    if (style.Align == TextAlign.Justify && !last && words.Length > 1)
+                        gap = (width - words.Sum(Width)) / (words.Length - 1);
+                    else if (style.Align is TextAlign.Center or TextAlign.Right)
+                        left += (width - Width(string.Join(" ", words))) / (style.Align == TextAlign.Center ? 2 : 1);
+                    foreach (var w in words)
                     {
-                        double left = block.Box.L;
-                        if (style.Align == TextAlign.Justify && !last && words.Length > 1)
-                        {
-                            double gap = (width - words.Sum(Width)) / (words.Length - 1);
-                            foreach (var w in words)
-                            {
-                                Place(pg, font, w, left, y, style.Size, slant, argb, a);
-                                left += Width(w) + gap;
-                            }
-                        }
-                        else
-                        {
-                            var s = string.Join(" ", words);
-                            double lw = Width(s);
-                            if (style.Align == TextAlign.Center) left += (width - lw) / 2;
-                            else if (style.Align == TextAlign.Right) left += width - lw;
-                            Place(pg, font, s, left, y, style.Size, slant, argb, a);
-                        }
+                        Place(pg, font, w, left, y, style.Size, slant, argb, a);
+                        left += Width(w) + gap;
                     }
                     y -= step;
                 }
