@@ -21,7 +21,9 @@ public static class SigningInfo
         try
         {
             // Authenticode-Zertifikat der laufenden Datei; anderswo oder unsigniert: keine Signatur.
+#pragma warning disable SYSLIB0057 // X509CertificateLoader liest keine Signatur aus einer signierten Datei
             using var cert = X509Certificate.CreateFromSignedFile(Environment.ProcessPath ?? "");
+#pragma warning restore SYSLIB0057
             var fp = Convert.ToHexString(SHA256.HashData(cert.GetRawCertData()));
             signatur = "Signatur SHA-256 " + string.Join(":", Enumerable.Range(0, 8).Select(i => fp.Substring(i * 2, 2))) + " …";
         }
