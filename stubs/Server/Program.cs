@@ -8,4 +8,5 @@ var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5080");
 var app = builder.Build();
 app.MapFeedback(app.Configuration["store"] ?? Path.Combine(Path.GetTempPath(), "norsavio-server", "feedback"));
+app.MapAi();
 app.Run();
