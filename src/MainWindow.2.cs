@@ -190,9 +190,7 @@ public partial class MainWindow : Window
         else
         {
             // The wording differs for the provider whose Id is "mistral".
-            if(!HasAiKey){await Dialogs.Message(this,"KI-Funktionen",Norsavio.Core.Ai.AiProviders.Current.Id=="mistral"
-                ?"Bitte trage zuerst in den Einstellungen unter „KI-Funktionen“ einen Mistral-API-Schlüssel ein."
-                :"Bitte trage zuerst in den Einstellungen unter „KI-Funktionen“ den API-Schlüssel für "+Norsavio.Core.Ai.AiProviders.Current.DisplayName+" ein.");return;}
+            if(!HasAiKey){await Dialogs.Message(this,"KI-Funktionen",MissingAiKeyMessage());return;}
             byte[] bytes=_bytes;
             string nameFilter;KiFilter.PseudonymizeResult nameResult;
             try{nameResult=KiFilter.Pseudonymizer.Pseudonymize(fileName??"");nameFilter=nameResult.Text;}
@@ -241,9 +239,28 @@ public partial class MainWindow : Window
               "Kapitel 2 – Zahlen: Platzhaltertext und ein Balkendiagramm mit Umsatz, Kosten und Gewinn für Januar, Februar und März.",
               "Kapitel 3 – Muster: Platzhaltertext und eine Musterabbildung (JPG)."});
 
-    // List answer: summary paragraph plus bullet or numbered chapter lines, parsed leniently.
+    // The JSON answer the prompt asks for, else a list answer: summary paragraph plus bullet or
+    // numbered chapter lines, parsed leniently.
     static AiSummary ParseSummary(string raw)
     {
+        if(ExtractJsonObject(raw) is string json)
+        {
+            try
+            {
+                using var doc=System.Text.Json.JsonDocument.Parse(json);
+                var root=doc.RootElement;
+                if(root.ValueKind==System.Text.Json.JsonValueKind.Object&&root.TryGetProperty("summary",out var sum)&&sum.ValueKind==System.Text.Json.JsonValueKind.String)
+                {
+                    var list=new List<string>();
+                    if(root.TryGetProperty("chapters",out var chs)&&chs.ValueKind==System.Text.Json.JsonValueKind.Array)
+                        foreach(var c in chs.EnumerateArray())
+                            if(c.ValueKind==System.Text.Json.JsonValueKind.String&&!string.IsNullOrWhiteSpace(c.GetString()))list.Add(c.GetString()!.Trim());
+                    if(list.Count==0)list.Add(sum.GetString()!.Trim());
+                    return new AiSummary(sum.GetString()!.Trim(),list.Take(8).ToList());
+                }
+            }
+            catch(System.Text.Json.JsonException){}
+        }
         // Strips Markdown bold markers before line parsing.
         raw=raw.Replace("**","").Trim();
         var lines=raw.Replace("\r","").Split('\n',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).ToList();

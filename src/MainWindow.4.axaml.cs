@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private sealed record AiChatAnswer(string Reply, AiAction? Action, bool NeedsDocumentText);
 
     /// <summary>Chat-Kontext zum aktiven Dokument: der Dokumenttext, sonst ein Abbruch- oder Sperrgrund.</summary>
-    private sealed record ChatDocumentContext(string Context, bool Cancelled, bool Blocked);
+    private sealed record ChatDocumentContext(string? Context, bool Cancelled = false, bool Blocked = false);
 
     /// <summary>Gliederung aus Intro und Stichpunkten.</summary>
     internal sealed record AiSummary(string Intro, List<string> Points);
