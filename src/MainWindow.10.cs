@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         _checkedAt = DateTime.Now;
         try
         {
-            _update = await Updater.CheckAsync(AppInfo.Version, FeedArg);
+            _update = await Updater.CheckAsync(FeedArg);
             UpdateStatusButton();
             return _update;
         }
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         Updater.Info? u;
         // Unlike `SilentCheck`, `_update` keeps its old value when the check throws, because the
         // assignment never happens.
-        try { u = _update = await Updater.CheckAsync(AppInfo.Version, FeedArg); }
+        try { u = _update = await Updater.CheckAsync(FeedArg); }
         catch (Exception ex)
         {
             // Stumme Prüfung (Start/Takt) meldet Fehler nicht als Dialog.
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
             // Block frisch bestimmen (Objektnummern der gerenderten Datei).
             var live = engine.TextBlocks(b.Page).FirstOrDefault(x => x.Objects.SequenceEqual(b.Objects))
                        ?? throw new InvalidOperationException("Der Absatz wurde inzwischen verändert.");
-            engine.ReplaceBlock(live, edit.Value.Text, edit.Value.Style, edit.Value.Size);
+            engine.ReplaceBlock(live, edit.Value.Text, edit.Value.Style, edit.Value.Width);
             Commit(engine.SaveCopy(), "Text geändert (Rückgängig mit Strg+Z)", pv.Index);
             _hoverBlock = null;
             WinTextClearSelection();
