@@ -34,8 +34,9 @@ public static class Dialogs
         return sp;
     }
 
-    /// <summary>Mehrzeiliger (wenn <paramref name="multiline"/>) Texteingabe-Dialog. <paramref name="password"/> maskiert die Eingabe. null bei Abbruch.</summary>
-    public static async Task<string?> Prompt(Window owner, string title, string label, string? initial = null, bool password = false, bool multiline = false)
+    /// <summary>Mehrzeiliger (wenn <paramref name="multiline"/>) Texteingabe-Dialog. <paramref name="password"/> maskiert die Eingabe. null bei Abbruch.
+    /// <paramref name="select"/> markiert den Vorgabetext beim Öffnen, damit Tippen ihn ersetzt.</summary>
+    public static async Task<string?> Prompt(Window owner, string title, string label, string? initial = null, bool password = false, bool multiline = false, bool select = true)
     {
         // Width is fixed while the height follows the content, because Make sets
         // SizeToContent.Height.
@@ -58,18 +59,18 @@ public static class Dialogs
         } };
         // Focus is set once the window has opened, so the text box can receive keyboard input
         // straight away.
-        win.Opened += (_, _) => tb.Focus();
+        win.Opened += (_, _) => { tb.Focus(); if (select) tb.SelectAll(); };
         await win.ShowDialog(owner);
         return result;
     }
 
     /// <summary>Ein Formularfeld: Key, Anzeige-Label, Vorgabewert, (für Dropdowns) Optionen.</summary>
-    public record Field(string Key, string Label, string Default = "", FieldKind Kind = FieldKind.Text, string[]? Options = null);
+    public record Field(string Key, string Label, string Default = "", FieldKind Kind = FieldKind.Text, params string[] Options);
 
     public enum FieldKind { Text, Check, Choice }
 
     /// <summary>Mehrfeld-Formular mit OK/Abbrechen. Liefert ein Dictionary Key→Wert (Checkbox: "1"/"0"), null bei Abbruch.</summary>
-    public static async Task<Dictionary<string, string>?> Form(Window owner, string title, string? intro, IEnumerable<Field> fields)
+    public static async Task<Dictionary<string, string>?> Form(Window owner, string title, string? intro, params IEnumerable<Field> fields)
     {
         var win = Make(title, 460);
         // One getter per key; a repeated Key overwrites the earlier getter, so only the last field
@@ -150,7 +151,13 @@ public static class Dialogs
     /// <summary>Rückgabe: Index des gewählten Buttons.
     /// <paramref name="primary"/> ist der bevorzugte Button (Enter) — gewöhnlich der unschädliche/Bestätigungs-Button, NICHT der erste.
     /// Alle balken/Limit-Dialoge müssen übergeben, welcher der "sichere" ist, sonst ist Enter versehentlich destruktiv.</summary>
-    public static async Task<int> AskWith(Window owner, string title, string text, int primary, params string[] buttons)
+    public static Task<int> AskWith(Window owner, string title, string text, int primary, params string[] buttons) =>
+        Choose(owner, title, new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, primary, buttons);
+
+    /// <summary>Wie <see cref="Ask"/>, aber mit beliebigem Inhalt statt Text: Index des gewählten Buttons, -1 beim Schließen.</summary>
+    public static Task<int> Confirm(Window owner, string title, Control content, params string[] buttons) => Choose(owner, title, content, 0, buttons);
+
+    static async Task<int> Choose(Window owner, string title, Control content, int primary, string[] buttons)
     {
         // Three or fewer buttons fit in 460 wide; with four or more the row widens to 720 so the
         // buttons stay on one line.
@@ -169,7 +176,7 @@ public static class Dialogs
         }).ToArray();
         win.Content = new StackPanel { Margin = new Thickness(20), Children =
         {
-            new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+            content,
             Buttons(btns),
         } };
         await win.ShowDialog(owner);

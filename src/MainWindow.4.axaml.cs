@@ -89,6 +89,8 @@ public partial class MainWindow : Window
         public int HitIdx = -1;
         public bool AiHintDismissed;
         public string? Status;
+        /// <summary>Seiten, die für dieses Dokument gerendert wurden (Index → Zoom); der Screenshot-Modus nimmt die erste.</summary>
+        public Dictionary<int, double> Rendered = new();
         /// <summary>
         /// The tab title prefers the saved path, then the suggested file name, and only falls back
         /// to "Neues Dokument" when neither is set.

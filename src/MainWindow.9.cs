@@ -205,7 +205,7 @@ public partial class MainWindow : Window {
         byte[] other = await File.ReadAllBytesAsync(file);
         // Geschützte Vergleichsdatei: Kennwort abfragen und entschlüsseln.
         if (Norsavio.Core.PdfOps.IsEncrypted(other)) {
-            var pw = await Dialogs.Prompt(this, "Geschützte PDF", "Kennwort der Vergleichsdatei:", isSecret: true);
+            var pw = await Dialogs.Prompt(this, "Geschützte PDF", "Kennwort der Vergleichsdatei:", password: true);
             if (pw == null) return;
             // The copy is decrypted before comparing. Cancelling the password prompt stops the
             // comparison.

@@ -49,6 +49,7 @@ public partial class MainWindow
         p.Img.Source = ToBitmap(_eng.Render(p.Index, w, h), w, h);
         p.RenderedZoom = _zoom;
         p.RenderedScale = sc;
+        if (_cur != null) _cur.Rendered[p.Index] = _zoom;
     }
 
     private int CurrentPage()

@@ -360,8 +360,8 @@ public partial class MainWindow : Window
         void Item(string txt, Action a) { var mi = new MenuItem { Header = txt }; mi.Click += (_, _) => a(); cm.Items.Add(mi); }
         // Up and down are expressed as the target CurrentPage minus or plus one; out-of-range
         // targets are handled by MovePagesTo's clamping rules.
-        Item("Nach _oben", () => MovePagesTo(SelectedPagesRaw(), _cur!.CurrentPage - 1));
-        Item("Nach _unten", () => MovePagesTo(SelectedPagesRaw(), _cur!.CurrentPage + 1));
+        Item("Nach _oben", () => MovePagesTo(SelectedPagesRaw(), CurrentPage() - 1));
+        Item("Nach _unten", () => MovePagesTo(SelectedPagesRaw(), CurrentPage() + 1));
         Item("An den _Anfang", () => MovePagesTo(SelectedPagesRaw(), 0));
         Item("Ans _Ende", () => MovePagesTo(SelectedPagesRaw(), _pages.Count));
         cm.Items.Add(new Separator());
