@@ -9,7 +9,7 @@ namespace Norsavio;
 
 /// <summary>KI-Zusammenfassung: öffnet sich sofort, lässt <c>produce</c> mit sich selbst als Besitzer laufen
 /// (für den Datenschutzfilter-Dialog) und zeigt danach Einleitung und Kapitelpunkte oder die Meldung des Anbieters.</summary>
-public static class AiSummaryDialog
+internal static class AiSummaryDialog
 {
     public static async Task Show(Window owner, string? fileName, int pages, Func<Window, Task<MainWindow.AiSummary>> produce)
     {
