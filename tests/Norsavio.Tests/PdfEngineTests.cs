@@ -232,6 +232,22 @@ public class PdfEngineTests
     }
 
     [Fact]
+    public void RenderRotated_TurnsClockwiseAndPrintsGray()
+    {
+        using var e = new PdfEngine(TestPdf.Image());
+        var box = TestPdf.ImageBox;
+        double cx = (box.L + box.R) / 2, cy = (box.B + box.T) / 2;
+        int w = (int)TestPdf.H, h = (int)TestPdf.W;
+        var px = e.RenderRotated(0, w, h, 1, gray: true);
+        // A quarter turn clockwise puts page point (x, y) at (y, x) on the turned sheet.
+        var (b, g, r, a) = Px(px, w, (int)cy, (int)cx);
+        Assert.True(b == g && g == r && r < 200 && a == 255, $"gray expected, got {b},{g},{r}");
+        Assert.Equal((255, 255, 255, 255), Px(px, w, (int)cx, (int)(TestPdf.W - cy)));
+        var color = e.Render(0, (int)TestPdf.W, (int)TestPdf.H);
+        Assert.True(Px(color, (int)TestPdf.W, (int)cx, (int)(TestPdf.H - cy)).R > 150);
+    }
+
+    [Fact]
     public void InsertImage_PlacesThePictureOnTheCornersAndImagesReadsItBack()
     {
         byte[] saved;
