@@ -107,33 +107,32 @@ public class PdfEngineTests
     }
 
     [Fact]
-    public void RedactObjects_RemovesCoveredTextFromTheSavedCopyAndBlacksTheBox()
+    public void Redact_TakesTheCoveredTextOutOfTheSavedCopyAndBlacksTheBox()
     {
         var b = TestPdf.Text("Hallo Welt\nZweite Zeile");
-        byte[] saved;
-        Rect box;
-        using (var e = new PdfEngine(b))
-        {
-            var line = PdfEngine.GroupLines(e.Words(0))[1];
-            box = new Rect(line.L - 1, line.B - 1, line.R + 1, line.T + 1);
-            Assert.False(e.RedactObjects(0, [box], true));
-            saved = e.SaveCopy();
-        }
+        // A whole text object under the box goes at object level; the page stays as it is.
+        var line = PdfTools.FindAreas(b, "Zweite Zeile");
+        var saved = PdfTools.Redact(b, line, out int raster);
+        Assert.Equal(0, raster);
         using (var r = new PdfEngine(saved))
         {
             var text = r.PageText(0);
             Assert.Contains("Hallo Welt", text);
             Assert.DoesNotContain("Zweite", text);
             Assert.DoesNotContain("Zeile", text);
+            var box = line[0][0];
             var px = r.Render(0, (int)TestPdf.W, (int)TestPdf.H);
             var (x, y) = r.PageToDevice(0, TestPdf.W, TestPdf.H, (box.L + box.R) / 2, (box.B + box.T) / 2);
             Assert.Equal((0, 0, 0, 255), Px(px, (int)TestPdf.W, (int)x, (int)y));
         }
-        // A box over part of a text object cannot take that part out: the page must be rasterised.
-        using (var e = new PdfEngine(b))
+        // One word of a text object cannot be taken out alone: the page becomes a picture with
+        // the surviving words as its text layer.
+        saved = PdfTools.Redact(b, PdfTools.FindAreas(b, "Welt"), out raster);
+        Assert.Equal(1, raster);
+        using (var r = new PdfEngine(saved))
         {
-            var welt = e.Words(0).First(x => x.Text == "Welt");
-            Assert.True(e.RedactObjects(0, [new Rect(welt.L - 1, welt.B - 1, welt.R + 1, welt.T + 1)], true));
+            Assert.Equal(["Hallo", "Zweite", "Zeile"], r.Words(0).Select(w => w.Text));
+            Assert.NotEmpty(r.Images(0, 100));
         }
     }
 
