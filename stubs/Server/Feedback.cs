@@ -60,7 +60,7 @@ public static class FeedbackIntake
                 anhang = anhang == null ? null : "anhang" + endung,
             };
             await File.WriteAllTextAsync(Path.Combine(dir, "meldung.json"),
-                JsonSerializer.Serialize(meldung, new JsonSerializerOptions { WriteIndented = true }));
+                JsonSerializer.Serialize(meldung, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
             if (anhang != null)
             {
                 await using var ziel = File.Create(Path.Combine(dir, "anhang" + endung));
