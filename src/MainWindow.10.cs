@@ -161,7 +161,7 @@ public partial class MainWindow : Window
                 break;
             // Unknown names fall through to the next stage with an argument reader. `a.Length + 3`
             // skips the leading "--" and the "=", so "--x=5" yields "5" for "x".
-            default: await ScreenshotStage3(a => { var v = Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("--" + a + "=")); return v == null ? null : v.Substring(a.Length + 3); }, d); return;
+            default: await HandleArg(a => { var v = Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("--" + a + "=")); return v == null ? null : v.Substring(a.Length + 3); }, d); return;
         }
         await Task.Delay(1500);
     }

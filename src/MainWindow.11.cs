@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     async void FieldCreate(PageView pv, Rect box, bool clicked)
     {
         if (_bytes == null) return;
-        string[] existing = FormBuilder.FieldNames(_bytes);
+        var existing = FormBuilder.FieldNames(_bytes);
         string[] kinds = ["Textfeld", "Kontrollkästchen", "Optionsfeld", "Listenfeld", "Auswahlliste (Dropdown)", "Unterschriftsfeld"];
         var v = await Dialogs.Form(this, "Formularfeld hinzufügen", "Optionsfelder mit gleichem Namen bilden eine Gruppe – davon ist immer genau eines gewählt. Für Listen die Einträge mit ; trennen.",
             new Dialogs.Field("kind", "Art", _lastFieldKind, Dialogs.FieldKind.Choice, kinds),

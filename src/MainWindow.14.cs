@@ -379,7 +379,7 @@ public partial class MainWindow
             f.Children.Add(HintBox("help", L.T("Unterschiedliche Seitenzahl: überzählige Seiten werden am Ende angehängt."), "#B45309"));
         f.Children.Add(Txt(L.T("Die beiden PDFs bleiben lokal auf diesem Rechner."), 11));
         ShowToolDialog(L.T("Duplex-Scan"), L.T("Vorder- und Rückseiten zusammenführen – für Scanner ohne Duplex."),
-                       800, f, L.T("Zusammenführen"), RunDuplex);
+                       800, f, L.T("Zusammenführen"), WinDuploMergeClicked);
     }
 
     // Karte für eine der beiden Eingabe-PDFs mit Dateiauswahl.

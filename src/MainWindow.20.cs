@@ -40,8 +40,8 @@ public partial class MainWindow : Window
                 // button is wired to Mk_DuplexMerge_Click instead of PxZ_DuplexMerge_Click, so the
                 // two variants must be kept in step when a shared button changes.
                 yield return ("Aufteilen & Kombinieren", IsMkPro
-                    ? new Control[] { IconBtn("scissors", "Trennen…", s, "Dokument in mehrere PDFs trennen (Strg+Umschalt+T)", Split_Click), IconBtn("file-text", "Rechnungen trennen…", s, "Rechnungsstapel in einzelne Rechnungen teilen…", Mk_InvoiceSplit_Click), IconBtn("combine", "Zusammenführen…", s, "PDFs zusammenführen…", MergeFiles_Click), IconBtn("files", "Duplex-Scan…", s, "Vorder- und Rückseiten zusammenführen…", Mk_DuplexMerge_Click) }
-                    : new Control[] { IconBtn("scissors", "Trennen…", s, "Dokument in mehrere PDFs trennen (Strg+Umschalt+T)", Split_Click), IconBtn("combine", "Zusammenführen…", s, "PDFs zusammenführen…", MergeFiles_Click), IconBtn("files", "Duplex-Scan…", s, "Vorder- und Rückseiten zusammenführen…", PxZ_DuplexMerge_Click) });
+                    ? new Control[] { IconBtn("scissors", "Trennen…", s, "Dokument in mehrere PDFs trennen (Strg+Umschalt+T)", Split_Click), IconBtn("file-text", "Rechnungen trennen…", s, "Rechnungsstapel in einzelne Rechnungen teilen…", Mk_InvoiceSplit_Click), IconBtn("combine", "Zusammenführen…", s, "PDFs zusammenführen…", MergeFiles_Click), IconBtn("files", "Duplex-Scan…", s, "Vorder- und Rückseiten zusammenführen…", MergeDuplex_Click) }
+                    : new Control[] { IconBtn("scissors", "Trennen…", s, "Dokument in mehrere PDFs trennen (Strg+Umschalt+T)", Split_Click), IconBtn("combine", "Zusammenführen…", s, "PDFs zusammenführen…", MergeFiles_Click), IconBtn("files", "Duplex-Scan…", s, "Vorder- und Rückseiten zusammenführen…", MergeDuplex_Click) });
                 yield return ("Text", new Control[] { RBtn("", "text-cursor-input", "Text bearbeiten", null, s, TEdit) });
                 // ApplyRedactBtn is a shared field rather than a new button, so UpdateRedactButton
                 // can change the same instance that the ribbon shows.
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                     // The search runs off the UI thread on a captured snapshot, so a later change
                     // to _bytes cannot affect it. The per-page dictionary is flattened to (page,
                     // rect) pairs.
-                    var foundR = (await Task.Run(() => Search.FindIbans(b0r))).SelectMany(kv => kv.Value.Select(r => (kv.Key, r))).ToList();
+                    var foundR = (await Task.Run(() => PdfTools.FindPattern(b0r, PdfTools.RxIban))).SelectMany(kv => kv.Value.Select(r => (kv.Key, r))).ToList();
                     // Hits are only queued, not applied. Running this twice queues the same IBANs
                     // twice, because nothing is deduplicated.
                     _pendingRedact.AddRange(foundR);

@@ -107,32 +107,32 @@ public partial class MainWindow : Window
     /// </summary>
     private IEnumerable<WinSearchEntry> WinBuildCommands()
     {
-        yield return aqe("rotate-ccw", "Nach links drehen", "Seiten organisieren", "#059669", () => RotL_Click(null, new()));
-        yield return aqe("rotate-cw", "Nach rechts drehen", "Seiten organisieren", "#059669", () => RotR_Click(null, new()));
-        yield return aqe("file-plus", "Leere Seite einfügen", "Seiten organisieren", "#0891b2", () => InsBlank_Click(null, new()));
-        yield return aqe("file-input", "Seiten aus Datei einfügen …", "Seiten organisieren", "#0891b2", () => InsFile_Click(null, new()));
-        yield return aqe("trash-2", "Seiten löschen", "Seiten organisieren", "#dc2626", () => Del_Click(null, new()));
-        yield return aqe("files", "Miniaturen anzeigen", "Seiten organisieren", "#059669", () => WinPickSide("thumbs"));
-        yield return aqe("combine", "PDFs zusammenführen …", "Zusammenführen", "#0891b2", () => MergeFiles_Click(null, new()));
-        yield return aqe("files", "Vorder- und Rückseiten zusammenführen …", "Zusammenführen", "#0891b2", WinOpenDuplexPage);
-        yield return aqe("file-plus", "PDF aus Office-Datei erstellen …", "PDF erstellen", "#ea580c", () => FromOffice_Click(null, new()));
-        yield return aqe("image", "PDF aus Bildern erstellen …", "PDF erstellen", "#ea580c", () => FromImages_Click(null, new()));
-        yield return aqe("archive", "Als PDF/A-2b speichern …", "PDF erstellen", "#65a30d", () => SavePdfA_Click(null, new()));
-        yield return aqe("file-text", "Word-Dokument (.docx)", "Exportieren", "#2563eb", () => ExportWord_Click(null, new()));
-        yield return aqe("image", "Bilder (PNG oder JPG)", "Exportieren", "#ea580c", () => ExportImages_Click(null, new()));
-        yield return aqe("globe", "Webseite (.html)", "Exportieren", "#0891b2", () => ExportHtml_Click(null, new()));
-        yield return aqe("archive", "PDF/A-2b (Langzeitarchiv)", "Exportieren", "#65a30d", () => SavePdfA_Click(null, new()));
-        yield return aqe("eye-off", "Bereiche schwärzen (Werkzeug)", "Schwärzen", "#dc2626", () => ActivateTool(TRedact));
-        yield return aqe("text-search", "Suchen und schwärzen …", "Schwärzen", "#dc2626", () => RedactSearch_Click(null, new()));
-        yield return aqe("check", "Schwärzungen anwenden", "Schwärzen", "#dc2626", () => ApplyRedact_Click(null, new()));
-        yield return aqe("x", "Vorgemerkte Schwärzungen verwerfen", "Schwärzen", "#6b7280", () => ClearRedact_Click(null, new()));
-        yield return aqe("trash-2", "Feld löschen …", "Formular vorbereiten", "#6b7280", () => DeleteField_Click(null, new()));
-        yield return aqe("list-ordered", "Tab-Reihenfolge …", "Formular vorbereiten", "#6b7280", () => TabOrder_Click(null, new()));
+        yield return SearchEntry("rotate-ccw", "Nach links drehen", "Seiten organisieren", "#059669", () => RotL_Click(null, new()));
+        yield return SearchEntry("rotate-cw", "Nach rechts drehen", "Seiten organisieren", "#059669", () => RotR_Click(null, new()));
+        yield return SearchEntry("file-plus", "Leere Seite einfügen", "Seiten organisieren", "#0891b2", () => InsBlank_Click(null, new()));
+        yield return SearchEntry("file-input", "Seiten aus Datei einfügen …", "Seiten organisieren", "#0891b2", () => InsFile_Click(null, new()));
+        yield return SearchEntry("trash-2", "Seiten löschen", "Seiten organisieren", "#dc2626", () => Del_Click(null, new()));
+        yield return SearchEntry("files", "Miniaturen anzeigen", "Seiten organisieren", "#059669", () => WinPickSide("thumbs"));
+        yield return SearchEntry("combine", "PDFs zusammenführen …", "Zusammenführen", "#0891b2", () => MergeFiles_Click(null, new()));
+        yield return SearchEntry("files", "Vorder- und Rückseiten zusammenführen …", "Zusammenführen", "#0891b2", WinOpenDuplexPage);
+        yield return SearchEntry("file-plus", "PDF aus Office-Datei erstellen …", "PDF erstellen", "#ea580c", () => FromOffice_Click(null, new()));
+        yield return SearchEntry("image", "PDF aus Bildern erstellen …", "PDF erstellen", "#ea580c", () => FromImages_Click(null, new()));
+        yield return SearchEntry("archive", "Als PDF/A-2b speichern …", "PDF erstellen", "#65a30d", () => SavePdfA_Click(null, new()));
+        yield return SearchEntry("file-text", "Word-Dokument (.docx)", "Exportieren", "#2563eb", () => ExportWord_Click(null, new()));
+        yield return SearchEntry("image", "Bilder (PNG oder JPG)", "Exportieren", "#ea580c", () => ExportImages_Click(null, new()));
+        yield return SearchEntry("globe", "Webseite (.html)", "Exportieren", "#0891b2", () => ExportHtml_Click(null, new()));
+        yield return SearchEntry("archive", "PDF/A-2b (Langzeitarchiv)", "Exportieren", "#65a30d", () => SavePdfA_Click(null, new()));
+        yield return SearchEntry("eye-off", "Bereiche schwärzen (Werkzeug)", "Schwärzen", "#dc2626", () => ActivateTool(TRedact));
+        yield return SearchEntry("text-search", "Suchen und schwärzen …", "Schwärzen", "#dc2626", () => RedactSearch_Click(null, new()));
+        yield return SearchEntry("check", "Schwärzungen anwenden", "Schwärzen", "#dc2626", () => ApplyRedact_Click(null, new()));
+        yield return SearchEntry("x", "Vorgemerkte Schwärzungen verwerfen", "Schwärzen", "#6b7280", () => ClearRedact_Click(null, new()));
+        yield return SearchEntry("trash-2", "Feld löschen …", "Formular vorbereiten", "#6b7280", () => DeleteField_Click(null, new()));
+        yield return SearchEntry("list-ordered", "Tab-Reihenfolge …", "Formular vorbereiten", "#6b7280", () => TabOrder_Click(null, new()));
         // The rail is refreshed after the toggle so it reflects the new state of the form bar.
-        yield return aqe("panel-right", "Formularleiste ein/aus", "Formular vorbereiten", "#6b7280", () => { ToggleForm_Click(null, new()); UpdateWinRail(); });
-        yield return aqe("message-square-x", "Ausgewählte Anmerkung löschen", "Unterschreiben", "#6b7280", () => DeleteAnnot_Click(null, new()));
-        yield return aqe("a-arrow-up", "Text größer", "Unterschreiben", "#6b7280", () => TextBigger_Click(null, new()));
-        yield return aqe("a-arrow-down", "Text kleiner", "Unterschreiben", "#6b7280", () => TextSmaller_Click(null, new()));
+        yield return SearchEntry("panel-right", "Formularleiste ein/aus", "Formular vorbereiten", "#6b7280", () => { ToggleForm_Click(null, new()); UpdateWinRail(); });
+        yield return SearchEntry("message-square-x", "Ausgewählte Anmerkung löschen", "Unterschreiben", "#6b7280", () => DeleteAnnot_Click(null, new()));
+        yield return SearchEntry("a-arrow-up", "Text größer", "Unterschreiben", "#6b7280", () => TextBigger_Click(null, new()));
+        yield return SearchEntry("a-arrow-down", "Text kleiner", "Unterschreiben", "#6b7280", () => TextSmaller_Click(null, new()));
     }
 }
 

@@ -261,6 +261,14 @@ public static bool MacLayout
             return b;
         }
 
+        // Großer Knopf im Menüband.
+        private Button IconBtn(string icon, string text, double size, string tip, EventHandler<RoutedEventArgs> click)
+            => Btn(icon, text, tip, () => Fire(click), vertical: true, size);
+
+        // Großer Werkzeug-Umschalter im Menüband, an den alten Werkzeugknopf gekoppelt.
+        private ToggleButton RBtn(string key, string icon, string text, string? tip, double size, ToggleButton tool)
+            => ToolBtn(icon, text, tool, vertical: true, size);
+
         // Ruft einen Klick-Handler direkt auf.
         private void Fire(EventHandler<RoutedEventArgs> h) => h(null, new RoutedEventArgs());
 
@@ -269,8 +277,7 @@ public static bool MacLayout
         {
             // Matches by header prefix and returns the first hit, so order in the calls below
             // matters: "Speichern" is taken before "Speichern unter" and must not match it.
-            var m = MainMenu.Items.OfType<MenuItem>()
-                    .FirstOrDefault(i => IsNamed(i.Header, headerStart))
+            var m = FindMenuByHeader(MainMenu.Items, headerStart)
                 ?? throw new InvalidOperationException($"Menüpunkt fehlt: {headerStart}");
             (m.Parent as ItemsControl)?.Items.Remove(m);
             return m;
@@ -353,7 +360,7 @@ public static bool MacLayout
 
             Rename(batch, "_Stapelverarbeitung…");
 
-            var modes = Tabs.Select((t, i) => (object)Sub(t, Keep(modeIdx[t]))).ToArray();
+            var modes = Tabs.Select((t, i) => CreateTabMenuItem(t, i)).ToArray();
 
             // Datei schließen
             var closeDocItem = new MenuItem

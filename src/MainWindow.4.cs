@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         // so a sub-tool whose title matches a listed tool is not shown twice; HashSet.Add
         // returning false also drops duplicate sub-tools.
         foreach (var t in WinAllTools()) shown.Add(t.Name.TrimEnd(' ', '…'));
-        foreach (var sub in WinSubTools())
+        foreach (var sub in WinBuildCommands())
             if (Hit(sub.Title, term) && shown.Add(sub.Title.TrimEnd(' ', '…'))) rows.Add(sub);
         // The document-search row is last and keeps the typed text, so Enter on it searches for
         // the same term.

@@ -155,17 +155,60 @@ public partial class MainWindow : Window
         if (string.IsNullOrEmpty(dir)) return;
         Directory.CreateDirectory(dir);
         string path = Path.Combine(dir, "norsavio.pdf");
-        FileIO.WriteAllBytes(path, StartPane.MakeDemo(-1));
+        FileIO.WriteAllBytes(path, MakeDemo(-1));
         await Task.Delay(700);
         Shot(dir, "start");
         await OpenFile(path);
         await Task.Delay(900);
         Shot(dir, "document");
-        SetMode("kommentieren", true);
+        SetMode("Kommentieren", true);
         await Task.Delay(900);
         Shot(dir, "toolbar");
         // Exits at background priority so the last screenshot is done first.
         Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
+    }
+
+    // Bildschirmfoto des Fensters als dir/name.png.
+    private void Shot(string dir, string name)
+    {
+        var size = ClientSize;
+        using var bmp = new RenderTargetBitmap(new PixelSize(Math.Max(1, (int)Math.Round(size.Width)), Math.Max(1, (int)Math.Round(size.Height))), new Vector(96, 96));
+        bmp.Render(this);
+        bmp.Save(Path.Combine(dir, name + ".png"));
+    }
+
+    // Testdokument für den Bildschirmfoto-Modus: je Kapitel eine Seite mit Platzhaltertext;
+    // pages < 0 gibt alle drei Kapitel.
+    private static byte[] MakeDemo(int pages)
+    {
+        string[] kapitel = { "Kapitel 1 – Einleitung", "Kapitel 2 – Zahlen", "Kapitel 3 – Muster" };
+        const string text = "Lorem ipsum dolor sit amet, consectetur adipiscing elit, sed do eiusmod tempor incididunt ut labore et dolore magna aliqua. "
+            + "Der Text prüft Umlaute: Äpfel, Öl, Übermut, Straße. Ut enim ad minim veniam, quis nostrud exercitation ullamco laboris nisi ut aliquip ex ea commodo consequat.";
+        int n = pages < 0 ? kapitel.Length : Math.Clamp(pages, 1, kapitel.Length);
+        SystemFontResolver.Install();
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        doc.Info.Title = "Norsavio – Testdokument";
+        for (int i = 0; i < n; i++)
+        {
+            var page = doc.AddPage();
+            page.Size = PdfSharp.PageSize.A4;
+            using var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
+            g.DrawString(kapitel[i], new PdfSharp.Drawing.XFont("Arial", 20, PdfSharp.Drawing.XFontStyleEx.Bold), PdfSharp.Drawing.XBrushes.Black, 60, 90);
+            var tf = new PdfSharp.Drawing.Layout.XTextFormatter(g);
+            tf.DrawString(text, new PdfSharp.Drawing.XFont("Arial", 12), PdfSharp.Drawing.XBrushes.Black, new PdfSharp.Drawing.XRect(60, 120, page.Width.Point - 120, 300));
+            if (i == 1)
+            {
+                // Balkendiagramm: Umsatz, Kosten, Gewinn für Januar bis März.
+                double[][] werte = { new double[] { 120, 80, 40 }, new double[] { 140, 90, 50 }, new double[] { 160, 95, 65 } };
+                var farben = new[] { PdfSharp.Drawing.XBrushes.SteelBlue, PdfSharp.Drawing.XBrushes.IndianRed, PdfSharp.Drawing.XBrushes.SeaGreen };
+                for (int m = 0; m < 3; m++)
+                    for (int k = 0; k < 3; k++)
+                        g.DrawRectangle(farben[k], 80 + m * 140 + k * 36, 520 - werte[m][k], 30, werte[m][k]);
+            }
+        }
+        using var ms = new MemoryStream();
+        doc.Save(ms, false);
+        return ms.ToArray();
     }
 
     // --- Keys ---

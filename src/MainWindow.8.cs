@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         foreach (var pv in _pages) pv.Overlay.Cursor = _tool == "select" || _tool == "edit" ? Cursor.Default : new Cursor(StandardCursorType.Cross);
         // Leaving the edit tool drops the chosen text block and disables the text-edit controls so
         // no stale selection stays editable.
-        if (_tool != "edit") { _selBlock = null; _teSelected = null; WinTextEnable(false); }
+        if (_tool != "edit") { _selBlock = null; WinTextEnable(false); }
         _hoverBlock = null;
         foreach (var pv in _pages) DrawOverlay(pv);
     }
@@ -78,12 +78,12 @@ public partial class MainWindow : Window
             if (_eng is null || _bytes is null) return;
             Point p = e.GetPosition(pv.Overlay);
             // Klicken auf eine Anmerkung (unabhängig vom Werkzeug): Eigenschaften öffnen / sie anfassen
-            if (AnnotPressed(pv, p, e)) return;
+            if (AnnotPressed039(pv, p, e)) return;
             if (_tool == "select")
             {
                 // A left press on empty space starts a text selection and captures the pointer, so
                 // the drag keeps arriving even outside the page.
-                if (e.GetCurrentPoint(pv.Overlay).Properties.IsLeftButtonPressed && HitAnnot(pv, p) is null) { TextSelStart(pv, p); e.Pointer.Capture(pv.Overlay); e.Handled = true; return; }
+                if (e.GetCurrentPoint(pv.Overlay).Properties.IsLeftButtonPressed && HitAnnot039(pv, p, false) is null) { TextSelStart(pv, p); e.Pointer.Capture(pv.Overlay); e.Handled = true; return; }
                 SelectPressed(pv, p, e); return;
             }
             if (_tool == "edit") { EditPressed(pv, p, e.ClickCount); return; }
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         pv.Overlay.PointerMoved += (_, e) =>
         {
             Point p = e.GetPosition(pv.Overlay);
-            AnnotHover(pv, p);
+            AnnotHover039(pv, p);
             if (_textDrag is not null) { TextSelMove(pv, p); return; }
             if (_tool == "select") { SelectMoved(pv, p); return; }
             if (_tool == "edit") { EditHover(pv, p); return; }
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
         };
     }
 
-    (double pdfX, double pdfY) ToPdf(PageView pv, Point p)
+    (double X, double Y) ToPdf(PageView pv, Point p)
         => _eng!.DeviceToPageF(pv.Index, pv.Root.Width, pv.Root.Height, p.X, p.Y);
     /// <summary>Zeichnet den Panel neu: Felder mit vorhandenen Werten, plus abweichende im Entwurf.</summary>
     void LoadForm(Dictionary<string, string>? pending = null)

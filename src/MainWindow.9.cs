@@ -93,7 +93,7 @@ public partial class MainWindow : Window {
         var src = _bytes;
         var found = await Busy("Suche Fundstellen …", _ => {
                     var all = new List<(int Page, Rect Box)>();
-                    void Add(List<(int, Rect)> l) => all.AddRange(l);
+                    void Add(Dictionary<int, List<Rect>> d) { var h = new HlAll { all = all }; MBuildHlAll(d, ref h); }
                     // A blank term is skipped, so the dialog can be used for the patterns alone.
                     if (!string.IsNullOrWhiteSpace(res["term"])) Add(PdfTools.FindAreas(src, res["term"]));
                     if (res["email"] == "1") Add(PdfTools.FindPattern(src, @"[\w.+-]+@[\w-]+(\.[\w-]+)+"));
@@ -241,7 +241,7 @@ public partial class MainWindow : Window {
             int angle = r["angle"] == "Waagerecht" ? 0 : -45;
             // A blank field gives null, meaning all pages. Otherwise the ranges are expanded one
             // page at a time and overlaps are removed, so "1-3, 3" yields 1, 2, 3.
-            List<int>? pages = string.IsNullOrWhiteSpace(r["pages"]) ? null : PdfOps.ParseRanges(r["pages"], _pages.Count).SelectMany(x => Enumerable.Range(x.A, x.B - x.A + 1)).Distinct().ToList();
+            List<int>? pages = string.IsNullOrWhiteSpace(r["pages"]) ? null : PdfOps.ParseRanges(r["pages"], _pages.Count).SelectMany(x => Enumerable.Range(x.a, x.e - x.a + 1)).Distinct().ToList();
             // A typed "\n" becomes a real line break, so the watermark can span several lines.
             Commit(PdfTools.Watermark(_bytes, r["text"].Replace("\\n", "\n"), Num(r["size"], 60), color, opacity, angle, pages), "Wasserzeichen eingefügt", CurrentPage());
         } catch (Exception ex) { await Error(ex); }

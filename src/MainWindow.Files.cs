@@ -70,7 +70,7 @@ public partial class MainWindow
         }
         // PDF/A export takes a separate route, and the password below is not applied on that
         // route.
-        if (pdfA) return await SavePdfAFile(path, closeWhenDone: true);
+        if (pdfA) return await SavePdfAFile(path, setAsCurrent: true);
         try
         {
             // The password is applied only to the bytes written out; _bytes stays unprotected in
@@ -103,7 +103,7 @@ public partial class MainWindow
         var p = _undo[^1]; _undo.RemoveAt(_undo.Count - 1);
         _dirty = true;
         // keepPage keeps the view on the current page instead of jumping back to the start.
-        Load(p, reset: false, keepPage: CurrentPage());
+        Load(p, resetZoom: false, keepPage: CurrentPage());
         LoadForm(null);
         Info("Rückgängig gemacht");
     }
@@ -113,7 +113,7 @@ public partial class MainWindow
         _undo.Add(_bytes);
         var p = _redo[^1]; _redo.RemoveAt(_redo.Count - 1);
         _dirty = true;
-        Load(p, reset: false, keepPage: CurrentPage());
+        Load(p, resetZoom: false, keepPage: CurrentPage());
         LoadForm(null);
         Info("Wiederholt");
     }

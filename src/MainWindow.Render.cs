@@ -156,6 +156,31 @@ public partial class MainWindow
         });
     }
 
+    // Ein Vorschau-Auftrag aus der Schleife von BuildThumbs: läuft gleich dort, auf dem
+    // Hintergrund-Thread, einer nach dem anderen. Eine fehlgeschlagene Seite bleibt leer.
+    private void Qi(Action job)
+    {
+        try { job(); } catch { }
+    }
+
+    // Vorschau einer Seite mit devW Gerätepixeln Breite rendern und im UI-Thread einsetzen.
+    // Ohne again bleibt eine schon gesetzte Vorschau stehen.
+    private void Wait(PageView pv, bool again, int devW)
+    {
+        var eng = _eng;
+        if (eng == null || pv.PtW <= 0) return;
+        int h = Math.Max(1, (int)Math.Round(devW * pv.PtH / pv.PtW));
+        var px = eng.Render(pv.Index, devW, h);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            // A document swapped meanwhile has its own thumbnails.
+            if (!ReferenceEquals(eng, _eng) || pv.Index >= _thumbImgs.Count) return;
+            var img = _thumbImgs[pv.Index];
+            if (!again && img.Source != null) return;
+            img.Source = ToBitmap(px, devW, h);
+        }, Avalonia.Threading.DispatcherPriority.Background);
+    }
+
     private void Thumb_Pressed(object? s, Avalonia.Input.PointerPressedEventArgs e)
     {
         if (!e.GetCurrentPoint(Thumbs).Properties.IsLeftButtonPressed) { _dragFrom = -1; return; }

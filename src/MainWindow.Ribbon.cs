@@ -105,7 +105,7 @@ public partial class MainWindow
             Avalonia.Controls.ToolTip.SetTip(tb, m + " (⌥⌘" + (Array.IndexOf(Tabs, m) + 1) + ")");
             // The loop variable is captured per iteration, so each button switches to its own
             // mode.
-            tb.Click += (_, _) => SetMode(m);
+            tb.Click += (_, _) => SetMode(m, Modes.Contains(m));
             _modeBtns[m] = tb; tabRow.Children.Add(tb);
         }
         Avalonia.Controls.DockPanel.SetDock(right, Avalonia.Controls.Dock.Right);
@@ -114,7 +114,7 @@ public partial class MainWindow
         var ctx = new Avalonia.Controls.Panel();
         foreach (string m in Tabs)
         {
-            var row = Row(ModeTools(m, true), true);
+            var row = Row(Ribbon(m, true), true);
             row.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
             row.Margin = new Avalonia.Thickness(4, 0, 0, 0);
             _ctxRows[m] = row;
@@ -160,10 +160,10 @@ public partial class MainWindow
     private void HookHeader()
     {
         // Titel + Seitenangabe spiegeln
-        PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.Window.TitleProperty) Sync(); };
-        PageBox.PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.TextBox.TextProperty) Sync(); };
-        PageCountText.PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.TextBlock.TextProperty) Sync(); };
-        Sync();
+        PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.Window.TitleProperty) UpdateHeaderInfo(); };
+        PageBox.PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.TextBox.TextProperty) UpdateHeaderInfo(); };
+        PageCountText.PropertyChanged += (_, e) => { if (e.Property == Avalonia.Controls.TextBlock.TextProperty) UpdateHeaderInfo(); };
+        UpdateHeaderInfo();
     }
 
     // ---------------- Windows-Titelzeile ----------------

@@ -52,7 +52,7 @@ public partial class MainWindow
                         + "Inhalte endgültig entfernt.", "#dc2626"));
                     AddHeader(body, "Schwärzen");
                     body.Children.Add(ToolItem("eye-off", "Bereiche schwärzen (Werkzeug)", "#dc2626",
-                        () => ActivateTool(TRedact), _tool == TRedact));
+                        () => ActivateTool(TRedact), _tool == "redact"));
                     body.Children.Add(ToolItem("text-search", "Suchen und schwärzen …", "#dc2626",
                         () => RedactSearch_Click(null, new RoutedEventArgs())));
                     body.Children.Add(ToolItem("check", "Schwärzungen anwenden", "#dc2626",
@@ -65,7 +65,7 @@ public partial class MainWindow
 
     private void WinOpenTextPage()
     {
-        WinOpenPage("Text bearbeiten", DefaultMode, "text", WinBuildTextPage);
+        WinOpenPage("Text bearbeiten", DefaultMode, "text", BuildTextEditTool);
     }
     private Control Field(string label, Control content)
     {
@@ -164,7 +164,6 @@ public partial class MainWindow
     private void WinTextSelectBlock(PdfTextBlock b, int page)
     {
         if (_teFont == null || _winPageKind != "text") WinOpenTextPage();
-        _teSelected = (page, b);
         _selBlock = (page, b);
         // Schriftwahl: die namensgleiche Familie oder die erste.
         if (_teFont != null) _teFont.SelectedItem = PdfEngine.EditFamilies.Contains(b.Font) ? b.Font : PdfEngine.EditFamilies[0];
@@ -183,15 +182,15 @@ public partial class MainWindow
 
     private void WinTextClearSelection()
     {
-        var p = _selBlock?.Item1 ?? _teSelected?.Item1;
-        _selBlock = null; _teSelected = null;
+        var p = _selBlock?.Item1;
+        _selBlock = null;
         WinTextEnable(false);
         if (p is int i && i < _pages.Count) DrawOverlay(_pages[i]);
     }
 
     private void WinTextApply()
     {
-        if (_teSelected is not var (page, sel) || _bytes == null) return;
+        if (_selBlock is not var (page, sel) || _bytes == null) return;
         try
         {
             var family = (_teFont?.SelectedItem as string) ?? PdfEngine.EditFamilies[0];
@@ -205,8 +204,8 @@ public partial class MainWindow
                 ?? throw new System.InvalidOperationException("Der Absatz wurde inzwischen verändert.");
             pdf.ReplaceBlock(blk, blk.Text, style,
                 (double)(_teWidth?.Value ?? (decimal)Math.Round(blk.Box.R - blk.Box.L)));
-            Commit(pdf.SaveCopy(), $"Text geändert (Rückgängig mit {Kz("Z")})", page);
-            _selBlock = null; _teSelected = null; WinTextEnable(false); _hoverBlock = null;
+            Commit(pdf.SaveCopy(), $"Text geändert (Rückgängig mit {ShortcutText("Z", OperatingSystem.IsMacOS())})", page);
+            _selBlock = null; WinTextEnable(false); _hoverBlock = null;
         }
         catch (Exception ex) { Error(ex); }
     }
@@ -221,13 +220,35 @@ public partial class MainWindow
             AddHeader(body, "Exportieren");
             var fmt = Segmented([("PNG", "PNG"), ("JPG", "JPG")], () => _exportFmt,
                 x => _exportFmt = x);
-            body.Children.Add(Row(Field("Format", fmt)));
+            body.Children.Add(Field("Format", fmt));
             var dpi = Segmented([("72 dpi", "72 dpi"), ("150 dpi", "150 dpi"), ("300 dpi", "300 dpi")],
                 () => _exportDpi, x => _exportDpi = x);
-            body.Children.Add(Row(Field("Auflösung", dpi)));
+            body.Children.Add(Field("Auflösung", dpi));
             body.Children.Add(ToolItem("picture", "Seiten als Bilder speichern …", "#ea580c",
                 () => _ = WinExportImages()));
         });
+    }
+
+    // Reihe sich ausschließender Knöpfe (pfseg); der zu get() passende ist gewählt.
+    private Control Segmented(IReadOnlyList<(string Label, string Value)> options, Func<string> get, Action<string> set)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0 };
+        var buttons = new List<ToggleButton>();
+        for (int i = 0; i < options.Count; i++)
+        {
+            var (label, value) = options[i];
+            // Only the outer ends are rounded, so the buttons read as one bar.
+            var b = new ToggleButton { Content = label, Classes = { "pfseg" }, MinWidth = 64, IsChecked = get() == value,
+                CornerRadius = new CornerRadius(i == 0 ? 7 : 0, i == options.Count - 1 ? 7 : 0, i == options.Count - 1 ? 7 : 0, i == 0 ? 7 : 0) };
+            b.Click += (_, _) =>
+            {
+                set(value);
+                foreach (var o in buttons) o.IsChecked = ReferenceEquals(o, b);
+            };
+            buttons.Add(b);
+            row.Children.Add(b);
+        }
+        return row;
     }
 
     private async Task WinExportImages()
@@ -316,7 +337,7 @@ public partial class MainWindow
     private Dictionary<string, System.Action> WinTestPages()
     {
         var all = WinAllTools();
-        var tool = (string title) => all.First(t => t.Title == title);
+        var tool = (string title) => all.First(t => t.Name == title);
         var d = new Dictionary<string, System.Action>
         {
             ["text"] = tool("Text bearbeiten").Run,
@@ -376,7 +397,7 @@ public partial class MainWindow
         {
             case "textedit":
                 WinOpenTextPage();
-                Dispatcher.UIThread.Post(WinTestSelectTextBlock,
+                Dispatcher.UIThread.Post(SelectDemoBlock,
                     DispatcherPriority.Background);
                 break;
             case "export":
@@ -405,4 +426,13 @@ public partial class MainWindow
     }
     private bool AktivesDokumentAlsPdf(out byte[] pdf, out string name)
     { pdf = Array.Empty<byte>(); name = ""; if (_cur?.Bytes == null) return false; pdf = _cur.Bytes; name = _cur.Name; return true; }
+}
+
+/// <summary>Stilklassen der Werkzeugseiten als Kurzform beim Aufbau.</summary>
+internal static class PfControlExtensions
+{
+    /// <summary>Gedämpfter Text (Klasse pfmute).</summary>
+    public static TextBlock Mute(this TextBlock t) { t.Classes.Add("pfmute"); return t; }
+    /// <summary>Eingabefeld der Werkzeugseiten (Klasse pfinput).</summary>
+    public static TextBox Pf(this TextBox t) { t.Classes.Add("pfinput"); return t; }
 }

@@ -239,6 +239,42 @@ public partial class MainWindow
         });
     }
 
+    // Seite für ein Anmerkungswerkzeug (Markieren, Rahmen, Notiz, Text, Freihand).
+    private void WinOpenAnnotPage(string title, string icon, string hint)
+    {
+        WinOpenPage(title, "Kommentieren", "annot", body =>
+        {
+            body.Children.Add(HintBox(icon, hint, ""));
+
+            AddHeader(body, "Anmerkungen");
+            body.Children.Add(ToolItem("mouse-pointer-2", "Auswahl", "#6b7280",
+                () => { ActivateTool(TSelect); WinShowTab("Kommentieren"); }));
+            body.Children.Add(ToolItem("message-square-x", "Ausgewählte Anmerkung löschen", "#6b7280",
+                () => DeleteAnnot_Click(null, new RoutedEventArgs())));
+
+            AddHeader(body, "Textgröße");
+            body.Children.Add(ToolItem("a-arrow-up", "Text größer", "#6b7280",
+                () => TextBigger_Click(null, new RoutedEventArgs())));
+            body.Children.Add(ToolItem("a-arrow-down", "Text kleiner", "#6b7280",
+                () => TextSmaller_Click(null, new RoutedEventArgs())));
+        });
+    }
+
+    private void WinOpenBatchPage() => DialogPage("Stapelverarbeitung", "Werkzeuge", "batch",
+        "Alle PDFs eines Ordners in einem Durchgang bearbeiten.",
+        ("folder-cog", "Stapelverarbeitung (ganzer Ordner) …", "#6b7280",
+            () => Batch_Click(null, new RoutedEventArgs())));
+
+    private void WinOpenBatesPage() => DialogPage("Bates-Nummerierung", "Werkzeuge", "bates",
+        "Fortlaufende Nummern mit Präfix auf jede Seite setzen.",
+        ("hash", "Bates-Nummerierung …", "#4f46e5",
+            () => Bates_Click(null, new RoutedEventArgs())));
+
+    private void WinOpenPdfACheckPage() => DialogPage("PDF/A-2b (Archiv)", "Konvertieren", "pdfa",
+        "In PDF/A umwandeln: eine Kopie für das Langzeitarchiv speichern.",
+        ("archive", "Als PDF/A-2b speichern (Archiv) …", "#65a30d",
+            () => SavePdfA_Click(null, new RoutedEventArgs())));
+
     private void WinOpenFormPage()
     {
         WinOpenPage("Formular vorbereiten", "Formular", "form", body =>

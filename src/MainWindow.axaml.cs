@@ -360,15 +360,15 @@ public partial class MainWindow : Window
         void Item(string txt, Action a) { var mi = new MenuItem { Header = txt }; mi.Click += (_, _) => a(); cm.Items.Add(mi); }
         // Up and down are expressed as the target CurrentPage minus or plus one; out-of-range
         // targets are handled by MovePagesTo's clamping rules.
-        Item("Nach _oben", () => MovePagesTo(SelectedPagesRaw(), _cur!.CurrentPage - 1));
-        Item("Nach _unten", () => MovePagesTo(SelectedPagesRaw(), _cur!.CurrentPage + 1));
+        Item("Nach _oben", () => MovePagesTo(SelectedPagesRaw(), CurrentPage() - 1));
+        Item("Nach _unten", () => MovePagesTo(SelectedPagesRaw(), CurrentPage() + 1));
         Item("An den _Anfang", () => MovePagesTo(SelectedPagesRaw(), 0));
         Item("Ans _Ende", () => MovePagesTo(SelectedPagesRaw(), _pages.Count));
         cm.Items.Add(new Separator());
-        Item("Nach _links drehen", () => RotateSelectedPages(-90));
-        Item("Nach _rechts drehen", () => RotateSelectedPages(90));
+        Item("Nach _links drehen", () => Drehen(-90));
+        Item("Nach _rechts drehen", () => Drehen(90));
         cm.Items.Add(new Separator());
-        Item("Seiten _löschen", DeleteSelectedPages);
+        Item("Seiten _löschen", () => Del_Click(null, new()));
 
         // A tunnel handler runs before the ListBox's own handling, so the right-clicked thumbnail
         // is selected before the context menu reads the selection.

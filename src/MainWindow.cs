@@ -87,7 +87,7 @@ public partial class MainWindow : Window
                 return textBox.SelectedText;
             if (SearchBox.IsFocused && !string.IsNullOrWhiteSpace(SearchBox.SelectedText))
                 return SearchBox.SelectedText;
-            var selected = _selBlock ?? _teSelected;
+            var selected = _selBlock;
             // Blocks whose text is empty or only whitespace are skipped, so they never become chat
             // context.
             if (selected is { } block && !string.IsNullOrWhiteSpace(block.Item2.Text))

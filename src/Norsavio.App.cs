@@ -284,7 +284,7 @@ public partial class MainWindow : Window
             if (i == pv.Index) AddBox(pv, ToScreen(pv, r), RedactBrush, Brushes.Black, 1.5, true);
         if (_selAnnot is { } s && s.Page == pv.Index)
         {
-            var rs = ToScreen(pv, s.A.Rect).Inflate(3);
+            var rs = ToScreen(pv, s.Info.Rect).Inflate(3);
             // v0.7.38: Auswahlrahmen beim Verschieben der Anmerkung mitführen
             if (_dragging && _dragStart != null) rs = rs.Translate(new Vector(_dragNow.X - _dragStart.Value.X, _dragNow.Y - _dragStart.Value.Y));
             var sel = new SolidColorBrush(Color.FromRgb(0, 120, 215));
