@@ -325,6 +325,36 @@ public partial class MainWindow : Window
         UpdateWinRail();
     }
 
+    // Die Liste „Alle Werkzeuge“, gefiltert mit filter oder dem Suchfeld der Seitenleiste. Die
+    // Steuer-Werkzeuge stehen nur mit Pro in der Liste, die KI-Einträge nur, wenn KI an ist.
+    private void BuildWinToolContent(string? filter)
+    {
+        if (_winToolBody is null || _winPageKind != "list") return;
+        _winToolBody.Children.Clear();
+        var q = (filter ?? _winToolSuche?.Text ?? "").Trim();
+        bool Hit(string name) => q.Length == 0 || name.Contains(q, StringComparison.OrdinalIgnoreCase);
+        string[] gTools = { "ESt-Belege …", "Rechnungen trennen …", "PK-Telvimex …", "Equatex-Aktien …", "Infoblatt für Sekretariat …" };
+        var all = WinAllTools().Where(t => Hit(t.Name) && (!IsTaxToolName(t.Name) || IsMkPro)).ToList();
+        bool first = true;
+        void Group(string header, List<WinTool> tools)
+        {
+            if (tools.Count == 0) return;
+            AddGroupHeader(_winToolBody, header, first);
+            first = false;
+            AddTools(_winToolBody, tools);
+        }
+        Group("Werkzeuge", all.Where(t => !gTools.Contains(t.Name)).ToList());
+        Group("G-Tools", all.Where(t => gTools.Contains(t.Name)).ToList());
+        if (AiUiOn)
+            Group("KI", new List<WinTool>
+            {
+                new("message-square", "KI-Chat", "#7C3AED", "", ToggleAiChat),
+                new("list-ordered", "Zusammenfassung …", "#7C3AED", "", () => AiSummary_Click(null, new RoutedEventArgs())),
+            }.Where(t => Hit(t.Name)).ToList());
+        if (first)
+            _winToolBody.Children.Add(new TextBlock { Text = "Kein Werkzeug gefunden", Classes = { "pfmute" }, Margin = new Thickness(10, 8) });
+    }
+
     private void WinOpenPage(string title, string tab, string kind, Action<StackPanel> build)
     {
         WinShowSide("tools");

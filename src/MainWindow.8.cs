@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                     var (nx, ny) = ToPdf(pv, p);
                     Commit(PdfOps.AddNote(_bytes, pv.Index, nx, ny, note), "Notiz hinzugefügt", pv.Index); break;
                 case "text":
-                    var txtIn = await TextDialog("Text", "", _lastTextSize, _lastTextColor, multiline: true);
+                    var txtIn = await ShowTextDialog("Text", "", _lastTextSize, _lastTextColor);
                     if (txtIn is null || string.IsNullOrWhiteSpace(txtIn.Value.text)) return;
                     // Size and colour are remembered so the next text dialog opens with the same
                     // values.

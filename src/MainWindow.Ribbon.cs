@@ -271,6 +271,115 @@ public partial class MainWindow
         return _winTitleRoot;
     }
 
+    /// <summary>Menüleiste der Titelzeile: die neu eingeordneten Menüs des alten Hauptmenüs
+    /// (BuildMenus) und das Hilfe-Menü ziehen hierher um.</summary>
+    private Avalonia.Controls.Menu BuildWinMenu()
+    {
+        var menu = new Avalonia.Controls.Menu { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        foreach (var it in MainMenu.Items.Cast<object>().ToList())
+        {
+            MainMenu.Items.Remove(it);
+            menu.Items.Add(it);
+        }
+        (HelpMenu.Parent as Avalonia.Controls.ItemsControl)?.Items.Remove(HelpMenu);
+        menu.Items.Add(HelpMenu);
+        _winFileMenu = menu.Items.OfType<Avalonia.Controls.MenuItem>().FirstOrDefault(m => MenuHeaderText(m) == "Datei");
+        return menu;
+    }
+
+    /// <summary>Erste Titelzeile: Logo, Menü, Suche, KI-Knopf, Design-Schalter und – ohne
+    /// Systemrahmen – die eigenen Fensterknöpfe.</summary>
+    private Avalonia.Controls.Control BuildWinRow1(Avalonia.Controls.Menu menu)
+    {
+        var bar = new Avalonia.Controls.DockPanel { Height = 40, LastChildFill = true };
+        var left = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,
+            Spacing = 6, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        // macOS: Platz für die Verkehrslichter, die in die Titelzeile ragen.
+        _macTrafficPad = new Avalonia.Controls.Border { Width = 72, IsVisible = _macTitlebar };
+        left.Children.Add(_macTrafficPad);
+        _winRow1LogoHost = new Avalonia.Controls.Panel { Margin = new Avalonia.Thickness(8, 0, 0, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        left.Children.Add(_winRow1LogoHost);   // ApplyMkDesign setzt das Logo
+        left.Children.Add(menu);
+        left.Children.Add(QuickAccess(mac: OperatingSystem.IsMacOS()));
+        Avalonia.Controls.DockPanel.SetDock(left, Avalonia.Controls.Dock.Left);
+        bar.Children.Add(left);
+
+        var right = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,
+            Spacing = 4, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Avalonia.Thickness(4, 0, 6, 0) };
+        _aiChatBtn = BuildAiChatButton();
+        right.Children.Add(_aiChatBtn);
+        _themeBtn = new Avalonia.Controls.Button { Classes = { "pficon" } };
+        _themeBtn.Click += Theme_Click;
+        right.Children.Add(_themeBtn);
+        UpdateThemeIcon();
+        if (_showWinButtons)
+        {
+            var min = new Avalonia.Controls.Button { Classes = { "pficon" }, Content = "—" };
+            Avalonia.Controls.ToolTip.SetTip(min, "Minimieren");
+            min.Click += (_, _) => MinimizeWindow();
+            _winMaxBtn = new Avalonia.Controls.Button { Classes = { "pficon" } };
+            _winMaxBtn.Click += (_, _) => WindowState = WindowState == Avalonia.Controls.WindowState.Maximized
+                ? Avalonia.Controls.WindowState.Normal : Avalonia.Controls.WindowState.Maximized;
+            var close = new Avalonia.Controls.Button { Classes = { "pficon", "danger" }, Content = LIcon("x", 16, 1.6) };
+            Avalonia.Controls.ToolTip.SetTip(close, "Schließen");
+            close.Click += (_, _) => Close();
+            right.Children.Add(min); right.Children.Add(_winMaxBtn); right.Children.Add(close);
+            WinUpdateWindowButtons();
+        }
+        Avalonia.Controls.DockPanel.SetDock(right, Avalonia.Controls.Dock.Right);
+        bar.Children.Add(right);
+
+        // Die Suche füllt die Mitte; WinUpdateSearchLayout gibt ihr die Breite.
+        var searchHost = new Avalonia.Controls.Grid { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Avalonia.Thickness(12, 0) };
+        var searchIcon = new Avalonia.Controls.Button { Classes = { "pficon" }, Content = LIcon("search", 15, 1.7),
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        Avalonia.Controls.ToolTip.SetTip(searchIcon, "Werkzeuge und Befehle suchen (" + ShortcutText("K", OperatingSystem.IsMacOS()) + ")");
+        searchIcon.Click += SearchIcon_Click;
+        SearchBox.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+        SearchBox.Margin = new Avalonia.Thickness(0);
+        SearchBox.TextChanged += SearchBox_TextChanged;
+        SearchBox.GotFocus += SearchBox_GotFocus;
+        SearchBox.LostFocus += SearchBox_LostFocus;
+        SearchBox.KeyDown += WinSearchKeyDown;
+        var searchRow = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 2,
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Children = { searchIcon, SearchBox } };
+        searchHost.Children.Add(searchRow);
+        searchHost.SizeChanged += SearchHost_SizeChanged;
+        bar.Children.Add(searchHost);
+        _winSearchHost = searchHost;
+        BuildSearchPopup();
+        bar.LayoutUpdated += TitleBar_LayoutChanged;
+        return bar;
+    }
+
+    /// <summary>Breite der Suche nach dem Platz in der Titelzeile; beim Tippen breiter.</summary>
+    private void WinUpdateSearchLayout()
+    {
+        if (_winSearchHost == null) return;
+        double room = _winSearchHost.Bounds.Width - 40;
+        if (room <= 0) return;
+        double want = _winSearchExpanded ? 460 : 280;
+        double w = Math.Max(120, Math.Min(want, room));
+        if (Math.Abs(SearchBox.Width - w) > 0.5) SearchBox.Width = w;
+    }
+
+    /// <summary>Eigener Maximieren-Knopf: Symbol und Tipp nach dem Fensterzustand.</summary>
+    private void WinUpdateWindowButtons()
+    {
+        if (_winMaxBtn == null) return;
+        bool max = WindowState == Avalonia.Controls.WindowState.Maximized;
+        _winMaxBtn.Content = max ? "❐" : "☐";
+        Avalonia.Controls.ToolTip.SetTip(_winMaxBtn, max ? "Wiederherstellen" : "Maximieren");
+    }
+
+    /// <summary>Fokus in die Suche; commands zeigt gleich alle Befehle und Werkzeuge.</summary>
+    private void WinFocusSearch(bool commands)
+    {
+        SearchBox.Focus();
+        SearchBox.SelectAll();
+        if (commands) WinRebuildSearch(true);
+    }
+
     /// <summary>Titelzeile einrichten: auf macOS und Windows ragt der Fensterinhalt
     /// in den Titelbereich (Windows: eigene Knöpfe in der Titelzeile).</summary>
     private void WinInitTitleBar()

@@ -120,6 +120,8 @@ public partial class MainWindow
     private Panel? _winRow1LogoHost;
     private Control? _macTrafficPad;
     private Button? _themeBtn;
+    private Button? _winMaxBtn;
+    private Grid? _winSearchHost;
     private bool _themeHook;
     private bool _winCustomTitlebar, _macTitlebar, _showWinButtons;
     private bool _winTitlePadQueued;

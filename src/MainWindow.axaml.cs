@@ -18,6 +18,7 @@ using Norsavio.Core;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Norsavio.Auth;
+using Rect = Avalonia.Rect;
 
 namespace Norsavio;
 
@@ -441,7 +442,7 @@ public partial class MainWindow : Window
         {
             var (text, size, col) = Annots.GetText(_bytes, page, a.Index);
             bool ft = a.Subtype == "FreeText";
-            var r = await TextDialog(ft ? "Text bearbeiten" : "Notiz bearbeiten", text, size, TextColorName(col), withStyle: ft);
+            var r = await ShowTextDialog(ft ? "Text bearbeiten" : "Notiz bearbeiten", text, size, TextColorName(col), withStyle: ft);
             if (r is null || _bytes == null) return;
             // Empty text is refused so an edit never blanks an annotation; deletion has its own
             // key.
@@ -496,7 +497,7 @@ public partial class MainWindow : Window
         {
             var file = System.IO.Path.GetFullPath(Arg1Value("--screenshot"));
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file) ?? ".");
-            var pageImage = _pages[raster].Image;
+            var pageImage = _pages[raster].Img;
             var w = Math.Max(1, (int)pageImage.Bounds.Width);
             var fullH = Math.Max(1, (int)pageImage.Bounds.Height);
             try

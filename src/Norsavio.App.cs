@@ -296,6 +296,31 @@ public partial class MainWindow : Window
         DrawOverlay3(pv);
     }
 
+    // Prüfmodus (NORSAVIO_PANEL): ein Beispiel des Anmerkungswerkzeugs markKind auf die Seite
+    // zeichnen; onlyAnnots lässt Suchtreffer, Schwärzungen und Auswahl weg.
+    void DrawOverlay(PageView pv, bool onlyAnnots, string markKind)
+    {
+        if (onlyAnnots) pv.Overlay.Children.Clear(); else DrawOverlay(pv);
+        double w = pv.Root.Width, h = pv.Root.Height;
+        if (double.IsNaN(w) || double.IsNaN(h)) return;
+        var box = new Rect(w * 0.12, h * 0.18, w * 0.5, h * 0.03);
+        switch (markKind)
+        {
+            case "markieren": AddBox(pv, box, new SolidColorBrush(Color.FromArgb(110, 255, 220, 0)), null); break;
+            case "rahmen": AddBox(pv, box.Inflate(8), null, Brushes.Red, 2); break;
+            case "notiz": AddBox(pv, new Rect(box.X, box.Y, 22, 22), Brushes.Gold, Brushes.DarkGoldenrod, 1.5); break;
+            case "textanm":
+                var t = new TextBlock { Text = "Text", FontSize = 14 * _zoom, Foreground = Brushes.Red, IsHitTestVisible = false };
+                Canvas.SetLeft(t, box.X); Canvas.SetTop(t, box.Y);
+                pv.Overlay.Children.Add(t);
+                break;
+            case "freihand":
+                var pts = Enumerable.Range(0, 24).Select(i => new Point(box.X + i * box.Width / 23, box.Bottom - Math.Abs(Math.Sin(i / 3.0)) * box.Height * 2)).ToList();
+                pv.Overlay.Children.Add(new Polyline { Stroke = Brushes.Blue, StrokeThickness = 2 * _zoom, Points = pts, IsHitTestVisible = false });
+                break;
+        }
+    }
+
     void ScrollToHit(int page, Norsavio.Core.Rect r)
     {
         if (page < 0 || page >= _pages.Count) return;
