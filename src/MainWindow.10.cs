@@ -502,7 +502,7 @@ public partial class MainWindow : Window
     {
         if (_bytes == null) { Info("Erst ein PDF öffnen"); return; }
         var bytes = _bytes;
-        var fields = await Busy("Suche Formularfelder …", _ => FormDetect.Detect(bytes, null));
+        var fields = await Busy("Suche Formularfelder …", _ => Norsavio.Core.FormDetect.Detect(bytes, null));
         if (fields == null) return;
         if (fields.Count == 0)
         {
