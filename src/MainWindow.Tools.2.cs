@@ -38,6 +38,9 @@ public partial class MainWindow
         b.Children.Add(_estAi
             ? HintBox("wand-sparkles", L.T("Trennen, Regeln und Komprimieren laufen lokal. Die KI ist eingeschaltet: Bei Belegen, die die Regeln nicht sicher zuordnen, geht ein Textauszug an den KI-Anbieter der Kanzlei – Namen, IBAN und Nummern als Platzhalter."), "#b45309")
             : HintBox("lock", L.T("Läuft vollständig lokal auf diesem Rechner. Die Belege werden nicht hochgeladen."), "#047857"));
+        // The notice of the last step (no files, open decisions, saved) is shown under the hint.
+        if (_estNotice != null)
+            b.Children.Add(HintBox(_estNoticeKind == "ok" ? "check" : "help", _estNotice, _estNoticeKind == "ok" ? "#047857" : "#b45309"));
         var options = new WrapPanel { Margin = new Thickness(0, 0, 0, 2) };
         // The helper adds each checkbox to the options panel and writes the new state back through
         // set. With relayout set, the whole tool view is rebuilt, because compression and AI
