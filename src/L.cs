@@ -1209,6 +1209,18 @@ Ausländische Kapitalerträge	Foreign capital income
 In den Zeilen 18 und 19 enthaltene Gewinne aus Aktienveräußerungen	Gains from share sales included in lines 18 and 19
 In den Zeilen 18 und 19 enthaltene Verluste aus der Veräußerung von Aktien	Losses from share sales included in lines 18 and 19
 Anrechenbare noch nicht angerechnete ausländische Steuern	Creditable foreign taxes not yet offset
+Keine Tranchen in der Detailtabelle gefunden.	No tranches found in the detail table.
+Die Tranchen ergeben {0} Stück, der Beleg nennt {1}.	The tranches add up to {0} units, the document states {1}.
+Die Veräußerungsgewinne der Tranchen ergeben {0}, die Belegsumme ist {1}.	The gains of the tranches add up to {0}, the document total is {1}.
+Kein Zahlungsdatum lesbar.	No payment date readable.
+Kein Bruttobetrag lesbar.	No gross amount readable.
+Stück × Dividende je Stück ergibt {0}, der Beleg nennt brutto {1}.	Units × dividend per unit give {0}, the document states {1} gross.
+Brutto − Steuer − Gebühren ergibt {0}, der Beleg nennt netto {1}.	Gross − tax − fees give {0}, the document states {1} net.
+Dividenden brutto {0} + Veräußerungsgewinne {1} − Veräußerungsverluste {2}	Gross dividends {0} + gains on sales {1} − losses on sales {2}
+{0} Verkauf/Verkäufe, {1} Tranche(n)	{0} sale(s), {1} tranche(s)
+Tranchen mit Verlust	Tranches with a loss
+Quellensteuer bis 15 % der Bruttodividende aus {0} Beleg(en)	Withholding tax up to 15 % of the gross dividend from {0} document(s)
+{0} Datei(en) des letzten Laufs gelöscht.	{0} file(s) of the last run deleted.
 Infoblatt für Sekretariat	Information sheet for the secretariat
 Infoblatt für Sekretariat …	Information sheet for the secretariat …
 Angaben fürs Sekretariat erfassen und das Blatt als PDF drucken.	Record the details for the secretariat and print the sheet as a PDF.

@@ -188,18 +188,18 @@ public static class Equatex
         var zeilen = new List<KapZeile>
         {
             new(19, "Ausländische Kapitalerträge",
-                $"Dividenden brutto {Fmt(brutto)} + Veräußerungsgewinne {Fmt(z.Gewinne)} − Veräußerungsverluste {Fmt(z.Verluste)}",
+                string.Format(L.T("Dividenden brutto {0} + Veräußerungsgewinne {1} − Veräußerungsverluste {2}"), Fmt(brutto), Fmt(z.Gewinne), Fmt(z.Verluste)),
                 brutto + z.Gewinn),
         };
         if (s.Count > 0)
             zeilen.Add(new(20, "In den Zeilen 18 und 19 enthaltene Gewinne aus Aktienveräußerungen",
-                $"{s.Count} Verkauf/Verkäufe, {s.Sum(x => x.Tranchen.Count)} Tranche(n)", z.Gewinne));
+                string.Format(L.T("{0} Verkauf/Verkäufe, {1} Tranche(n)"), s.Count, s.Sum(x => x.Tranchen.Count)), z.Gewinne));
         if (z.Verluste > 0)
             zeilen.Add(new(23, "In den Zeilen 18 und 19 enthaltene Verluste aus der Veräußerung von Aktien",
-                "Tranchen mit Verlust", z.Verluste));
+                L.T("Tranchen mit Verlust"), z.Verluste));
         if (d.Count > 0)
             zeilen.Add(new(41, "Anrechenbare noch nicht angerechnete ausländische Steuern",
-                $"Quellensteuer bis 15 % der Bruttodividende aus {d.Count} Beleg(en)", anrechenbar));
+                string.Format(L.T("Quellensteuer bis 15 % der Bruttodividende aus {0} Beleg(en)"), d.Count), anrechenbar));
         return (zeilen, voll);
     }
 
@@ -325,7 +325,7 @@ public static class Equatex
     /// </summary>
     static void Pruefen(Sale s, List<double>? summen)
     {
-        if (s.Tranchen.Count == 0) { s.Pruefung.Add("Keine Tranchen in der Detailtabelle gefunden."); return; }
+        if (s.Tranchen.Count == 0) { s.Pruefung.Add(L.T("Keine Tranchen in der Detailtabelle gefunden.")); return; }
         // Summenzeile: Stück, Verkaufserträge, Kostengrundlage, Veräußerungsgewinn.
         double? SummeSoll(int spalte) => summen != null && summen.Count >= 4 ? summen[spalte] : null;
         bool SpalteStimmt(Func<Tranche, double?> wert, int spalte) =>
@@ -357,9 +357,9 @@ public static class Equatex
 
         double stueck = s.Tranchen.Sum(x => x.Stueck ?? 0);
         if (s.StueckGesamt is double sg && !Nah(stueck, sg))
-            s.Pruefung.Add($"Die Tranchen ergeben {Fmt(stueck)} Stück, der Beleg nennt {Fmt(sg)}.");
+            s.Pruefung.Add(string.Format(L.T("Die Tranchen ergeben {0} Stück, der Beleg nennt {1}."), Fmt(stueck), Fmt(sg)));
         if (SummeSoll(3) is double gs && !SpalteStimmt(x => x.Veraeusserungsgewinn, 3))
-            s.Pruefung.Add($"Die Veräußerungsgewinne der Tranchen ergeben {Fmt(s.Tranchen.Sum(x => x.Veraeusserungsgewinn ?? 0))}, die Belegsumme ist {Fmt(gs)}.");
+            s.Pruefung.Add(string.Format(L.T("Die Veräußerungsgewinne der Tranchen ergeben {0}, die Belegsumme ist {1}."), Fmt(s.Tranchen.Sum(x => x.Veraeusserungsgewinn ?? 0)), Fmt(gs)));
     }
 
     /// <summary>Liest eine Dividendenbestätigung aus ihrem Text.</summary>
@@ -380,12 +380,12 @@ public static class Equatex
         d.GebuehrenCHF = BetragNach(text, @"Gebühren|Spesen|Fees");
         d.NettoCHF = BetragNach(text, @"Nettobetrag|Nettodividende|Netto|Gutschrift|Net\s+amount|Net\s+dividend");
 
-        if (d.Zahlungsdatum is null) d.Pruefung.Add("Kein Zahlungsdatum lesbar.");
-        if (d.BruttoCHF is null) d.Pruefung.Add("Kein Bruttobetrag lesbar.");
+        if (d.Zahlungsdatum is null) d.Pruefung.Add(L.T("Kein Zahlungsdatum lesbar."));
+        if (d.BruttoCHF is null) d.Pruefung.Add(L.T("Kein Bruttobetrag lesbar."));
         if (d.Stueck is double n && d.ProStueck is double ps && d.BruttoCHF is double b && !Nah(b, n * ps))
-            d.Pruefung.Add($"Stück × Dividende je Stück ergibt {Fmt(n * ps)}, der Beleg nennt brutto {Fmt(b)}.");
+            d.Pruefung.Add(string.Format(L.T("Stück × Dividende je Stück ergibt {0}, der Beleg nennt brutto {1}."), Fmt(n * ps), Fmt(b)));
         if (d.BruttoCHF is double br && d.NettoCHF is double ne && !Nah(ne, br - (d.SteuerCHF ?? 0) - (d.GebuehrenCHF ?? 0)))
-            d.Pruefung.Add($"Brutto − Steuer − Gebühren ergibt {Fmt(br - (d.SteuerCHF ?? 0) - (d.GebuehrenCHF ?? 0))}, der Beleg nennt netto {Fmt(ne)}.");
+            d.Pruefung.Add(string.Format(L.T("Brutto − Steuer − Gebühren ergibt {0}, der Beleg nennt netto {1}."), Fmt(br - (d.SteuerCHF ?? 0) - (d.GebuehrenCHF ?? 0)), Fmt(ne)));
         return d;
     }
 
