@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private sealed record AiChatAnswer(string Reply, AiAction? Action, bool NeedsDocumentText);
 
     /// <summary>Chat-Kontext zum aktiven Dokument: der Dokumenttext, sonst ein Abbruch- oder Sperrgrund.</summary>
-    private sealed record ChatDocumentContext(string Context, bool Cancelled, bool Blocked);
+    private sealed record ChatDocumentContext(string? Context, bool Cancelled = false, bool Blocked = false);
 
     /// <summary>Gliederung aus Intro und Stichpunkten.</summary>
     internal sealed record AiSummary(string Intro, List<string> Points);
@@ -89,6 +89,8 @@ public partial class MainWindow : Window
         public int HitIdx = -1;
         public bool AiHintDismissed;
         public string? Status;
+        /// <summary>Seiten, die für dieses Dokument gerendert wurden (Index → Zoom); der Screenshot-Modus nimmt die erste.</summary>
+        public Dictionary<int, double> Rendered = new();
         /// <summary>
         /// The tab title prefers the saved path, then the suggested file name, and only falls back
         /// to "Neues Dokument" when neither is set.
