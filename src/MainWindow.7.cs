@@ -168,15 +168,6 @@ public partial class MainWindow : Window
         Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
     }
 
-    // Bildschirmfoto des Fensters als dir/name.png.
-    private void Shot(string dir, string name)
-    {
-        var size = ClientSize;
-        using var bmp = new RenderTargetBitmap(new PixelSize(Math.Max(1, (int)Math.Round(size.Width)), Math.Max(1, (int)Math.Round(size.Height))), new Vector(96, 96));
-        bmp.Render(this);
-        bmp.Save(Path.Combine(dir, name + ".png"));
-    }
-
     // Testdokument für den Bildschirmfoto-Modus: je Kapitel eine Seite mit Platzhaltertext;
     // pages < 0 gibt alle drei Kapitel.
     private static byte[] MakeDemo(int pages)

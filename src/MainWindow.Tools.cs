@@ -229,28 +229,6 @@ public partial class MainWindow
         });
     }
 
-    // Reihe sich ausschließender Knöpfe (pfseg); der zu get() passende ist gewählt.
-    private Control Segmented(IReadOnlyList<(string Label, string Value)> options, Func<string> get, Action<string> set)
-    {
-        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0 };
-        var buttons = new List<ToggleButton>();
-        for (int i = 0; i < options.Count; i++)
-        {
-            var (label, value) = options[i];
-            // Only the outer ends are rounded, so the buttons read as one bar.
-            var b = new ToggleButton { Content = label, Classes = { "pfseg" }, MinWidth = 64, IsChecked = get() == value,
-                CornerRadius = new CornerRadius(i == 0 ? 7 : 0, i == options.Count - 1 ? 7 : 0, i == options.Count - 1 ? 7 : 0, i == 0 ? 7 : 0) };
-            b.Click += (_, _) =>
-            {
-                set(value);
-                foreach (var o in buttons) o.IsChecked = ReferenceEquals(o, b);
-            };
-            buttons.Add(b);
-            row.Children.Add(b);
-        }
-        return row;
-    }
-
     private async Task WinExportImages()
     {
         if (_bytes == null) { Info("Erst ein PDF öffnen"); return; }
@@ -434,5 +412,7 @@ internal static class PfControlExtensions
     /// <summary>Gedämpfter Text (Klasse pfmute).</summary>
     public static TextBlock Mute(this TextBlock t) { t.Classes.Add("pfmute"); return t; }
     /// <summary>Eingabefeld der Werkzeugseiten (Klasse pfinput).</summary>
-    public static TextBox Pf(this TextBox t) { t.Classes.Add("pfinput"); return t; }
+    public static T Pf<T>(this T c) where T : Control { c.Classes.Add("pfinput"); return c; }
+    /// <summary>Das Steuerelement zugleich in einem Feld merken.</summary>
+    public static T Set<T>(this T c, out T field) { field = c; return c; }
 }
