@@ -161,7 +161,7 @@ public partial class MainWindow : Window
                 break;
             // Unknown names fall through to the next stage with an argument reader. `a.Length + 3`
             // skips the leading "--" and the "=", so "--x=5" yields "5" for "x".
-            default: await ScreenshotStage3(a => { var v = Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("--" + a + "=")); return v == null ? null : v.Substring(a.Length + 3); }, d); return;
+            default: await HandleArg(a => { var v = Environment.GetCommandLineArgs().FirstOrDefault(x => x.StartsWith("--" + a + "=")); return v == null ? null : v.Substring(a.Length + 3); }, d); return;
         }
         await Task.Delay(1500);
     }
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
     {
         if (_bytes == null) { Info("Erst ein PDF öffnen"); return; }
         var bytes = _bytes;
-        var fields = await Busy("Suche Formularfelder …", _ => FormDetect.Detect(bytes, null));
+        var fields = await Busy("Suche Formularfelder …", _ => Norsavio.Core.FormDetect.Detect(bytes, null));
         if (fields == null) return;
         if (fields.Count == 0)
         {
