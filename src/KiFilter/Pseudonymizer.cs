@@ -222,27 +222,33 @@ public static class Pseudonymizer
         filteredText ??= "";
         if (session == null || map == null || map.Count == 0) return filteredText;
         var rename = new Dictionary<string, string>(StringComparer.Ordinal);
-        var taken = new HashSet<string>(session.Keys, StringComparer.OrdinalIgnoreCase);
-        foreach (var key in map.Keys) taken.Add(key);
+        // First the originals the conversation already knows: they keep their earlier placeholder.
+        var open = new List<(string Placeholder, string Original)>();
         foreach (var (placeholder, original) in map)
         {
             var known = session.FirstOrDefault(kv => string.Equals(kv.Value, original, StringComparison.Ordinal)
                                                      && SameLabel(kv.Key, placeholder));
-            string target;
-            if (known.Key != null) target = known.Key;
-            else if (!TryGet(session, placeholder, out var other) || string.Equals(other, original, StringComparison.Ordinal))
-            {
-                target = placeholder;
-                session[placeholder] = original;
-            }
-            else
-            {
-                target = NextFree(placeholder, taken);
-                taken.Add(target);
-                session[target] = original;
-            }
-            if (!string.Equals(target, placeholder, StringComparison.Ordinal)) rename[placeholder] = target;
+            if (known.Key != null) rename[placeholder] = known.Key;
+            else open.Add((placeholder, original));
         }
+        // Then the new ones: a placeholder still free keeps its name, a taken one gets the next free number.
+        var taken = new HashSet<string>(session.Keys, StringComparer.OrdinalIgnoreCase);
+        foreach (var (placeholder, original) in open)
+            if (!TryGet(session, placeholder, out _)) taken.Add(placeholder);
+        foreach (var (placeholder, original) in open)
+        {
+            if (!TryGet(session, placeholder, out var other) || string.Equals(other, original, StringComparison.Ordinal))
+            {
+                session[placeholder] = original;
+                continue;
+            }
+            var target = NextFree(placeholder, taken);
+            taken.Add(target);
+            session[target] = original;
+            rename[placeholder] = target;
+        }
+        foreach (var key in rename.Where(kv => string.Equals(kv.Key, kv.Value, StringComparison.Ordinal)).Select(kv => kv.Key).ToList())
+            rename.Remove(key);
         if (rename.Count == 0) return filteredText;
         // One pass over the tokens, so "[Person 1]"→"[Person 2]" and "[Person 2]"→"[Person 3]" cannot chain.
         return PlaceholderToken.Replace(filteredText, m => rename.TryGetValue(m.Value, out var t) ? t : m.Value);
