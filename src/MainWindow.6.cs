@@ -180,6 +180,7 @@ public partial class MainWindow
             var dateien = args.Skip(1).Where(a => !a.StartsWith("--")).ToArray();
             foreach (var datei in dateien.Where(File.Exists)) await OpenAny(datei);
             await ScreenshotMode();
+            await ScreenshotArgs();
         };
     }
 

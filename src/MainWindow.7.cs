@@ -168,6 +168,29 @@ public partial class MainWindow : Window
         Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
     }
 
+    // Wert von --name=… auf der Kommandozeile ("name" oder "--name"), sonst null.
+    static string? ShotArg(string name)
+    {
+        var pre = (name.StartsWith("--") ? name : "--" + name) + "=";
+        return Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(pre))?.Substring(pre.Length);
+    }
+
+    // Bildschirmfoto-Modus der Kommandozeile (--screenshot=datei.png): die übrigen --name=wert
+    // stellen Fenster, Tabs, Auswahl und Dialoge ein; dann wird die erste gerenderte Seite mit
+    // Titelzeile gespeichert und das Programm beendet.
+    async Task ScreenshotArgs()
+    {
+        if (ShotArg("screenshot") == null) return;
+        // The pages are rendered at Background priority after loading.
+        await Task.Delay(1200);
+        await HandleUiArg(ShotArg, this);
+        await ScreenshotStage2(ShotArg);
+        if (ShotArg("dialog") is { } d) await ScreenshotDialogs(d);
+        await Screenshot039(ShotArg);
+        await Screenshot038(ShotArg);
+        Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
+    }
+
     // Testdokument für den Bildschirmfoto-Modus: je Kapitel eine Seite mit Platzhaltertext;
     // pages < 0 gibt alle drei Kapitel.
     private static byte[] MakeDemo(int pages)

@@ -287,7 +287,7 @@ public partial class MainWindow
         return menu;
     }
 
-    /// <summary>Erste Titelzeile: Logo, Menü, Suche, KI-Knopf, Design-Schalter und – ohne
+    /// <summary>Erste Titelzeile: Logo, Menü, Suche, Design-Schalter und – ohne
     /// Systemrahmen – die eigenen Fensterknöpfe.</summary>
     private Avalonia.Controls.Control BuildWinRow1(Avalonia.Controls.Menu menu)
     {
@@ -306,8 +306,6 @@ public partial class MainWindow
 
         var right = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,
             Spacing = 4, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Avalonia.Thickness(4, 0, 6, 0) };
-        _aiChatBtn = BuildAiChatButton();
-        right.Children.Add(_aiChatBtn);
         _themeBtn = new Avalonia.Controls.Button { Classes = { "pficon" } };
         _themeBtn.Click += Theme_Click;
         right.Children.Add(_themeBtn);
