@@ -187,10 +187,13 @@ public partial class MainWindow
         };
     }
 
-    // Umgebungsvariable NORSAVIO_THEME geht vor der gespeicherten Einstellung.
-    private static string ThemeMode =>
-        Environment.GetEnvironmentVariable("NORSAVIO_THEME") is "hell" or "dunkel"
-            ? Environment.GetEnvironmentVariable("NORSAVIO_THEME")! : AppSettings.Theme;
+    // Umgebungsvariable NORSAVIO_THEME und die Startschalter --light/--dark gehen vor der
+    // gespeicherten Einstellung.
+    private static string? ForcedTheme =>
+        Environment.GetEnvironmentVariable("NORSAVIO_THEME") is "hell" or "dunkel" ? Environment.GetEnvironmentVariable("NORSAVIO_THEME")
+        : Array.IndexOf(Environment.GetCommandLineArgs(), "--light") >= 0 ? "hell"
+        : Array.IndexOf(Environment.GetCommandLineArgs(), "--dark") >= 0 ? "dunkel" : null;
+    private static string ThemeMode => ForcedTheme ?? AppSettings.Theme;
 
     /// <summary>Fenster-Darstellung einmalig anwenden + Hook, falls die App den Schalter von außen dreht.</summary>
     private void InitWindowTheme()
@@ -212,10 +215,10 @@ public partial class MainWindow
     {
         // Unknown values are treated like "dunkel" and go on to "system".
         string neu = ThemeMode switch { "system" => "hell", "hell" => "dunkel", _ => "system" };
-        // While the variable forces a theme, ThemeMode keeps returning it, so clicking switches
-        // the look for this session only and does not advance the cycle.
-        if (Environment.GetEnvironmentVariable("NORSAVIO_THEME") is not ("hell" or "dunkel"))
-            AppSettings.Theme = neu;               // nur speichern, wenn keine Umgebungsvariable festlegt
+        // While the variable or a start switch forces a theme, ThemeMode keeps returning it, so
+        // clicking switches the look for this session only and does not advance the cycle.
+        if (ForcedTheme == null)
+            AppSettings.Theme = neu;               // nur speichern, wenn nichts von außen festlegt
         SetThemeMode(neu);
         UpdateThemeIcon();
     }
