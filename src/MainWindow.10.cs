@@ -192,6 +192,15 @@ public partial class MainWindow : Window
         finally { _checking = false; }
     }
 
+    // Update-Knopf der Statusleiste nach _update: ohne Update versteckt, sonst mit der neuen
+    // Version und nur sichtbar, wenn das Update angezeigt werden soll.
+    void UpdateStatusButton()
+    {
+        if (_update == null) { UpdateBtn.IsVisible = false; return; }
+        UpdateBtn.Content = $"Neue Version {_update.Version} verfügbar";
+        UpdateBtn.IsVisible = _update.Notify;
+    }
+
     // Start-Prüfung: verfügbare Updates anbieten.
     async Task StartupUpdateCheck()
     {
