@@ -1,0 +1,162 @@
+using System.Collections;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Norsavio.Core;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace Norsavio.Tests;
+
+/// <summary>Entry point of the headless Avalonia session: the program's App with Skia rendering.</summary>
+public sealed class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+}
+
+/// <summary>
+/// The main window built headless, with a document opened the way the program opens files
+/// (OpenFile); the jobs run through the window's own handlers.
+/// </summary>
+[Collection("MkSession")]
+public sealed class MainWindowTests : IDisposable
+{
+    // Avalonia can be set up once per process, so all tests share one session.
+    static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)));
+    readonly string _dir = Directory.CreateTempSubdirectory("norsavio-mw-").FullName;
+
+    public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+    static Task Ui(Func<Task> test) => Session.Value.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+
+    string Pdf(string name, byte[] bytes)
+    {
+        var p = Path.Combine(_dir, name);
+        File.WriteAllBytes(p, bytes);
+        return p;
+    }
+
+    static async Task<MainWindow> Open(string path)
+    {
+        var mw = new MainWindow();
+        mw.Show();
+        await mw.OpenFile(path);
+        await Until(() => Pages(mw).Count > 0 && Img(mw, 0).Source is Bitmap);
+        return mw;
+    }
+
+    static void Close(MainWindow mw)
+    {
+        Set(mw, "_closeOk", true);
+        mw.Close();
+    }
+
+    // Lets the dispatcher run layout and the posted render jobs until the condition holds.
+    static async Task Until(Func<bool> ok)
+    {
+        for (int i = 0; i < 200 && !ok(); i++)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            await Task.Delay(20);
+        }
+        Assert.True(ok());
+    }
+
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
+    static void Set(object o, string field, object? v) => o.GetType().GetField(field, Any)!.SetValue(o, v);
+    static object? Call(object o, string method, params object?[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
+    static IList Pages(MainWindow mw) => Get<IList>(mw, "_pages");
+    static Image Img(MainWindow mw, int i) => Get<Image>(Pages(mw)[i]!, "Img");
+    static double PtW(MainWindow mw, int i) => Get<double>(Pages(mw)[i]!, "PtW");
+    static double PtH(MainWindow mw, int i) => Get<double>(Pages(mw)[i]!, "PtH");
+
+    [Fact]
+    public Task Start_WithAFile_ShowsItsPagesAndTitle() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("Vertrag.pdf", TestPdf.Text("Seite eins", "Seite zwei", "Seite drei")));
+
+        Assert.Equal(3, Pages(mw).Count);
+        var bmp = (Bitmap)Img(mw, 0).Source!;
+        Assert.True(bmp.PixelSize.Width > 100);
+        Assert.Equal("Vertrag.pdf – Norsavio", mw.Title);
+        Assert.Equal("/ 3", mw.PageCountText.Text);
+        Close(mw);
+    });
+
+    [Fact]
+    public Task SaveAs_ThenSave_WritesTheEditedDocument() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("a.pdf", TestPdf.Text("Eins", "Zwei")));
+        Call(mw, "Drehen", 90);
+        Assert.EndsWith(" • – Norsavio", mw.Title);
+
+        // Save as: the target the picker would return.
+        var target = Path.Combine(_dir, "b.pdf");
+        Assert.True(await (Task<bool>)Call(mw, "SaveAsync", target)!);
+        Assert.Equal("b.pdf – Norsavio", mw.Title);
+        using (var d = PdfReader.Open(target, PdfDocumentOpenMode.Import))
+            Assert.Equal(90, d.Pages[0].Rotate);
+
+        // Save: the same path again, with a further turn.
+        Call(mw, "Drehen", 90);
+        Assert.True(await (Task<bool>)Call(mw, "SaveAsync", Get<string>(mw, "_path"))!);
+        using (var d = PdfReader.Open(target, PdfDocumentOpenMode.Import))
+        {
+            Assert.Equal(180, d.Pages[0].Rotate);
+            Assert.Equal(0, d.Pages[1].Rotate);
+        }
+        Assert.False(Get<bool>(mw, "_dirty"));
+        Close(mw);
+    });
+
+    [Fact]
+    public Task Search_FindsHitsAndStepsThroughThem() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("s.pdf", TestPdf.Text("Die Kaution ist fällig.", "Nichts hier.", "Kaution zurück")));
+        mw.SearchBox.Text = "Kaution";
+
+        Call(mw, "DoSearch", false);
+        var hits = Get<IList>(mw, "_hits2");
+        Assert.Equal(2, hits.Count);
+        Assert.Equal(0, Get<int>(mw, "_hitIdx"));
+        Assert.StartsWith("„Kaution“: Treffer 1 von 2 (Seite 1)", mw.Status.Text);
+
+        Call(mw, "DoSearch", false);
+        Assert.StartsWith("„Kaution“: Treffer 2 von 2 (Seite 3)", mw.Status.Text);
+        // Past the last hit the search wraps to the first.
+        Call(mw, "DoSearch", false);
+        Assert.Equal(0, Get<int>(mw, "_hitIdx"));
+
+        mw.SearchBox.Text = "Miete";
+        Call(mw, "DoSearch", false);
+        Assert.Equal("„Miete“ nicht gefunden", mw.Status.Text);
+        Close(mw);
+    });
+
+    [Fact]
+    public Task UndoRedo_OfAPageRotation() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("u.pdf", TestPdf.Text("Eins")));
+        Assert.True(PtH(mw, 0) > PtW(mw, 0));
+
+        Call(mw, "Drehen", 90);
+        Assert.True(PtW(mw, 0) > PtH(mw, 0));
+
+        Call(mw, "Undo_Click", null, new Avalonia.Interactivity.RoutedEventArgs());
+        Assert.True(PtH(mw, 0) > PtW(mw, 0));
+        Assert.Equal("Rückgängig gemacht", mw.Status.Text);
+
+        Call(mw, "Redo_Click", null, new Avalonia.Interactivity.RoutedEventArgs());
+        Assert.True(PtW(mw, 0) > PtH(mw, 0));
+        using var eng = new PdfEngine(Get<byte[]>(mw, "_bytes"));
+        var (w, h) = eng.PageSize(0);
+        Assert.True(w > h);
+        Close(mw);
+    });
+}
