@@ -349,6 +349,8 @@ public partial class MainWindow
         bar.Children.Add(searchHost);
         _winSearchHost = searchHost;
         BuildSearchPopup();
+        // In the tree, so the popup takes the window's styles and resources.
+        searchHost.Children.Add(_searchPopup!);
         bar.LayoutUpdated += TitleBar_LayoutChanged;
         return bar;
     }
