@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Norsavio.Core;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
@@ -159,4 +160,36 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(w > h);
         Close(mw);
     });
+    [Fact]
+    public void FormDetect_FindsFieldsWithTheirLabels()
+    {
+        // PDFsharp draws top-down; page space is H − y.
+        var pdf = TestPdf.Build(1, (g, _) =>
+        {
+            var f = new XFont("Arial", 12);
+            g.DrawString("Name:", f, XBrushes.Black, 72, 100);
+            g.DrawLine(XPens.Black, 120, 102, 320, 102);
+            g.DrawString("Straße:", f, XBrushes.Black, 72, 200);
+            g.DrawRectangle(XPens.Black, 130, 186, 200, 20);
+            g.DrawRectangle(XPens.Black, 72, 290, 10, 10);
+            g.DrawString("Einverstanden", f, XBrushes.Black, 88, 300);
+            g.DrawString("Ort: ____________", f, XBrushes.Black, 72, 400);
+            // A line under text is an underline, not a field.
+            g.DrawString("Wichtig", f, XBrushes.Black, 72, 500);
+            g.DrawLine(XPens.Black, 72, 501, 300, 501);
+        });
+
+        var fields = FormDetect.Detect(pdf, null);
+
+        var byName = fields.ToDictionary(x => x.Name);
+        Assert.Equal(4, fields.Count);
+        Assert.Equal(("Linie", FieldKind.Text), (byName["Name"].Source, byName["Name"].Kind));
+        Assert.Equal(("Kasten", FieldKind.Text), (byName["Straße"].Source, byName["Straße"].Kind));
+        Assert.Equal(("Kästchen", FieldKind.Check), (byName["Einverstanden"].Source, byName["Einverstanden"].Kind));
+        Assert.Equal("Lücke nach Beschriftung", byName["Ort"].Source);
+        // The box lies inside the drawn rectangle (page space: 842 − 206 … 842 − 186).
+        var box = byName["Straße"].Box;
+        Assert.InRange(box.B, TestPdf.H - 206, TestPdf.H - 206 + 2);
+        Assert.InRange(box.T, TestPdf.H - 186 - 2, TestPdf.H - 186);
+    }
 }
