@@ -192,6 +192,15 @@ public partial class MainWindow : Window
         finally { _checking = false; }
     }
 
+    // Update-Knopf der Statusleiste nach _update: ohne Update versteckt, sonst mit der neuen
+    // Version und nur sichtbar, wenn das Update angezeigt werden soll.
+    void UpdateStatusButton()
+    {
+        if (_update == null) { UpdateBtn.IsVisible = false; return; }
+        UpdateBtn.Content = $"Neue Version {_update.Version} verfügbar";
+        UpdateBtn.IsVisible = _update.Notify;
+    }
+
     // Start-Prüfung: verfügbare Updates anbieten.
     async Task StartupUpdateCheck()
     {
@@ -502,7 +511,7 @@ public partial class MainWindow : Window
     {
         if (_bytes == null) { Info("Erst ein PDF öffnen"); return; }
         var bytes = _bytes;
-        var fields = await Busy("Suche Formularfelder …", _ => FormDetect.Detect(bytes, null));
+        var fields = await Busy("Suche Formularfelder …", _ => Norsavio.Core.FormDetect.Detect(bytes, null));
         if (fields == null) return;
         if (fields.Count == 0)
         {

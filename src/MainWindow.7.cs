@@ -168,13 +168,27 @@ public partial class MainWindow : Window
         Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
     }
 
-    // Bildschirmfoto des Fensters als dir/name.png.
-    private void Shot(string dir, string name)
+    // Wert von --name=… auf der Kommandozeile ("name" oder "--name"), sonst null.
+    static string? ShotArg(string name)
     {
-        var size = ClientSize;
-        using var bmp = new RenderTargetBitmap(new PixelSize(Math.Max(1, (int)Math.Round(size.Width)), Math.Max(1, (int)Math.Round(size.Height))), new Vector(96, 96));
-        bmp.Render(this);
-        bmp.Save(Path.Combine(dir, name + ".png"));
+        var pre = (name.StartsWith("--") ? name : "--" + name) + "=";
+        return Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith(pre))?.Substring(pre.Length);
+    }
+
+    // Bildschirmfoto-Modus der Kommandozeile (--screenshot=datei.png): die übrigen --name=wert
+    // stellen Fenster, Tabs, Auswahl und Dialoge ein; dann wird die erste gerenderte Seite mit
+    // Titelzeile gespeichert und das Programm beendet.
+    async Task ScreenshotArgs()
+    {
+        if (ShotArg("screenshot") == null) return;
+        // The pages are rendered at Background priority after loading.
+        await Task.Delay(1200);
+        await HandleUiArg(ShotArg, this);
+        await ScreenshotStage2(ShotArg);
+        if (ShotArg("dialog") is { } d) await ScreenshotDialogs(d);
+        await Screenshot039(ShotArg);
+        await Screenshot038(ShotArg);
+        Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
     }
 
     // Testdokument für den Bildschirmfoto-Modus: je Kapitel eine Seite mit Platzhaltertext;
