@@ -501,6 +501,9 @@ public static bool MacLayout
     // passenden Werkzeug-Satz und wählt das Start-Werkzeug.
     private void SetMode(string mode, bool pickTool)
     {
+        // Ohne Menüband (Fensterlayout) zeigt die Seitenleiste den Modus: seine Seite mit dem
+        // Start-Werkzeug, "Werkzeuge" die ganze Liste.
+        if (_ctxRows.Count == 0 && Tabs.Contains(mode)) { _mode = mode; if (pickTool || mode == "Werkzeuge") WinOpenMode(mode); return; }
         // An unknown mode falls back to the default without picking a tool.
         if (!_ctxRows.ContainsKey(mode)) { mode = DefaultMode; pickTool = false; }
         _mode = mode;

@@ -46,6 +46,8 @@ public partial class MainWindow : Window
             _ => "Auswahl: Anmerkung anklicken, um sie zu verschieben (ziehen) oder zu löschen (Entf).",
         };
         Info(tip);
+        // Choosing the sign tool (again) asks for a new signature on the next click.
+        if (_tool == "sign") _signature = null;
         ClearAnnotSelection();
         // Only select and edit use the normal cursor; every other tool draws or places something
         // and shows a crosshair.

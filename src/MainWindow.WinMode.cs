@@ -239,6 +239,25 @@ public partial class MainWindow
         });
     }
 
+    // Die Anmerkungswerkzeuge mit Titel, Symbol und Hinweis ihrer Seite.
+    private (ToggleButton Tool, string Title, string Icon, string Hint)[] WinAnnotTools() => new[]
+    {
+        (THighlight, "Markieren", "highlighter", "Bereich mit der Maus aufziehen."),
+        (TRect, "Rahmen", "square", "Rechteck mit der Maus aufziehen."),
+        (TNote, "Notiz", "sticky-note", "Auf die Stelle klicken und den Notiztext eingeben."),
+        (TText, "Text", "type", "Auf die Stelle klicken und den Text eingeben."),
+        (TInk, "Freihand", "pen-line", "Mit gedrückter Maustaste zeichnen."),
+    };
+
+    // Ein Modus des Ansicht-Menüs in der Seitenleiste: Start-Werkzeug wählen und seine Seite zeigen.
+    private void WinOpenMode(string mode)
+    {
+        if (mode == "Kommentieren") { var t = WinAnnotTools()[0]; ActivateTool(t.Tool); WinOpenAnnotPage(t.Title, t.Icon, t.Hint); }
+        else if (mode == "Formular") { ActivateTool(TField); WinOpenFormPage(); }
+        else if (mode == "Werkzeuge") WinShowTab("Alle Werkzeuge");
+        else { ActivateTool(TEdit); WinOpenTextPage(); }
+    }
+
     // Seite für ein Anmerkungswerkzeug (Markieren, Rahmen, Notiz, Text, Freihand).
     private void WinOpenAnnotPage(string title, string icon, string hint)
     {
@@ -246,9 +265,15 @@ public partial class MainWindow
         {
             body.Children.Add(HintBox(icon, hint, ""));
 
+            AddHeader(body, "Werkzeuge");
+            foreach (var t in WinAnnotTools())
+                body.Children.Add(ToolItem(t.Icon, t.Title, "#d97706",
+                    () => { ActivateTool(t.Tool); WinOpenAnnotPage(t.Title, t.Icon, t.Hint); }, _tool == (string)t.Tool.Tag!));
+
             AddHeader(body, "Anmerkungen");
+            // Die Auswahl bleibt auf dieser Seite, damit Löschen und Textgröße daneben stehen.
             body.Children.Add(ToolItem("mouse-pointer-2", "Auswahl", "#6b7280",
-                () => { ActivateTool(TSelect); WinShowTab("Kommentieren"); }));
+                () => { ActivateTool(TSelect); WinOpenAnnotPage("Auswahl", "mouse-pointer-2", "Anmerkung anklicken, um sie zu verschieben (ziehen) oder zu löschen (Entf)."); }, _tool == "select"));
             body.Children.Add(ToolItem("message-square-x", "Ausgewählte Anmerkung löschen", "#6b7280",
                 () => DeleteAnnot_Click(null, new RoutedEventArgs())));
 
