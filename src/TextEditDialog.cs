@@ -30,7 +30,7 @@ public static class TextEditDialog
 
         // mehrzeiliges Textfeld für den Absatz
         var tb = new TextBox { Text = b.Text, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120, MaxHeight = 260 };
-        var font = new ComboBox { ItemsSource = PdfEngine.EditFamilies, SelectedItem = b.Font, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var font = new ComboBox { ItemsSource = PdfEngine.EditFamilies, SelectedItem = PdfEngine.EditFamilies.Contains(b.Font) ? b.Font : PdfEngine.EditFamilies[0], HorizontalAlignment = HorizontalAlignment.Stretch };
         var size = new NumericUpDown
         {
             Value = (decimal)b.Size, Minimum = 4, Maximum = 144, Increment = 0.5m, Width = 130, FormatString = "0.#",

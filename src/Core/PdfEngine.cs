@@ -607,7 +607,8 @@ public sealed unsafe class PdfEngine : IDisposable
         var face = resolver.ResolveTypeface(style.Family, style.Bold, style.Italic);
         byte[]? file = face == null ? null : resolver.GetFont(face.FaceName);
         using var typeface = file != null ? SKTypeface.FromData(SKData.CreateCopy(file)) : null;
-        using var measure = new SKFont(typeface ?? SKTypeface.Default, (float)style.Size);
+        // Unhinted advances: the PDF places glyphs at their exact widths, not at whole pixels.
+        using var measure = new SKFont(typeface ?? SKTypeface.Default, (float)style.Size) { LinearMetrics = true, Subpixel = true };
         double Width(string s) => measure.MeasureText(s);
         double ascent = measure.Metrics.Ascent < 0 ? -measure.Metrics.Ascent : style.Size * 0.8;
         bool slant = style.Italic && (typeface == null || typeface.FontStyle.Slant == SKFontStyleSlant.Upright);
