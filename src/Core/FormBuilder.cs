@@ -212,8 +212,12 @@ public static class FormBuilder
                 break;
             case FieldKind.Signature:
                 w_.Elements["/FT"] = new PdfName("/Sig");
+                // Nor a background colour, from which viewers would paint one over it.
+                mk.Elements.Remove("/BG");
                 var sap = new PdfDictionary(doc);
-                var n = Stream(doc, s.Box, bg + $"0.45 0.45 0.5 RG 0.5 w 6 {F(h * 0.28)} m {F(w - 6)} {F(h * 0.28)} l S");
+                // Frame and line only, no fill: a signature placed into the field lies in the page
+                // content under this appearance and must show through.
+                var n = Stream(doc, s.Box, $"0.45 0.45 0.5 RG 1 w 0.5 0.5 {F(w - 1)} {F(h - 1)} re S 0.5 w 6 {F(h * 0.28)} m {F(w - 6)} {F(h * 0.28)} l S");
                 sap.Elements["/N"] = n.Reference;
                 w_.Elements["/AP"] = sap;
                 break;
