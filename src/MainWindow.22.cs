@@ -153,13 +153,14 @@ internal static class AiOcrWords
             // anything larger is left unscaled. For example, X=500 on a 0–1000 grid with width
             // 2000 gives x=1000.
             double max = page.Blocks.Max(b => Math.Max(b.X + b.W, b.Y + b.H));
-            double scale = max <= 1.01 ? 1.0 : max <= 1000.5 ? 1000.0 : 1.0;
+            double fx = max <= 1.01 ? width : max <= 1000.5 ? width / 1000.0 : 1.0;
+            double fy = max <= 1.01 ? height : max <= 1000.5 ? height / 1000.0 : 1.0;
             foreach (var block in page.Blocks)
             {
-                double x = block.X / scale * width;
-                double y = block.Y / scale * height;
-                double w = block.W / scale * width;
-                double h = block.H / scale * height;
+                double x = block.X * fx;
+                double y = block.Y * fy;
+                double w = block.W * fx;
+                double h = block.H * fy;
                 AddWords(words, block.Text, x, y, w, h, width, height);
             }
         }

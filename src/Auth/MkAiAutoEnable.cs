@@ -18,7 +18,7 @@ public static class MkAiAutoEnable
     {
         try
         {
-            var root = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var root = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
             if (string.IsNullOrEmpty(root)) root = Path.GetTempPath();
             return Path.Combine(root, "Norsavio");
         }

@@ -7,6 +7,9 @@ using Norsavio.Auth;
 using Norsavio.Core;
 using Norsavio.Core.Ai;
 using Norsavio.Server;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using SkiaSharp;
 using Xunit;
 
@@ -60,62 +63,67 @@ public sealed class AiTests : IAsyncLifetime
         Assert.True(MkAiAutoEnable.AllowsSend());
     }
 
-    [Fact]
-    public async Task Chat_QuestionReachesServerPseudonymised_AndReplyIsRestored()
+    /// <summary>A headless main window with the document opened; the caller closes it.</summary>
+    static Task<MainWindow> OpenWindow(string name, byte[] pdf)
     {
-        await UnlockAi();
-        AppSettings.AiProviderId = "openai-compat";
-        AppSettings.SetAiBaseUrl("openai-compat", _url + "/v1");
-        AppSettings.SetAiModel("openai-compat", "stand-in");
-        var provider = AiProviders.Current;
-        Assert.True(provider.IsConfigured);
-
-        // As the chat does it: pseudonymise, merge into the conversation map, check, send, restore.
-        var session = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var question = "Hat Herr Max Mustermann die IBAN DE89 3704 0044 0532 0130 00 angegeben?";
-        var filter = Pseudonymizer.Pseudonymize(question);
-        var sent = Pseudonymizer.MergeIntoSession(session, filter.PlaceholderToOriginal, filter.Text);
-        Assert.True(AiPrivacy.OutgoingHidesOriginals(sent, filter));
-        var placeholders = Pseudonymizer.PlaceholdersOccurringIn(sent, session);
-        var prompt = AiChatPrompt.Build("[Person 1].pdf", 3, 1, null, new[] { ("rotate", "Seiten drehen") });
-        var raw = await provider.CompleteAsync(new[] { new AiChatMessage("system", prompt), new AiChatMessage("user", sent) }, 0.2, 900);
-        var reply = Pseudonymizer.Deanonymize(raw, session, placeholders);
-
-        var got = Assert.Single(await Received());
-        Assert.Equal("/v1/chat/completions", got.Path);
-        var outgoing = LastUserContent(got);
-        Assert.DoesNotContain("Mustermann", got.Body);
-        Assert.DoesNotContain("3704", got.Body);
-        Assert.Contains("[Person 1]", outgoing);
-        Assert.Contains("[IBAN 1]", outgoing);
-        Assert.Equal(question, reply);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("norsavio-ai-").FullName, name);
+        File.WriteAllBytes(path, pdf);
+        return MainWindowTests.Open(path);
     }
 
     [Fact]
-    public async Task Summary_ThroughKanzleiGateway_SendsOnlyFilteredTextWithSessionToken()
+    public Task Chat_QuestionAndDocumentReachServerPseudonymised_AndReplyIsShownRestored() => MainWindowTests.Ui(async () =>
     {
         await UnlockAi();
+        AppSettings.AiFilterEnabled = false;
+        AppSettings.AiProviderId = "openai-compat";
+        AppSettings.SetAiBaseUrl("openai-compat", _url + "/v1");
+        AppSettings.SetAiModel("openai-compat", "stand-in");
+        var mw = await OpenWindow("Mietvertrag.pdf", TestPdf.Text("Mieter: Herr Max Mustermann\nIBAN DE89 3704 0044 0532 0130 00\nMiete 850,00 EUR"));
+
+        // A question about the content: the document text goes along, filtered.
+        var question = "Was steht über Herrn Max Mustermann im Vertrag?";
+        await (Task)MainWindowTests.Call(mw, "SendAiChatAsync", question)!;
+
+        var got = Assert.Single(await Received());
+        Assert.Equal("/v1/chat/completions", got.Path);
+        Assert.DoesNotContain("Mustermann", got.Body);
+        Assert.DoesNotContain("3704", got.Body);
+        Assert.Contains("Miete 850,00 EUR", got.Body);
+        Assert.Equal("Was steht über Herrn [Person 1] im Vertrag?", LastUserContent(got));
+        Assert.Contains("[IBAN 1]", got.Body);
+        // The stand-in answers with the question it received; the window shows it restored.
+        var bubbles = MainWindowTests.Get<StackPanel>(mw, "_aiChatMessages").Children.OfType<Border>()
+            .Select(b => ((TextBlock)((StackPanel)b.Child!).Children[0]).Text).ToList();
+        Assert.Equal(new[] { question, question }, bubbles);
+        MainWindowTests.Close(mw);
+    });
+
+    [Fact]
+    public Task Summary_ThroughKanzleiGateway_SendsOnlyFilteredTextWithSessionToken() => MainWindowTests.Ui(async () =>
+    {
+        await UnlockAi();
+        AppSettings.AiFilterEnabled = false;
+        AppSettings.AiProviderId = AiCatalog.KanzleiId;
         Environment.SetEnvironmentVariable("NORSAVIO_AUTH_URL", _url);
-        var doc = "--- Seite 1 ---\nMietvertrag zwischen Frau Helene Brandt, Lindenstraße 8, 14469 Potsdam, und der Nordlicht Handels GmbH.\nMiete 850,00 EUR.";
-        var filtered = AiFilterDialog.ApplyAutomatically(doc);
-        Assert.True(AiPrivacy.OutgoingHidesOriginals(filtered.Text, filtered.PlaceholderToOriginal));
-        var gateway = AiProviders.Create(AiCatalog.KanzleiId);
-        Assert.True(gateway.IsConfigured);
-        var raw = await gateway.CompleteAsync(new[]
-        {
-            new AiChatMessage("system", "Du fasst Dokumente zusammen."),
-            new AiChatMessage("user", "Lies den Inhalt durch.\n" + filtered.Text),
-        }, 0.25, 900);
+        var mw = await OpenWindow("Mietvertrag.pdf", TestPdf.Text("Mieterin: Frau Helene Brandt\nLindenstraße 8, 14469 Potsdam\nMiete 850,00 EUR"));
+
+        MainWindowTests.Call(mw, "AiSummary_Click", null, new RoutedEventArgs());
+        Window? dialog = null;
+        await MainWindowTests.Until(() => (dialog = mw.OwnedWindows.FirstOrDefault(w => w.Title == "KI-Zusammenfassung")) != null
+            && dialog.GetLogicalDescendants().OfType<SelectableTextBlock>().Any());
 
         var got = Assert.Single(await Received());
         Assert.Equal("/ki/v1/chat/completions", got.Path);
         Assert.Equal("Bearer " + await MkSession.GetAccessTokenAsync(), got.Authorization);
         Assert.DoesNotContain("Brandt", got.Body);
         Assert.DoesNotContain("Lindenstr", got.Body);
-        Assert.Contains("850,00 EUR", got.Body);
-        Assert.Contains("Miete 850,00 EUR", Pseudonymizer.Deanonymize(raw, filtered.PlaceholderToOriginal));
-        Assert.Contains("Helene Brandt", Pseudonymizer.Deanonymize(raw, filtered.PlaceholderToOriginal));
-    }
+        Assert.Contains("Miete 850,00 EUR", got.Body);
+        // The stand-in answers with the request's last turn; the dialog shows it read as a summary.
+        Assert.Equal(LastUserContent(got).Split('\n')[0], dialog!.GetLogicalDescendants().OfType<SelectableTextBlock>().First().Text);
+        dialog.Close();
+        MainWindowTests.Close(mw);
+    });
 
     [Fact]
     public async Task Anthropic_SendsSystemApart_JoinsUserTurns_AndReadsTextParts()
@@ -192,6 +200,22 @@ public sealed class AiTests : IAsyncLifetime
         var got = Assert.Single(await Received());
         Assert.Equal("/v1/ocr", got.Path);
         Assert.Equal("Bearer key", got.Authorization);
+        // As the window's OCR takes the answer: Markdown without blocks becomes lines of word boxes on the page.
+        var aiWords = AiOcrWords.ToWords(page, 900, 200);
+        Assert.Contains(aiWords, w => w.Text == "1234");
+        Assert.DoesNotContain(aiWords, w => w.Text.Contains("Mustermann"));
+        Assert.All(aiWords, w => Assert.True(w.L >= 0 && w.T >= 0 && w.L + w.W <= 900 && w.T + w.H <= 200));
+    }
+
+    [Theory]
+    [InlineData(0.55, 0.5, 0.35, 0.04)]    // fractions of the page
+    [InlineData(550, 500, 350, 40)]        // 0–1000 grid
+    [InlineData(1100, 500, 700, 40)]       // pixels
+    public void AiOcrWords_PlaceBlocksInEachUnit_SplitByLetters(double x, double y, double w, double h)
+    {
+        var page = new AiOcrPage("ignoriert", new[] { new AiOcrBlock("Summe 1234 EUR", x, y, w, h) });
+        var words = AiOcrWords.ToWords(page, 2000, 1000);
+        Assert.Equal(new PdfTools.OcrWord[] { new("Summe", 1100, 500, 292, 40, 100), new("1234", 1392, 500, 233, 40, 100), new("EUR", 1625, 500, 175, 40, 100) }, words);
     }
 
     [Fact]

@@ -1,5 +1,9 @@
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Norsavio.Auth;
@@ -141,6 +145,118 @@ public sealed class AuthTests : IDisposable
         Assert.Equal("https://zalroren.me", MkConfig.AuthBaseUrl);
         Environment.SetEnvironmentVariable("NORSAVIO_AUTH_URL", "http://127.0.0.1:9");
         Assert.Equal("http://127.0.0.1:9/auth/feedback.php?action=senden", Feedback.Url);
+    }
+
+    // ---- The jobs in the window (headless, see MainWindowTests) ----
+
+    static string Texts(Window w) => string.Join("\n", w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+    /// <summary>The dialog with this title that the window opened, once it is there.</summary>
+    static async Task<Window> Dialog(MainWindow mw, string title)
+    {
+        await MainWindowTests.Until(() => mw.OwnedWindows.Any(w => w.Title == title));
+        return mw.OwnedWindows.Last(w => w.Title == title);
+    }
+
+    static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    [Fact]
+    public Task HelpMenu_SignInRefused_ThenPaidSignIn_ShowsStatusAndAbmelden() => MainWindowTests.Ui(async () =>
+    {
+        var mw = new MainWindow();
+        mw.Show();
+        var login = MainWindowTests.Get<MenuItem>(mw, "_helpLoginItem");
+        var logout = MainWindowTests.Get<MenuItem>(mw, "_helpLogoutItem");
+        var status = MainWindowTests.Get<MenuItem>(mw, "_helpStatusItem");
+        var feedback = MainWindowTests.Get<MenuItem>(mw, "_helpFeedbackItem");
+        Assert.Equal((true, false, false, false), (login.IsVisible, logout.IsVisible, status.IsVisible, feedback.IsVisible));
+
+        // Hilfe → Anmelden: the service refuses; the window says so and stays signed out.
+        Click(login);
+        var failure = await Dialog(mw, "Anmeldung fehlgeschlagen");
+        Assert.Contains("Norsavio bleibt ohne Konto und ohne Pro.\n\n(Antwort des Anmeldedienstes: 403 · access_denied)", Texts(failure));
+        failure.Close();
+        Assert.False(MkSession.IsSignedIn);
+        Assert.Equal((true, false), (login.IsVisible, logout.IsVisible));
+
+        // With the test's paid account: status line, Abmelden and Feedback; Abmelden undoes it.
+        var until = DateTimeOffset.UtcNow.AddDays(30);
+        MkStandIn.GrantForTest(until);
+        Click(login);
+        await MainWindowTests.Until(() => logout.IsVisible);
+        Assert.Equal($"Angemeldet als Testkonto (bis {until.ToLocalTime():dd.MM.yyyy})", status.Header);
+        Assert.Equal((false, true, true), (login.IsVisible, status.IsVisible, feedback.IsVisible));
+        Assert.Equal("Angemeldet als Testkonto.", mw.Status.Text);
+
+        Click(logout);
+        await MainWindowTests.Until(() => login.IsVisible);
+        Assert.False(MkSession.IsSignedIn);
+        Assert.Equal((false, false, false), (logout.IsVisible, status.IsVisible, feedback.IsVisible));
+        Assert.Equal("Von G-Tools abgemeldet.", mw.Status.Text);
+        MainWindowTests.Close(mw);
+    });
+
+    [Fact]
+    public Task WithoutPro_ProToolsAndSettingsShowTheSignInNotice_AndNoAiButton() => MainWindowTests.Ui(async () =>
+    {
+        // AI switched on and agreed to, as far as a user can without Pro.
+        AppSettings.AiEnabled = true;
+        MkAiAutoEnable.RecordConsent(true);
+        var mw = new MainWindow();
+        mw.Show();
+        Assert.False(MainWindowTests.Get<Button>(mw, "_aiChatBtn").IsVisible);
+
+        foreach (var tool in new[] { "WinOpenElsterDialog", "WinOpenInvoiceSplitDialog", "WinOpenTelvimexDialog", "WinOpenEquatexDialog", "WinOpenInfoblattDialog" })
+        {
+            MainWindowTests.Call(mw, tool);
+            var notice = await Dialog(mw, "Norsavio Pro");
+            Assert.Contains("steht nach der Anmeldung mit dem MK-Account zur Verfügung", Texts(notice));
+            Assert.Single(mw.OwnedWindows);
+            notice.Close();
+            await MainWindowTests.Until(() => mw.OwnedWindows.Count == 0);
+        }
+
+        // Settings: the AI section is the sign-in hint alone.
+        MainWindowTests.Call(mw, "Settings_Click", null, new RoutedEventArgs());
+        var settings = await Dialog(mw, "Einstellungen");
+        var text = Texts(settings);
+        Assert.Contains("KI-Funktionen\nKI-Funktionen, eigene API-Schlüssel und die Steuer-Werkzeuge der Kanzlei stehen nach der Anmeldung", text);
+        Assert.DoesNotContain("Anbieter\n", text);
+        settings.Close();
+        MainWindowTests.Close(mw);
+    });
+
+    [Fact]
+    public async Task UpdateFeed_OffersTheNewerVersion_RefusesItsPackage_ElseUpToDate()
+    {
+        var dir = Directory.CreateTempSubdirectory("norsavio-feed-").FullName;
+        var name = "norsavio-" + Guid.NewGuid().ToString("N") + ".zip";
+        var ms = new MemoryStream();
+        using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            using (var w = new StreamWriter(z.CreateEntry("Norsavio.dll").Open())) w.Write("neu");
+        var zip = ms.ToArray();
+        File.WriteAllBytes(Path.Combine(dir, name), zip);
+        var feed = Path.Combine(dir, "norsavio.json");
+        // Signed by no key this program knows: 64 random bytes.
+        void Manifest(string version) => File.WriteAllText(feed, JsonSerializer.Serialize(new
+        {
+            version, minVersion = "0.1", notes = "Neu",
+            packages = new[] { new { arch = UpdatePackage.Arch, file = name, size = zip.Length, sha256 = UpdatePackage.Sha256(zip),
+                signature = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(64)) } },
+        }));
+        try
+        {
+            Manifest("2.0.0");
+            var u = await Updater.CheckAsync(feed);
+            Assert.Equal("2.0.0", u!.Version);
+            var ex = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.DownloadAsync(u));
+            Assert.Equal("Signatur ungültig – Update verworfen.", ex.Message);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "norsavio-update", name)));
+
+            Manifest(Updater.Current.ToString());
+            Assert.Null(await Updater.CheckAsync(feed));
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     // ---- Feedback against stubs/Server, hosted in-process on a free loopback port ----

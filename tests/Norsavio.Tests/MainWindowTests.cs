@@ -28,12 +28,12 @@ public sealed class HeadlessApp
 public sealed class MainWindowTests : IDisposable
 {
     // Avalonia can be set up once per process, so all tests share one session.
-    static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)));
+    internal static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)));
     readonly string _dir = Directory.CreateTempSubdirectory("norsavio-mw-").FullName;
 
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
-    static Task Ui(Func<Task> test) => Session.Value.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+    internal static Task Ui(Func<Task> test) => Session.Value.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
 
     string Pdf(string name, byte[] bytes)
     {
@@ -42,7 +42,7 @@ public sealed class MainWindowTests : IDisposable
         return p;
     }
 
-    static async Task<MainWindow> Open(string path)
+    internal static async Task<MainWindow> Open(string path)
     {
         var mw = new MainWindow();
         mw.Show();
@@ -51,14 +51,14 @@ public sealed class MainWindowTests : IDisposable
         return mw;
     }
 
-    static void Close(MainWindow mw)
+    internal static void Close(MainWindow mw)
     {
         Set(mw, "_closeOk", true);
         mw.Close();
     }
 
     // Lets the dispatcher run layout and the posted render jobs until the condition holds.
-    static async Task Until(Func<bool> ok)
+    internal static async Task Until(Func<bool> ok)
     {
         for (int i = 0; i < 200 && !ok(); i++)
         {
@@ -69,9 +69,9 @@ public sealed class MainWindowTests : IDisposable
     }
 
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-    static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
-    static void Set(object o, string field, object? v) => o.GetType().GetField(field, Any)!.SetValue(o, v);
-    static object? Call(object o, string method, params object?[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
+    internal static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
+    internal static void Set(object o, string field, object? v) => o.GetType().GetField(field, Any)!.SetValue(o, v);
+    internal static object? Call(object o, string method, params object?[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
     static IList Pages(MainWindow mw) => Get<IList>(mw, "_pages");
     static Image Img(MainWindow mw, int i) => Get<Image>(Pages(mw)[i]!, "Img");
     static double PtW(MainWindow mw, int i) => Get<double>(Pages(mw)[i]!, "PtW");
