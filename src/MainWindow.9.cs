@@ -207,9 +207,10 @@ public partial class MainWindow : Window {
         if (Norsavio.Core.PdfOps.IsEncrypted(other)) {
             var pw = await Dialogs.Prompt(this, "Geschützte PDF", "Kennwort der Vergleichsdatei:", password: true);
             if (pw == null) return;
-            // The copy is decrypted before comparing. Cancelling the password prompt stops the
-            // comparison.
-            other = Norsavio.Core.PdfOps.Decrypt(other, pw);
+            // The copy is decrypted before comparing. Cancelling the password prompt or a wrong
+            // password stops the comparison.
+            try { other = Norsavio.Core.PdfOps.Decrypt(other, pw); }
+            catch { await Dialogs.Message(this, "Falsches Kennwort", "Das Kennwort stimmt nicht."); return; }
         }
         var a = _bytes!; var nameA = _path != null ? Path.GetFileName(_path) : "Aktuelles Dokument"; var nameB = Path.GetFileName(file);
         var r = await Busy("Vergleiche …", _ => Norsavio.Core.Compare.Run(a, other, nameA, nameB));
