@@ -465,7 +465,7 @@ public static bool MacLayout
         // The new area goes at the toolbar's index, so it docks above the hidden toolbar and keeps
         // the same stacking order.
         int at = dock.Children.IndexOf(ToolBar);
-        var win = _chrome = BuildWin();
+        var win = _chrome = MacLayout ? BuildMac() : BuildWin();
         DockPanel.SetDock(win, Dock.Top);
         dock.Children.Insert(at, win);
 
