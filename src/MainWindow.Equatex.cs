@@ -150,9 +150,10 @@ public partial class MainWindow
 
     private static Border EqHinweis(string text, string farbe)
     {
+        // Avalonia reads eight hex digits as #AARRGGBB: the colour at 10 % opacity.
         return new Border
         {
-            Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(farbe + "1A")),
+            Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#1A" + farbe.TrimStart('#'))),
             CornerRadius = new Avalonia.CornerRadius(8),
             Padding = new Avalonia.Thickness(10, 7),
             Child = Txt(text, 11.5)

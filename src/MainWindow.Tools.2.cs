@@ -35,7 +35,10 @@ public partial class MainWindow
             if (_estFiles.Count == 0 && ShotMode) AddEstDemo();
         }
         var b = new StackPanel { Spacing = 12, Margin = new Thickness(22, 15, 22, 17) };
-        b.Children.Add(_estAi
+        // AI counts as on only while sending is allowed, as in PrepareEstItems.
+        var aiAllowed = MkAiAutoEnable.AllowsSend();
+        var kiAn = _estAi && aiAllowed;
+        b.Children.Add(kiAn
             ? HintBox("wand-sparkles", L.T("Trennen, Regeln und Komprimieren laufen lokal. Die KI ist eingeschaltet: Bei Belegen, die die Regeln nicht sicher zuordnen, geht ein Textauszug an den KI-Anbieter der Kanzlei – Namen, IBAN und Nummern als Platzhalter."), "#b45309")
             : HintBox("lock", L.T("Läuft vollständig lokal auf diesem Rechner. Die Belege werden nicht hochgeladen."), "#047857"));
         // The notice of the last step (no files, open decisions, saved) is shown under the hint.
@@ -62,7 +65,6 @@ public partial class MainWindow
         Check("Komprimieren", _estCompress, v => _estCompress = v, relayout: true);
         // When sending is not allowed, the box is shown unchecked and disabled. _estAi itself
         // keeps its value.
-        var aiAllowed = MkAiAutoEnable.AllowsSend();
         var cb = Check("KI verwenden", _estAi && aiAllowed, v => _estAi = v, relayout: true);
         cb.IsEnabled = aiAllowed;
         ToolTip.SetTip(cb, aiAllowed
@@ -224,11 +226,11 @@ public partial class MainWindow
         var hasReview = _estItems != null && EstPipeline.ReviewItems(_estItems).Count == 0;
         var waitingReview = _estItems != null && !hasReview;
         // The action label follows the phase: "Starten" with no items, "Prüfen" while items still
-        // need review, and "Speichern" when none are left. The anchor getter lets the dialog
-        // scroll to the review section; it assumes _estItems is set whenever it is read.
-        ShowToolDialog(L.T("ESt-Belege"), _estAi ? L.T("Belege trennen, sortieren und auf die ELSTER-Grenzen bringen – Regeln lokal, unklare Fälle mit KI.") : L.T("Belege trennen, sortieren und auf die ELSTER-Grenzen bringen – alles lokal."),
+        // need review, and "Speichern" when none are left. The review section is in the body
+        // (EstScrollToReview scrolls to it), so the footer keeps its default note.
+        ShowToolDialog(L.T("ESt-Belege"), kiAn ? L.T("Belege trennen, sortieren und auf die ELSTER-Grenzen bringen – Regeln lokal, unklare Fälle mit KI.") : L.T("Belege trennen, sortieren und auf die ELSTER-Grenzen bringen – alles lokal."),
             800, b, hasReview ? L.T("Speichern") : waitingReview ? L.T("Prüfen") : L.T("Starten"),
-            RunEstWorkflow, () => _estReviewAnchor!);
+            RunEstWorkflow);
     }
 
     private static string EstFolderLabel(string id, string objectName)
