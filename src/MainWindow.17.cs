@@ -59,6 +59,9 @@ public partial class MainWindow : Window
         body.Children.Add(Field("Farbe", ColorRow()));
         AddHeader(body, "Absatz");
         var seg = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 0 };
+        // The page is built anew each time it opens; TeAlign reads the buttons by index, so only
+        // this build's four may be in the list.
+        _teAlign.Clear();
         foreach (var (icon, a, tip) in new (string icon, TextAlign a, string tip)[] {
             ("al-l", TextAlign.Left, "Links"), ("al-c", TextAlign.Center, "Mitte"),
             ("al-r", TextAlign.Right, "Rechts"), ("al-j", TextAlign.Justify, "Blocksatz") })
