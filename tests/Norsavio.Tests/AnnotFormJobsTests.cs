@@ -291,4 +291,109 @@ public sealed class AnnotFormJobsTests : IDisposable
         Assert.All(lines, l => Assert.InRange((l.L + l.R) / 2, mid - 2, mid + 2));
         Close(mw);
     });
+
+    // Fills the field tool's dialog: kind and name, then OK.
+    static async Task NewField(MainWindow mw, string kind, string name)
+    {
+        var dlg = await Dialog(mw);
+        Find<ComboBox>(dlg).SelectedItem = kind;
+        Find<TextBox>(dlg).Text = name;
+        Press(dlg, "OK");
+        await Until(() => FormBuilder.FieldNames(Bytes(mw)).Contains(name));
+    }
+
+    [Fact]
+    public Task FieldTool_AddsFields_TheFormBarFillsThem_AndTheSavedFileHasTheValues() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("f.pdf", TestPdf.Text("Antrag")));
+        Call(mw, "SetMode", "Formular", true);
+        Assert.Equal("field", Get<string>(mw, "_tool"));
+
+        Drag(mw, (100, 720), (300, 700));
+        await NewField(mw, "Textfeld", "Name");
+        // A click gives a check box of the default size, hanging from the click point.
+        Click(mw, 100, 600);
+        await NewField(mw, "Kontrollkästchen", "Einverstanden");
+        Drag(mw, (100, 670), (300, 650));
+        await NewField(mw, "Textfeld", "Ort");
+        var boxes = FormBuilder.Widgets(Bytes(mw), 0).ToDictionary(w => w.Name, w => (w.Kind, w.Box));
+        Assert.Equal(("Tx", new Rect(100, 700, 300, 720)), (boxes["Name"].Kind, Round(boxes["Name"].Box)));
+        Assert.Equal(("Btn", new Rect(100, 586, 114, 600)), (boxes["Einverstanden"].Kind, Round(boxes["Einverstanden"].Box)));
+
+        // The form bar shows the fields; „Werte übernehmen“ writes what was entered.
+        Call(mw, "ToggleForm_Click", null, new RoutedEventArgs());
+        Assert.True(mw.FormPane.IsVisible);
+        var texts = mw.FormFields.Children.OfType<TextBox>().ToList();
+        Assert.Equal(2, texts.Count);
+        texts[0].Text = "Erika Muster";
+        texts[1].Text = "Köln";
+        mw.FormFields.Children.OfType<CheckBox>().Single().IsChecked = true;
+        Call(mw, "ApplyForm_Click", null, new RoutedEventArgs());
+        Assert.Equal("Formularwerte übernommen", mw.Status.Text);
+
+        var target = Path.Combine(_dir, "ausgefuellt.pdf");
+        Assert.True(await (Task<bool>)Call(mw, "SaveAsync", target)!);
+        var values = PdfOps.ReadForm(File.ReadAllBytes(target)).ToDictionary(f => f.Name, f => (f.Kind, f.Value));
+        Assert.Equal(("text", "Erika Muster"), values["Name"]);
+        Assert.Equal(("check", "1"), values["Einverstanden"]);
+        Assert.Equal(("text", "Köln"), values["Ort"]);
+        Close(mw);
+    });
+
+    static Rect Round(Rect r) => new(Math.Round(r.L), Math.Round(r.B), Math.Round(r.R), Math.Round(r.T));
+
+    [Fact]
+    public Task TabOrderByRows_ThenDeleteAField() => Ui(async () =>
+    {
+        var b = TestPdf.Text("Antrag");
+        b = FormBuilder.Add(b, new FieldSpec(FieldKind.Check, "Einverstanden", 0, new Rect(100, 586, 114, 600)));
+        b = FormBuilder.Add(b, new FieldSpec(FieldKind.Text, "Name", 0, new Rect(100, 700, 300, 720)));
+        b = FormBuilder.Add(b, new FieldSpec(FieldKind.Text, "Ort", 0, new Rect(100, 650, 300, 670)));
+        var mw = await Open(Pdf("o.pdf", b));
+
+        Call(mw, "TabOrder_Click", null, new RoutedEventArgs());
+        var dlg = await Dialog(mw);
+        Press(dlg, "Zeilenweise");
+        Press(dlg, "OK");
+        await Until(() => FormBuilder.Widgets(Bytes(mw), 0)[0].Name == "Name");
+        Assert.Equal(["Name", "Ort", "Einverstanden"], FormBuilder.Widgets(Bytes(mw), 0).Select(w => w.Name));
+
+        Call(mw, "DeleteField_Click", null, new RoutedEventArgs());
+        dlg = await Dialog(mw);
+        Find<ComboBox>(dlg).SelectedItem = "Ort";
+        Press(dlg, "OK");
+        await Until(() => !FormBuilder.FieldNames(Bytes(mw)).Contains("Ort"));
+        Assert.Equal(["Name", "Einverstanden"], FormBuilder.Widgets(Bytes(mw), 0).Select(w => w.Name));
+        Assert.Equal(["Einverstanden", "Name"], FormBuilder.FieldNames(Bytes(mw)).Order());
+        Close(mw);
+    });
+
+    [Fact]
+    public Task FormDetect_TheKeptAndRenamedSuggestionsBecomeFields() => Ui(async () =>
+    {
+        var pdf = TestPdf.Build(1, (g, _) =>
+        {
+            var f = new PdfSharp.Drawing.XFont("Arial", 12);
+            g.DrawString("Name:", f, PdfSharp.Drawing.XBrushes.Black, 72, 100);
+            g.DrawLine(PdfSharp.Drawing.XPens.Black, 120, 102, 320, 102);
+            g.DrawRectangle(PdfSharp.Drawing.XPens.Black, 72, 290, 10, 10);
+            g.DrawString("Einverstanden", f, PdfSharp.Drawing.XBrushes.Black, 88, 300);
+            g.DrawString("Ort: ____________", f, PdfSharp.Drawing.XBrushes.Black, 72, 400);
+        });
+        var mw = await Open(Pdf("d.pdf", pdf));
+
+        var run = (Task)Call(mw, "DetectForm", false, -1, -1)!;
+        var dlg = await Dialog(mw);
+        var rows = dlg.GetLogicalDescendants().OfType<DockPanel>().Where(r => r.Children.OfType<TextBox>().Any()).ToList();
+        TextBox Named(string n) => rows.Select(r => r.Children.OfType<TextBox>().Single()).Single(t => t.Text == n);
+        ((DockPanel)Named("Ort").Parent!).Children.OfType<CheckBox>().Single().IsChecked = false;
+        Named("Name").Text = "Vorname";
+        Press(dlg, "2 Felder übernehmen");
+        await run;
+
+        var made = FormBuilder.Widgets(Bytes(mw), 0).ToDictionary(w => w.Name, w => w.Kind);
+        Assert.Equal(new Dictionary<string, string> { ["Vorname"] = "Tx", ["Einverstanden"] = "Btn" }, made);
+        Assert.True(mw.FormPane.IsVisible);
+        Close(mw);
+    });
 }
