@@ -482,9 +482,8 @@ public static bool MacLayout
         // (Seitenanzeige, Zoom-Anzeige …).
         MainMenu.IsVisible = false;
 
-        Opened += async (_, _) =>
-        {
-        };
+        // The environment test hooks run once after startup.
+        Opened += (_, _) => ApplyTestEnvironment();
     }
 
     private void SyncTools()
