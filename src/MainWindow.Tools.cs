@@ -215,18 +215,8 @@ public partial class MainWindow
     private void WinOpenExportPage()
     {
         _exportFmt = "PNG"; _exportDpi = "150 dpi";
-        WinOpenPage("Exportieren", "Konvertieren", "export", body =>
-        {
-            AddHeader(body, "Exportieren");
-            var fmt = Segmented([("PNG", "PNG"), ("JPG", "JPG")], () => _exportFmt,
-                x => _exportFmt = x);
-            body.Children.Add(Field("Format", fmt));
-            var dpi = Segmented([("72 dpi", "72 dpi"), ("150 dpi", "150 dpi"), ("300 dpi", "300 dpi")],
-                () => _exportDpi, x => _exportDpi = x);
-            body.Children.Add(Field("Auflösung", dpi));
-            body.Children.Add(ToolItem("picture", "Seiten als Bilder speichern …", "#ea580c",
-                () => _ = WinExportImages()));
-        });
+        // The page is the fuller export builder: Word, images, web page and PDF/A.
+        WinOpenPage("Exportieren", "Konvertieren", "export", BuildExportTool);
     }
 
     private async Task WinExportImages()
@@ -319,7 +309,7 @@ public partial class MainWindow
         var d = new Dictionary<string, System.Action>
         {
             ["text"] = tool("Text bearbeiten").Run,
-            ["sign"] = tool("").Run,
+            ["sign"] = tool("Unterschreiben").Run,
             ["form"] = () => WinShowSide("fields"),
             ["pages"] = tool("Seiten organisieren").Run,
             ["merge"] = tool("Zusammenführen").Run,
