@@ -212,7 +212,8 @@ public static class FormBuilder
                 break;
             case FieldKind.Signature:
                 w_.Elements["/FT"] = new PdfName("/Sig");
-                // Nor a background colour, from which viewers would paint one over it.
+                // No background colour: viewers that redraw the field would paint it over a
+                // signature placed into it.
                 mk.Elements.Remove("/BG");
                 var sap = new PdfDictionary(doc);
                 // Frame and line only, no fill: a signature placed into the field lies in the page
