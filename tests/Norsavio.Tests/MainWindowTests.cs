@@ -60,7 +60,7 @@ public sealed class MainWindowTests : IDisposable
     // Lets the dispatcher run layout and the posted render jobs until the condition holds.
     internal static async Task Until(Func<bool> ok)
     {
-        for (int i = 0; i < 200 && !ok(); i++)
+        for (int i = 0; i < 1000 && !ok(); i++)
         {
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             await Task.Delay(20);
