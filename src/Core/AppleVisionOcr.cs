@@ -42,22 +42,11 @@ public static class AppleVisionOcr
         foreach (var a in new[] { "--languages", Tags(lang), Path.GetFullPath(pngPath) }) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)
             ?? throw new InvalidOperationException(L.T("Die Apple-Vision-Texterkennung ist nicht verfügbar (Hilfsprogramm norsavio-vision fehlt)."));
-        var outTask = p.StandardOutput.ReadToEndAsync();
-        var errTask = p.StandardError.ReadToEndAsync();
-        var sw = Stopwatch.StartNew();
-        while (!p.WaitForExit(200))
-        {
-            if (ct.IsCancellationRequested || sw.ElapsedMilliseconds > TimeoutMs)
-            {
-                try { p.Kill(entireProcessTree: true); } catch { }
-                ct.ThrowIfCancellationRequested();
-                throw new TimeoutException(L.T("Die Apple-Vision-Texterkennung hat zu lange gedauert."));
-            }
-        }
+        var (stdout, stderr) = WindowsOcr.WaitForHelper(p, TimeoutMs, L.T("Die Apple-Vision-Texterkennung hat zu lange gedauert."), ct);
         if (p.ExitCode != 0)
-            throw new InvalidOperationException("Texterkennung fehlgeschlagen: " + errTask.Result.Trim());
+            throw new InvalidOperationException("Texterkennung fehlgeschlagen: " + stderr.Trim());
         var words = new List<PdfTools.OcrWord>();
-        foreach (var line in outTask.Result.Split('\n'))
+        foreach (var line in stdout.Split('\n'))
         {
             var f = line.TrimEnd('\r').Split('\t', 6);
             if (f.Length < 6 || string.IsNullOrWhiteSpace(f[5])) continue;

@@ -13,6 +13,25 @@ public static class WindowsOcr
 {
     const int TimeoutMs = 120_000;
 
+    /// <summary>Waits for an OCR helper process in 200 ms steps and returns what it wrote; on
+    /// cancellation or after <paramref name="timeoutMs"/> it is killed.</summary>
+    internal static (string Out, string Err) WaitForHelper(Process p, int timeoutMs, string timeoutText, CancellationToken ct)
+    {
+        var outTask = p.StandardOutput.ReadToEndAsync();
+        var errTask = p.StandardError.ReadToEndAsync();
+        var sw = Stopwatch.StartNew();
+        while (!p.WaitForExit(200))
+        {
+            if (ct.IsCancellationRequested || sw.ElapsedMilliseconds > timeoutMs)
+            {
+                try { p.Kill(entireProcessTree: true); } catch { }
+                ct.ThrowIfCancellationRequested();
+                throw new TimeoutException(timeoutText);
+            }
+        }
+        return (outTask.Result, errTask.Result);
+    }
+
     const string Script = """
         $ErrorActionPreference = 'Stop'
         [Console]::OutputEncoding = [Text.Encoding]::UTF8
@@ -69,22 +88,11 @@ public static class WindowsOcr
         if (p == null) throw new InvalidOperationException(L.T("Windows PowerShell konnte nicht gestartet werden."));
         using (p)
         {
-            var outTask = p.StandardOutput.ReadToEndAsync();
-            var errTask = p.StandardError.ReadToEndAsync();
-            var sw = Stopwatch.StartNew();
-            while (!p.WaitForExit(200))
-            {
-                if (ct.IsCancellationRequested || sw.ElapsedMilliseconds > TimeoutMs)
-                {
-                    try { p.Kill(entireProcessTree: true); } catch { }
-                    ct.ThrowIfCancellationRequested();
-                    throw new TimeoutException(L.T("Die Windows-Texterkennung hat zu lange gedauert."));
-                }
-            }
+            var (stdout, stderr) = WaitForHelper(p, TimeoutMs, L.T("Die Windows-Texterkennung hat zu lange gedauert."), ct);
             if (p.ExitCode != 0)
-                throw new InvalidOperationException(L.T("Die Windows-Texterkennung ist fehlgeschlagen.") + " " + errTask.Result.Trim());
+                throw new InvalidOperationException(L.T("Die Windows-Texterkennung ist fehlgeschlagen.") + " " + stderr.Trim());
             var words = new List<PdfTools.OcrWord>();
-            foreach (var line in outTask.Result.Split('\n'))
+            foreach (var line in stdout.Split('\n'))
             {
                 var f = line.TrimEnd('\r').Split('\t', 5);
                 if (f.Length < 5 || string.IsNullOrWhiteSpace(f[4])) continue;
