@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         // with the hit list.
         if (_searchList is null || _searchList.SelectedIndex < 0 || _searchList.SelectedIndex >= _searchHits.Count) return;
         var hit = _searchHits[_searchList.SelectedIndex];
-        if (_searchPopup is not null) _searchPopup.IsOpen = false;
-        // Rows with KeepText leave the term in the box; the others clear it before running so the
-        // popup does not reopen from stale text.
+        // Rows with KeepText leave the term in the box; the others clear it before the popup
+        // closes, so the focus coming back to the box does not rebuild the list from stale text.
         if (!hit.KeepText) { _searchSuppress = true; SearchBox.Text = ""; _searchSuppress = false; }
+        if (_searchPopup is not null) _searchPopup.IsOpen = false;
         hit.Run();
     }
     private void WinDocSearch(string term, bool back = false)

@@ -140,6 +140,42 @@ public sealed class MainWindowTests : IDisposable
         Close(mw);
     });
 
+    static string Title(object row) => (string)row.GetType().GetProperty("Title")!.GetValue(row)!;
+
+    [Fact]
+    public Task ToolSearch_ClickOnARowOpensTheToolAndTheSearchGoesOn() => Ui(async () =>
+    {
+        var mw = await Open(Pdf("t.pdf", TestPdf.Text("Eins")));
+        var list = Get<ListBox>(mw, "_searchList");
+        var popup = Get<Avalonia.Controls.Primitives.Popup>(mw, "_searchPopup");
+        mw.SearchBox.Focus();
+        mw.KeyTextInput("Wasserz");
+        await Until(() => popup.IsOpen && list.ContainerFromIndex(0) is { IsArrangeValid: true });
+
+        // The row is clicked with the pointer in the popup's own top level.
+        var hits = Get<IList>(mw, "_searchHits");
+        int row = Enumerable.Range(0, hits.Count).First(i => Title(hits[i]!).StartsWith("Wasserzeichen"));
+        var root = TopLevel.GetTopLevel(list)!;
+        var item = list.ContainerFromIndex(row)!;
+        var p = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
+        root.MouseMove(p);
+        root.MouseDown(p, Avalonia.Input.MouseButton.Left);
+        root.MouseUp(p, Avalonia.Input.MouseButton.Left);
+
+        await Until(() => mw.OwnedWindows.Count > 0);
+        Assert.Equal("Wasserzeichen", mw.OwnedWindows[^1].Title);
+        Assert.False(popup.IsOpen);
+        Assert.Equal("", mw.SearchBox.Text);
+        mw.OwnedWindows[^1].Close();
+
+        // A new term afterwards shows fresh rows.
+        mw.SearchBox.Focus();
+        mw.KeyTextInput("rechts dreh");
+        await Until(() => popup.IsOpen);
+        Assert.Contains(hits.Cast<object>(), h => Title(h).Contains("rechts", StringComparison.OrdinalIgnoreCase));
+        Close(mw);
+    });
+
     [Fact]
     public Task UndoRedo_OfAPageRotation() => Ui(async () =>
     {
