@@ -34,6 +34,7 @@ public static class BatchWindow
         var fmt = new ComboBox { ItemsSource = new[] { "png", "jpg" }, SelectedIndex = 0 };
         var pw = new TextBox { PasswordChar = '•', Watermark = "optional, für geschützte PDFs" };
         var opts = Ui.Grid2();
+        var pat = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { em, iban, tel } };
 
         void Rebuild()
         {
@@ -50,8 +51,7 @@ public static class BatchWindow
                 case BatchOp.Watermark: Ui.Row(opts, "Text", wm); break;
                 case BatchOp.Redact:
                     Ui.Row(opts, "Suchbegriffe", terms);
-                    Ui.Row(opts, "Muster", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12,
-                        Children = { em, iban, tel } }); break;
+                    Ui.Row(opts, "Muster", pat); break;
                 case BatchOp.ToImages: Ui.Row(opts, "Format", fmt); break;
             }
             // Every action except Office to PDF gets the password row, since only PDF inputs can

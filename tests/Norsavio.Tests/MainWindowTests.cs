@@ -177,6 +177,24 @@ public sealed class MainWindowTests : IDisposable
     });
 
     [Fact]
+    public Task Batch_ChoosingRedactAgainAfterAnotherActionShowsItsPatterns() => Ui(async () =>
+    {
+        var mw = new MainWindow();
+        mw.Show();
+        Call(mw, "Batch_Click", null, new Avalonia.Interactivity.RoutedEventArgs());
+        await Until(() => mw.OwnedWindows.Count > 0);
+        var win = mw.OwnedWindows[^1];
+        var op = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(win).OfType<ComboBox>().First();
+        int redact = Array.IndexOf(Enum.GetValues<BatchOp>(), BatchOp.Redact);
+        op.SelectedIndex = redact;
+        op.SelectedIndex = 0;
+        op.SelectedIndex = redact;
+        Assert.Contains(Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(win).OfType<CheckBox>(), c => c.IsVisible && (string?)c.Content == "IBAN");
+        win.Close();
+        Close(mw);
+    });
+
+    [Fact]
     public Task UndoRedo_OfAPageRotation() => Ui(async () =>
     {
         var mw = await Open(Pdf("u.pdf", TestPdf.Text("Eins")));
