@@ -48,7 +48,8 @@ public static class EstFolders
         // folder even when false is returned.
         folder = All[0];
         if (string.IsNullOrEmpty(id)) return false;
-        return _byId.TryGetValue(id, out folder!);
+        if (_byId.TryGetValue(id, out var found)) folder = found;
+        return found != null;
     }
 
     /// <summary>
