@@ -195,6 +195,13 @@ public class ToolsTests : IDisposable
         EstPipeline.Prepare(naechste, new EstPipelineOptions { Learned = new EstLearnedStore(_dir) });
         Assert.False(naechste[0].NeedsReview);
         Assert.Equal("aussergewoehnliche-belastungen", naechste[0].Classification.FolderId);
+
+        // Short keywords count only as whole words: "euer", "weg" and "kur" inside everyday words
+        // give no category, and a letterhead ending in "e.K." names the sender.
+        var alltag = new List<EstPipelineItem> { new() { Name = "brief.pdf", SourcePath = "brief", Text = "Kurze Mitteilung wegen der Steuer" } };
+        EstPipeline.Prepare(alltag, opts);
+        Assert.Equal(EstFolders.Other, alltag[0].Classification.FolderId);
+        Assert.Equal("Apotheke am Dom e.K.", EstSortRules.ExtractSenderInternal("Apotheke am Dom e.K.\nQuittung"));
     }
 
     // ---------- Infoblatt ----------

@@ -106,8 +106,8 @@ internal static class EstSortRules
         {
             foreach (string kw in keywords)
             {
-                // This is a plain substring test with no word boundaries, so short keywords such
-                // as "weg" or "kur" also match inside longer words.
+                // Longer keywords match as plain substrings; short keywords such as "weg" or
+                // "kur" only match as whole words.
                 if (ContainsKeyword(normText, kw))
                 {
                     if (!hits.ContainsKey(cat))
@@ -233,6 +233,8 @@ internal static class EstSortRules
         // form compare equal.
         string normKw = NormalizeForKeywords(keyword);
         if (normKw.Length == 0) return false;
+        if (normKw.Length <= 4)
+            return Regex.IsMatch(normText, @"(?<!\p{L})" + Regex.Escape(normKw) + @"(?!\p{L})", RegexOptions.CultureInvariant);
         return normText.Contains(normKw, StringComparison.Ordinal);
     }
 
@@ -262,7 +264,7 @@ internal static class EstSortRules
     }
 
     private static readonly Regex _legalForm = new(
-        @"\b(GmbH|AG|KG|OHG|UG|GbR|e\.\s?K\.|SE|Ltd|Inc|e\.\s?V\.|Co\.\s?KG|PartG)\b",
+        @"\b(GmbH|AG|KG|OHG|UG|GbR|e\.\s?K\.|SE|Ltd|Inc|e\.\s?V\.|Co\.\s?KG|PartG)(?!\w)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly string[] _ownFirmStrings =
