@@ -47,13 +47,13 @@ public static class Export
                             && ln.R - ln.L < pw * 0.6;
             // A new paragraph starts on a vertical gap above 0.9 line heights, a font size change
             // above 0.8 pt, a change in centering, or a left shift above 12 pt. A line that moves
-            // back left to the paragraph's first-line indent (within 3 pt) stays in the paragraph,
-            // so a hanging first line does not split it.
+            // left from a previous line at the paragraph's first-line indent (within 3 pt) stays in
+            // the paragraph, so an indented first line does not split it.
             bool newPara = prev == null
                            || prev.B - ln.T > lh * 0.9          // Abstand
                            || Math.Abs(ln.Size - prev.Size) > 0.8
                            || Math.Abs(ln.L - prev.L) > 12 && !(
-                                ln.L < prev.L && buf.Length > 0 && Math.Abs(ln.L - indent) < 3)
+                                ln.L < prev.L && buf.Length > 0 && Math.Abs(prev.L - indent) < 3)
                            || isCenter != center;
             if (newPara)
             {

@@ -159,6 +159,18 @@ public sealed class PageJobsTests : IDisposable
         var paras = body.Elements<W.Paragraph>().Select(p => p.InnerText).Where(t => t.Length > 0).ToList();
         Assert.Equal(["Erste Seite mit Text", "Zweite Seite"], paras);
         Assert.Single(body.Descendants<W.Break>(), br => br.Type?.Value == W.BreakValues.Page);
+
+        // A paragraph whose first line is indented stays one paragraph.
+        var indented = Path.Combine(_dir, "b.docx");
+        Export.ToDocx(TestPdf.Build(1, (g, _) =>
+        {
+            var font = new XFont("Arial", TestPdf.Size);
+            g.DrawString("Eingerückt beginnt", font, XBrushes.Black, TestPdf.X + 24, TestPdf.H - TestPdf.Baseline);
+            g.DrawString("der Absatz hier", font, XBrushes.Black, TestPdf.X, TestPdf.H - TestPdf.Baseline + TestPdf.LineGap);
+        }), indented);
+        using var doc2 = WordprocessingDocument.Open(indented, false);
+        Assert.Equal(["Eingerückt beginnt der Absatz hier"],
+            doc2.MainDocumentPart!.Document!.Body!.Elements<W.Paragraph>().Select(p => p.InnerText).Where(t => t.Length > 0));
     }
 
     [Fact]
