@@ -246,7 +246,7 @@ public static class FormBuilder
                 w_.Elements["/AP"] = ap;
                 mk.Elements["/CA"] = new PdfString(radio ? "l" : "4");
                 // Either "1" or the export value itself selects the button by default.
-                bool chosen = s.Default == "1" || s.Default == s.Export;
+                bool chosen = s.Default == "1" || (s.Default.Length > 0 && s.Default == s.Export);
                 w_.Elements["/AS"] = new PdfName(chosen ? "/" + onName : "/Off");
                 w_.Elements["/DA"] = new PdfString("/ZaDb 0 Tf 0 g");
                 if (!radio)
