@@ -507,6 +507,7 @@ public static partial class Import
             // nur Höhe messen
             double mh = 0;
             if (toks.Count > 0) L.Flow(toks, x + indent, width - indent, align, false, ref mh);
+            else if (images.Count == 0) mh = st.size * 1.2;
             // The measured height must match what is drawn below: images are only ever scaled down
             // to the available width, never up.
             return before + mh + after + images.Sum(im => Math.Min(im.cy, im.cy * width / im.cx));
