@@ -98,7 +98,7 @@ public sealed class InvoiceSplitResult
     }
     // The run is aborted only if every page that needed recognition failed. Partial failures are
     // shown per page instead.
-    if (recognizedAttempts > 0 && failures == recognizedAttempts)
+    if (ocr && recognizedAttempts > 0 && failures == recognizedAttempts)
       throw new InvalidOperationException(L.T("Die lokale Texterkennung konnte nicht geladen werden. Unter Windows und macOS ist sie eingebaut; unter Linux wird Tesseract benötigt."));
     result.Suggest();
     return result;

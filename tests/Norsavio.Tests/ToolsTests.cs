@@ -262,6 +262,10 @@ public class ToolsTests : IDisposable
         r.Cuts.Remove(4);
         r.Rebuild();
         Assert.Equal([2, 3], r.ExtractGroups().Select(PdfOps.PageCount));
+
+        // With text recognition switched off, a scanned page is only marked; the analysis still returns.
+        var scan = InvoiceSplitResult.Analyze(TestPdf.Image(), "scan.pdf", ocr: false);
+        Assert.True(Assert.Single(scan.Pages).OcrFailed);
     }
 
     // ---------- Web print ----------
