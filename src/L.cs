@@ -766,6 +766,7 @@ Signatur ungültig – Update verworfen.	Invalid signature – update discarded.
 Unzulässiger Pfad im Paket.	Invalid path in package.
 Paket enthält keine Norsavio.app.	Package does not contain Norsavio.app.
 Paket enthält kein Norsavio.exe.	Package does not contain Norsavio.exe.
+Paket enthält kein Norsavio.	Package does not contain Norsavio.
 Keine Norsavio-Installation gefunden.	No Norsavio installation found.
 Paket wurde verändert – Update abgebrochen.	Package was modified – update canceled.
 ~Das Update konnte nicht installiert werden. Der bisherige Stand bleibt erhalten.	The update could not be installed. The previous version is kept.

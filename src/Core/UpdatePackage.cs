@@ -129,14 +129,15 @@ public static class UpdatePackage
         var doc = json;
         try
         {
-            using var d = JsonDocument.Parse(json);
+            var docOptions = new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
+            using var d = JsonDocument.Parse(json, docOptions);
             // Only a non-string "notes" is rewritten; a string, a missing property or input that
             // is not valid JSON leaves the text unchanged.
             if (d.RootElement.TryGetProperty("notes", out var n) && n.ValueKind != JsonValueKind.String)
             {
                 // JsonDocument is read-only, so the text field is rebuilt through
                 // JsonNode and the whole object re-encoded.
-                if (System.Text.Json.Nodes.JsonNode.Parse(json) is System.Text.Json.Nodes.JsonObject root)
+                if (System.Text.Json.Nodes.JsonNode.Parse(json, null, docOptions) is System.Text.Json.Nodes.JsonObject root)
                 {
                     root["notes"] = TextAus(n);
                     // Re-encoding drops comments and trailing commas; the strict decode below
@@ -203,6 +204,11 @@ public static class UpdatePackage
         {
             if (z.GetEntry("Norsavio.app/Contents/MacOS/Norsavio") == null)
                 throw new InvalidDataException("Paket enthält keine Norsavio.app.");
+        }
+        else if (IsLinuxArch(p.Arch))
+        {
+            if (z.GetEntry("Norsavio") == null)
+                throw new InvalidDataException("Paket enthält kein Norsavio.");
         }
         else if (z.GetEntry("Norsavio.exe") == null)
             throw new InvalidDataException("Paket enthält kein Norsavio.exe.");

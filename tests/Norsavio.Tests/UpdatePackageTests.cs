@@ -27,6 +27,12 @@ public class UpdatePackageTests
         Assert.Null(UpdatePackage.Select(m, "linux-x64", new Version(2, 0, 0)));
         Assert.Null(UpdatePackage.Select(m, "mac-arm64", new Version(1, 0)));
         Assert.Equal("3.0", UpdatePackage.VersionFor(m, UpdatePackage.Select(m, "x64", new Version(2, 5))!));
+        // Comments and a trailing comma are allowed beside a notes object.
+        var mit = UpdatePackage.ParseManifest("""
+            { "version": "2.0.0", // Frühjahr
+              "notes": { "de": "Neu" }, "packages": [], }
+            """);
+        Assert.Equal("de: Neu", mit.Notes);
     }
 
     [Fact]
@@ -44,6 +50,11 @@ public class UpdatePackageTests
         // The signature is bound to the platform: the same signature for another arch is refused.
         var moved = p with { Arch = "arm64" };
         Assert.Throws<InvalidDataException>(() => UpdatePackage.Check(m, moved, zip, new Version(1, 0), pub));
+        // A Linux package holds the program without the .exe ending.
+        var linuxZip = Zip("Norsavio");
+        var lsha = UpdatePackage.Sha256(linuxZip);
+        var lp = new UpdatePackage.Package("linux-x64", "l.zip", linuxZip.Length, lsha, UpdatePackage.Sign(priv, "2.0.0", "linux-x64", lsha));
+        UpdatePackage.Check(m, lp, linuxZip, new Version(1, 0), pub);
         // Damaged download and an install below the minimum version are refused before the signature.
         Assert.Contains("Prüfsumme", Assert.Throws<InvalidDataException>(() => UpdatePackage.Check(m, p with { Sha256 = "00" }, zip, new Version(1, 0), pub)).Message);
         Assert.Contains("mindestens", Assert.Throws<InvalidDataException>(() => UpdatePackage.Check(m, p, zip, new Version(0, 5), pub)).Message);
