@@ -77,10 +77,12 @@ public partial class MainWindow : Window
         _telvimexNameBox = new Avalonia.Controls.TextBox { Classes = { "pfinput" }, Text = _telvimexName ?? "",
             PlaceholderText = L.T("Name") };
         Avalonia.Controls.Grid.SetColumn(_telvimexNameBox, 1);
+        _telvimexNameBox.TextChanged += (_, __) => TelvimexRecompute();
         persRow.Children.Add(_telvimexNameBox);
         _telvimexJahrBox = new Avalonia.Controls.TextBox { Classes = { "pfinput" }, Text = _telvimexJahr ?? "",
             PlaceholderText = L.T("Jahr") };
         Avalonia.Controls.Grid.SetColumn(_telvimexJahrBox, 2);
+        _telvimexJahrBox.TextChanged += (_, __) => TelvimexRecompute();
         persRow.Children.Add(_telvimexJahrBox);
         page.Children.Add(persRow);
 
@@ -297,7 +299,9 @@ public partial class MainWindow : Window
 
     private async Task TelvimexLaden(string pfad)
     {
-        var bytes = await File.ReadAllBytesAsync(pfad);
+        byte[] bytes;
+        try { bytes = await File.ReadAllBytesAsync(pfad); }
+        catch (Exception e) { TelvimexStatus(string.Format(L.T("Datei konnte nicht gelesen werden: {0}"), e.Message), fehler: true); return; }
         await TelvimexLadenBytes(bytes, Path.GetFileName(pfad));
     }
 
