@@ -270,9 +270,9 @@ public partial class MainWindow : Window
         }
         else if (e.KeyModifiers.HasFlag(KeyModifiers.Meta) && e.Key is Key.L or Key.N or Key.R or Key.T) return;
         // Dateioperationen (⌘O/S/F/W…) kommen auf dem Mac aus dem (einmaligen) Systemmenü — hier nicht, sonst ginge das Popup doppelt auf
-        if (OperatingSystem.IsMacOS() && e.KeyModifiers.HasFlag(KeyModifiers.Meta) && e.Key is
+        if (OperatingSystem.IsMacOS() && MacLayout && e.KeyModifiers.HasFlag(KeyModifiers.Meta) && e.Key is
             Key.D0 or Key.D2 or Key.F or Key.G or Key.M or Key.O or Key.P or Key.S or Key.W or Key.Y or Key.OemPlus or Key.OemMinus) return;
-        if (OperatingSystem.IsMacOS() && e.KeyModifiers.HasFlag(KeyModifiers.Meta) && e.Key == Key.Z &&
+        if (OperatingSystem.IsMacOS() && MacLayout && e.KeyModifiers.HasFlag(KeyModifiers.Meta) && e.Key == Key.Z &&
             !e.KeyModifiers.HasFlag(KeyModifiers.Shift)) return; // ⌘Z ohne Umschalt kommt ebenfalls aus dem Systemmenü
         // These shortcuts only run where no native menu delivers them; on the Mac with the native
         // menu the keys were already returned above, so each action opens only once.
