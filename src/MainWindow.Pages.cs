@@ -118,7 +118,8 @@ public partial class MainWindow
         // Deleting every page is refused; at least one page must remain.
         if (sel.Count >= _pages.Count) { await Dialogs.Message(this, "Nicht möglich", "Es muss mindestens eine Seite übrig bleiben."); return; }
         // The view moves to the page before the first deleted one, never below 0.
-        Commit(PdfOps.Delete(_bytes, sel), $"{sel.Count} Seite(n) gelöscht", Math.Max(0, sel[0] - 1));
+        try { Commit(PdfOps.Delete(_bytes, sel), $"{sel.Count} Seite(n) gelöscht", Math.Max(0, sel[0] - 1)); }
+        catch (Exception ex) { await Error(ex); }
     }
     private void InsBlank_Click(object? s, RoutedEventArgs e)
     {
