@@ -301,10 +301,14 @@ open ""$APP""");
             // Neuen Stand eintragen, Sicherung entfernen, Symbole erneuern.
             if (OperatingSystem.IsWindows())
             {
-                using var key = (userWide ? Microsoft.Win32.Registry.CurrentUser
-                    : Microsoft.Win32.Registry.LocalMachine).OpenSubKey(UninstKey, true);
-                // If the uninstall key is missing, the version is simply not recorded.
-                key?.SetValue("DisplayVersion", version);
+                try
+                {
+                    using var key = (userWide ? Microsoft.Win32.Registry.CurrentUser
+                        : Microsoft.Win32.Registry.LocalMachine).OpenSubKey(UninstKey, true);
+                    // If the uninstall key is missing, the version is simply not recorded.
+                    key?.SetValue("DisplayVersion", version);
+                }
+                catch (Exception e) { Log("Versionseintrag: " + e.Message); }
             }
             Norsavio.Core.UpdatePackage.CleanupBackup(installDir);
             if (OperatingSystem.IsWindows()) RefreshShellIcons(installDir, Log);
