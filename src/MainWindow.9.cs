@@ -198,7 +198,8 @@ public partial class MainWindow : Window {
         if (_bytes == null) { await Dialogs.Message(this, "Vergleichen", "Erst das ältere Dokument öffnen, dann hier die neuere Fassung wählen."); return; }
         var f = await PickFiles("Neuere Fassung zum Vergleich wählen", false, PdfType);
         if (f.Count == 0) return;
-        await CompareWith(f[0]);
+        try { await CompareWith(f[0]); }
+        catch (Exception ex) { await Error(ex); }
     }
 
     async Task CompareWith(string file) {
