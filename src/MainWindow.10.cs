@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) { await Error(ex); }
     }
-    async Task ScreenshotStage2(Func<string, string> Arg)
+    async Task ApplyScreenshotArgs(Func<string, string> Arg)
     {
         string? v;
         v = Arg("redact");
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
         DrawOverlay(pv);
         pv.Overlay.Cursor = b != null ? new Cursor(StandardCursorType.Ibeam) : Cursor.Default;
     }
-    void DrawOverlay3(PageView pv)
+    void DrawEditOverlay(PageView pv)
     {
         if (_tool != "edit") return;
         if (_selBlock is { } sel && sel.Page == pv.Index)

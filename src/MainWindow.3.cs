@@ -217,7 +217,7 @@ public static bool MacLayout
         }
 
         // Symbol mit Text: senkrecht darunter, sonst daneben.
-        private Control Content2(string icon, string? text, bool vertical, double size)
+        private Control IconContent(string icon, string? text, bool vertical, double size)
         {
             var p = new StackPanel
             {
@@ -242,7 +242,7 @@ public static bool MacLayout
         // nur noch die Verdrahtung zur Logik.
         private Button Btn(string icon, string? text, string tip, Action click, bool vertical = false, double size = 16)
         {
-            var b = new Button { Classes = { "nt" }, Content = Content2(icon, text, vertical, size) };
+            var b = new Button { Classes = { "nt" }, Content = IconContent(icon, text, vertical, size) };
             if (vertical) b.Classes.Add("big");
             ToolTip.SetTip(b, tip);
             b.Click += (_, _) => click();
@@ -251,7 +251,7 @@ public static bool MacLayout
 
         private ToggleButton ToolBtn(string icon, string? text, ToggleButton old, bool vertical = false, double size = 16)
         {
-            var b = new ToggleButton { Classes = { "nt" }, Content = Content2(icon, text, vertical, size) };
+            var b = new ToggleButton { Classes = { "nt" }, Content = IconContent(icon, text, vertical, size) };
             if (vertical) b.Classes.Add("big");
             ToolTip.SetTip(b, ToolTip.GetTip(old) ?? text);
             // The old tool button is checked first and its own handler runs, so the tool logic

@@ -95,8 +95,7 @@ public partial class MainWindow
         _invBitmaps = new Dictionary<int, Bitmap>();
         InitializeComponent();
         Viewer.ScrollChanged += (_, _) => RenderVisible();
-        InitStage2();
-        InitStage3();
+        InitDragDrop();
         Thumbs.SelectionChanged += (_, _) =>
         {
             // Ignored while a multi-selection is being made or while code changes the selection
@@ -130,7 +129,7 @@ public partial class MainWindow
             }
         }, RoutingStrategies.Tunnel);
         KeyDown += OnKey;
-        InitStatusBar035();
+        InitStatusBar();
         InitWindowPlacement();
         InitChrome();
         InitMkUi();

@@ -184,10 +184,10 @@ public partial class MainWindow : Window
         // The pages are rendered at Background priority after loading.
         await Task.Delay(1200);
         await HandleUiArg(ShotArg, this);
-        await ScreenshotStage2(ShotArg);
+        await ApplyScreenshotArgs(ShotArg);
         if (ShotArg("dialog") is { } d) await ScreenshotDialogs(d);
-        await Screenshot039(ShotArg);
-        await Screenshot038(ShotArg);
+        await ShowTextAnnotForScreenshot(ShotArg);
+        await SaveScreenshot(ShotArg);
         Application.Current?.Dispatcher.Post(() => Environment.Exit(0), DispatcherPriority.Background);
     }
 

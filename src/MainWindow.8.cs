@@ -80,12 +80,12 @@ public partial class MainWindow : Window
             if (_eng is null || _bytes is null) return;
             Point p = e.GetPosition(pv.Overlay);
             // Klicken auf eine Anmerkung (unabhängig vom Werkzeug): Eigenschaften öffnen / sie anfassen
-            if (AnnotPressed039(pv, p, e)) return;
+            if (AnnotPressed(pv, p, e)) return;
             if (_tool == "select")
             {
                 // A left press on empty space starts a text selection and captures the pointer, so
                 // the drag keeps arriving even outside the page.
-                if (e.GetCurrentPoint(pv.Overlay).Properties.IsLeftButtonPressed && HitAnnot039(pv, p, false) is null) { TextSelStart(pv, p); e.Pointer.Capture(pv.Overlay); e.Handled = true; return; }
+                if (e.GetCurrentPoint(pv.Overlay).Properties.IsLeftButtonPressed && HitAnnot(pv, p, false) is null) { TextSelStart(pv, p); e.Pointer.Capture(pv.Overlay); e.Handled = true; return; }
                 SelectPressed(pv, p, e); return;
             }
             if (_tool == "edit") { EditPressed(pv, p, e.ClickCount); return; }
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         pv.Overlay.PointerMoved += (_, e) =>
         {
             Point p = e.GetPosition(pv.Overlay);
-            AnnotHover039(pv, p);
+            AnnotHover(pv, p);
             if (_textDrag is not null) { TextSelMove(pv, p); return; }
             if (_tool == "select") { SelectMoved(pv, p); return; }
             if (_tool == "edit") { EditHover(pv, p); return; }

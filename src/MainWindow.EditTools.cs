@@ -9,8 +9,6 @@ public partial class MainWindow
 {
     async void Batch_Click(object? s, RoutedEventArgs e) => await BatchWindow.Show(this, null, false);
 
-    void InitStage3() { }
-
     // ---- Einstellungen ----
 
     async void Settings_Click(object? s, RoutedEventArgs e)

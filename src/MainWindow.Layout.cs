@@ -73,7 +73,7 @@ public partial class MainWindow
         finally { _zoomUiSync = false; }
     }
 
-    private void InitStatusBar035()
+    private void InitStatusBar()
     {
         ZoomSlider.PropertyChanged += (_, e) =>
         {

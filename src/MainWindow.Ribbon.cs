@@ -168,8 +168,6 @@ public partial class MainWindow
 
     // ---------------- Windows-Titelzeile ----------------
 
-    private Avalonia.Controls.Control BuildWin() => BuildWin056();
-
     /// <summary>Ist die Oberfläche gerade dunkel? (ThemeVariant, nicht Betriebssystem!)</summary>
     private static bool WinDark => Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
 
@@ -235,14 +233,14 @@ public partial class MainWindow
         Avalonia.Controls.ToolTip.SetTip(_themeBtn, L.T("Design") + ": " + L.T(label) + " – " + L.T("Klick schaltet weiter: System, Hell, Dunkel"));
     }
 
-    private Avalonia.Controls.Control BuildWin056()
+    private Avalonia.Controls.Control BuildWin()
     {
         // The title bar flags have to be set before building the rows that read them, and SetMode
         // runs only after the side panel and AI UI exist.
         InitWindowTheme();
         WinInitTitleBar();
         var menu = _winMenu = BuildWinMenu();
-        var titleStrip = BuildWinRow1(menu);
+        var titleStrip = BuildWinTitleStrip(menu);
         var tabs = BuildDocTabs();
         tabs.Classes.Add("win");
         _winTopStripeHost = new Avalonia.Controls.StackPanel { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
@@ -292,7 +290,7 @@ public partial class MainWindow
 
     /// <summary>Erste Titelzeile: Logo, Menü, Suche, Design-Schalter und – ohne
     /// Systemrahmen – die eigenen Fensterknöpfe.</summary>
-    private Avalonia.Controls.Control BuildWinRow1(Avalonia.Controls.Menu menu)
+    private Avalonia.Controls.Control BuildWinTitleStrip(Avalonia.Controls.Menu menu)
     {
         var bar = new Avalonia.Controls.DockPanel { Height = 40, LastChildFill = true };
         var left = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,

@@ -489,13 +489,13 @@ public partial class MainWindow : Window
 
     /// <summary>Screenshot-Modus: speichert die erste gerenderte Seite mit einer Titelzeile
     /// (Titel, Seitenzahl, Änderungsstand) unter dem Pfad aus --screenshot.</summary>
-    private async Task Screenshot038(Func<string, string> Arg)
+    private async Task SaveScreenshot(Func<string, string> Arg)
     {
         // The lowest rendered page index is used; with nothing rendered this falls back to page 0.
         var raster = _cur?.Rendered.Keys.OrderBy(x => x).FirstOrDefault() ?? 0;
         if (_pages.Count > raster)
         {
-            var file = System.IO.Path.GetFullPath(Arg1Value("--screenshot"));
+            var file = System.IO.Path.GetFullPath(Arg("--screenshot"));
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file) ?? ".");
             var pageImage = _pages[raster].Img;
             var w = Math.Max(1, (int)pageImage.Bounds.Width);
@@ -528,16 +528,15 @@ public partial class MainWindow : Window
                 only.Render(pageImage);
                 only.Save(file);
             }
-            Console.WriteLine($"Screenshot (Seite {raster + 1}): {Arg1Value("--screenshot")}");
+            Console.WriteLine($"Screenshot (Seite {raster + 1}): {Arg("--screenshot")}");
             return;
         }
-        string Arg1Value(string pre) => Arg(pre);
     }
 
     // ---------- Anmerkungen: Inhalt ermitteln & auswählen ----------
 
     /// <summary>Klickpunkt (PDF-Punkte, oben links) auf die oberste auswählbare Anmerkung abbilden</summary>
-    private AnnotInfo? HitAnnot039(PageView pv, Point p, bool textOnly)
+    private AnnotInfo? HitAnnot(PageView pv, Point p, bool textOnly)
     {
         if (_bytes == null || _eng == null) return null;
         var (px, py) = ToPdf(pv, p);
@@ -550,7 +549,7 @@ public partial class MainWindow : Window
             a.Rect.L - tol <= px && px <= a.Rect.R + tol && a.Rect.B - tol <= py && py <= a.Rect.T + tol);
     }
 
-    private void Select039(PageView pv, AnnotInfo a)
+    private void SelectAnnot(PageView pv, AnnotInfo a)
     {
         int? old = _selAnnot?.Item1;
         _selAnnot = (pv.Index, a);
@@ -562,26 +561,26 @@ public partial class MainWindow : Window
 
     /// <summary>Klick mit der Maus: Annotation auswählen / bei Doppelklick bearbeiten.
     /// Liegt der Klick außerhalb einer Annotation, erst dann den Textmarkierer starten.</summary>
-    private bool AnnotPressed039(PageView pv, Point p, PointerPressedEventArgs e)
+    private bool AnnotPressed(PageView pv, Point p, PointerPressedEventArgs e)
     {
         var pt = e.GetCurrentPoint(pv.Overlay).Properties;
         if (pt.IsRightButtonPressed)
         {
             // Rechtsklick: auch die oben liegende Notiz treffen
-            var hit = HitAnnot039(pv, p, false);
+            var hit = HitAnnot(pv, p, false);
             // A right-click on empty space opens the text copy menu and still consumes the event.
             if (hit == null) { OpenTextCopyMenu(pv); e.Handled = true; return true; }
-            Select039(pv, hit);
-            OpenAnnotMenu039(pv, hit);
+            SelectAnnot(pv, hit);
+            OpenAnnotMenu(pv, hit);
             e.Handled = true;
             return true;
         }
         // In the select tool, left clicks are left to other handling rather than selecting notes
         // here.
         if (_tool == "select" || !pt.IsLeftButtonPressed) return false;
-        var a = HitAnnot039(pv, p, true);
+        var a = HitAnnot(pv, p, true);
         if (a == null) return false;
-        Select039(pv, a);
+        SelectAnnot(pv, a);
         // Fire-and-forget: the edit dialog runs asynchronously while the press is reported as
         // handled at once.
         if (e.ClickCount >= 2) _ = EditAnnotText(pv.Index, a);

@@ -31,7 +31,7 @@ namespace Norsavio;
 public partial class MainWindow : Window
 {
     // v0.7.39: Bilder/Bildunterschriften/Callouts/Textbox mit dem Auswählen-Werkzeug bearbeiten
-    void OpenAnnotMenu039(PageView pv, AnnotInfo a)
+    void OpenAnnotMenu(PageView pv, AnnotInfo a)
     {
         // The menu is rebuilt on every call, so its items always act on the annotation that was
         // clicked.
@@ -63,11 +63,11 @@ public partial class MainWindow : Window
         cm.Open(pv.Overlay);
     }
 
-    void AnnotHover039(PageView pv, Point p)
+    void AnnotHover(PageView pv, Point p)
     {
         // v0.7.39: Maushinweis + Doppelklick-Hinweis auch für Bild-/Callout-/Textbox-Anmerkungen
         if (_dragging) return;
-        if (HitAnnot039(pv, p, true) != null)
+        if (HitAnnot(pv, p, true) != null)
         {
             // The tooltip is already set up for this page, so repeated pointer moves over
             // annotations skip re-opening it.
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         }
     }
 
-    async Task Screenshot039(Func<string, string> Arg)
+    async Task ShowTextAnnotForScreenshot(Func<string, string> Arg)
     {
         var arg = Arg("shot039");
         if (arg == null) return;
@@ -104,9 +104,9 @@ public partial class MainWindow : Window
         var pv = _pages[page];
         switch (p[0])
         {
-            case "menu": Select039(pv, textAnnot); OpenAnnotMenu039(pv, textAnnot); break;
-            case "tip": Select039(pv, textAnnot); ToolTip.SetTip(pv.Overlay, EditTip); ToolTip.SetIsOpen(pv.Overlay, true); Info("Text ausgewählt – Doppelklick zum Bearbeiten, Rechtsklick für Menü (Verschieben mit „Auswahl“)"); break;
-            case "dlg": Select039(pv, textAnnot); _shotTextDialog = true; EditAnnotText(page, textAnnot); break;
+            case "menu": SelectAnnot(pv, textAnnot); OpenAnnotMenu(pv, textAnnot); break;
+            case "tip": SelectAnnot(pv, textAnnot); ToolTip.SetTip(pv.Overlay, EditTip); ToolTip.SetIsOpen(pv.Overlay, true); Info("Text ausgewählt – Doppelklick zum Bearbeiten, Rechtsklick für Menü (Verschieben mit „Auswahl“)"); break;
+            case "dlg": SelectAnnot(pv, textAnnot); _shotTextDialog = true; EditAnnotText(page, textAnnot); break;
         }
         await Task.Delay(1200);
     }
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         Info($"{files.Count} PDF(s) aus {Path.GetFileName(folder)} geöffnet" + (files.Count == 50 ? " (höchstens 50)" : "") + ".");
     }
 
-    void InitStage2()
+    void InitDragDrop()
     {
         DragDrop.SetAllowDrop(this, true);
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
                 AddBox(pv, new Rect(c.X - 3.5, c.Y - 3.5, 7, 7), Brushes.White, sel, 1.5);
         }
         DrawTextSelection(pv);
-        DrawOverlay3(pv);
+        DrawEditOverlay(pv);
     }
 
     // Prüfmodus (NORSAVIO_PANEL): ein Beispiel des Anmerkungswerkzeugs markKind auf die Seite
