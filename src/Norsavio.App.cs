@@ -30,13 +30,13 @@ namespace Norsavio;
 
 public partial class MainWindow : Window
 {
-    // v0.7.39: Bilder/Bildunterschriften/Callouts/Textbox mit dem Auswählen-Werkzeug bearbeiten
+    // Bilder/Bildunterschriften/Callouts/Textbox mit dem Auswählen-Werkzeug bearbeiten
     void OpenAnnotMenu(PageView pv, AnnotInfo a)
     {
         // The menu is rebuilt on every call, so its items always act on the annotation that was
         // clicked.
         var cm = new ContextMenu();
-        // v0.7.40: Schriftgröße nur für echte Textanmerkungen (FreeText/Text), nicht für
+        // Schriftgröße nur für echte Textanmerkungen (FreeText/Text), nicht für
         // Bilder, Bildunterschriften oder Callouts, deren Rahmengröße sonst mitskaliert wurde
         if (a.Subtype == "FreeText" || a.Subtype == "Text")
         {
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
 
     void AnnotHover(PageView pv, Point p)
     {
-        // v0.7.39: Maushinweis + Doppelklick-Hinweis auch für Bild-/Callout-/Textbox-Anmerkungen
+        // Maushinweis + Doppelklick-Hinweis auch für Bild-/Callout-/Textbox-Anmerkungen
         if (_dragging) return;
         if (HitAnnot(pv, p, true) != null)
         {
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         await Task.Delay(1200);
     }
 
-    // Entwurfsrahmen: nach dem Ziehen die gestrichelte Umrandung wiederherstellen (v0.8.11)
+    // Entwurfsrahmen: nach dem Ziehen die gestrichelte Umrandung wiederherstellen
     void StartRahmenZuruecksetzen()
     {
         try
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 
 
 
-    // v0.8.0: „Ordner öffnen" aus der Startseite – max. 50 PDFs in Tabs (§3)
+    // „Ordner öffnen" aus der Startseite – max. 50 PDFs in Tabs
     async void StartFolder_Click(object? s, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var folder = await PickFolder("Ordner als Stapel öffnen");
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             if (e.DragEffects != DragDropEffects.None)
             {
                 Info("Loslassen zum Öffnen …");
-                // v0.8.11: Drop-Feedback am kombinierten Entwurfs-/Startrahmen, nicht am alten Overlay
+                // Drop-Feedback am kombinierten Entwurfs-/Startrahmen, nicht am alten Overlay
                 StartRahmen.StrokeDashArray = null;
                 StartRahmen.Stroke = new SolidColorBrush(Color.Parse("#3D6F9E"), 1);
                 StartRahmen.Fill = new SolidColorBrush(Color.Parse("#1A3D6F9E"), 1);
@@ -174,14 +174,14 @@ public partial class MainWindow : Window
         if (OperatingSystem.IsWindows()) PrintWatcher.EnsureRunning();
         HangTrace.Start();
 
-        // v0.5.1: Beim (Re)Start nach höchstens einer Sekunde einmal prüfen
+        // Beim (Re)Start nach höchstens einer Sekunde einmal prüfen
         var shotMode = Environment.GetCommandLineArgs().Any(a => a.StartsWith("--screenshot") || a == "--demo-ki-redact-screenshot");
         var feedArg = Environment.GetCommandLineArgs().Any(a => a.StartsWith("--updatefeed="));
         Dispatcher.UIThread.Post(async () =>
         {
             await Task.Delay(shotMode ? 300 : 800);
             if (!shotMode || feedArg) { await StartupUpdateCheck(); StartUpdateTimer(); }
-            // v0.7.21: Browser darf optional automatisch zum Norsavio-Viewer zurückkehren.
+            // Browser darf optional automatisch zum Norsavio-Viewer zurückkehren.
             if (!shotMode) { await Task.Delay(400); await DefaultApp.AskOnStart(this, false); }
         });
     }
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         if (_selAnnot is { } s && s.Page == pv.Index)
         {
             var rs = ToScreen(pv, s.Info.Rect).Inflate(3);
-            // v0.7.38: Auswahlrahmen beim Verschieben der Anmerkung mitführen
+            // Auswahlrahmen beim Verschieben der Anmerkung mitführen
             if (_dragging && _dragStart != null) rs = rs.Translate(new Vector(_dragNow.X - _dragStart.Value.X, _dragNow.Y - _dragStart.Value.Y));
             var sel = new SolidColorBrush(Color.FromRgb(0, 120, 215));
             AddBox(pv, rs, new SolidColorBrush(Color.FromArgb(30, 0, 120, 215)), sel, 1.5);

@@ -3,8 +3,8 @@ namespace Norsavio;
 /// <summary>Seiten-Ausrichtung.</summary>
 public enum PrintOrientation { Auto, Portrait, Landscape }
 
-/// <summary>Farbe/Schwarzweiß (LLD §A.3.5: color/grayscale).</summary>
+/// <summary>Farbe/Schwarzweiß.</summary>
 public enum PrintColor { Auto, Color, Gray }
 
-/// <summary>Skalierung (LLD §A.3.5: fit/actual/percentage).</summary>
+/// <summary>Skalierung: einpassen, Originalgröße oder Prozent.</summary>
 public enum PrintScale { Fit, Actual, Percent }
