@@ -92,14 +92,14 @@ public partial class MainWindow : Window
         }
     }
 
-    static void MBuildHlAll(Dictionary<int, List<Core.Rect>> d, ref HlAll s)
+    static void FlattenHighlights(Dictionary<int, List<Core.Rect>> d, ref HlAll s)
     {
         foreach (var (k, v) in d) foreach (var r in v) s.all.Add((k, r));
     }
 
     void CloseTabClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) { if (_cur != null) CloseTab(_cur); }
 
-    static string GetCatalogQM(DocState d)
+    static string PageCountAndOrientation(DocState d)
     {
         if (d.Bytes == null) return "-";
         try

@@ -93,7 +93,7 @@ public partial class MainWindow : Window {
         var src = _bytes;
         var found = await Busy("Suche Fundstellen …", _ => {
                     var all = new List<(int Page, Rect Box)>();
-                    void Add(Dictionary<int, List<Rect>> d) { var h = new HlAll { all = all }; MBuildHlAll(d, ref h); }
+                    void Add(Dictionary<int, List<Rect>> d) { var h = new HlAll { all = all }; FlattenHighlights(d, ref h); }
                     // A blank term is skipped, so the dialog can be used for the patterns alone.
                     if (!string.IsNullOrWhiteSpace(res["term"])) Add(PdfTools.FindAreas(src, res["term"]));
                     if (res["email"] == "1") Add(PdfTools.FindPattern(src, @"[\w.+-]+@[\w-]+(\.[\w-]+)+"));

@@ -567,7 +567,7 @@ public static bool MacLayout
     }
 
     // Symbolknopf ohne Text mit der Klasse qat.
-    private Button Qb(string icon, string tip, EventHandler<RoutedEventArgs> h)
+    private Button QuickAccessButton(string icon, string tip, EventHandler<RoutedEventArgs> h)
     {
         var b = Btn(icon, null, tip, () => Fire(h));
         b.Classes.Add("qat");

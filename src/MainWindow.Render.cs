@@ -152,21 +152,21 @@ public partial class MainWindow
                 if (pg == null) continue;
                 // After 60 s no further thumbnails are queued; the loop only runs out.
                 if (sw.ElapsedMilliseconds > 60_000) continue;
-                if (!ct.IsCancellationRequested) Qi(() => Wait(pg, false, devW));
+                if (!ct.IsCancellationRequested) RunThumbJob(() => RenderThumb(pg, false, devW));
             }
         });
     }
 
     // Ein Vorschau-Auftrag aus der Schleife von BuildThumbs: läuft gleich dort, auf dem
     // Hintergrund-Thread, einer nach dem anderen. Eine fehlgeschlagene Seite bleibt leer.
-    private void Qi(Action job)
+    private void RunThumbJob(Action job)
     {
         try { job(); } catch { }
     }
 
     // Vorschau einer Seite mit devW Gerätepixeln Breite rendern und im UI-Thread einsetzen.
     // Ohne again bleibt eine schon gesetzte Vorschau stehen.
-    private void Wait(PageView pv, bool again, int devW)
+    private void RenderThumb(PageView pv, bool again, int devW)
     {
         var eng = _eng;
         if (eng == null || pv.PtW <= 0) return;

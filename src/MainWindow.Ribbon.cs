@@ -18,14 +18,14 @@ public partial class MainWindow
         string K(string k) => mac ? "⌘" + k : "Strg+" + k;
         var bar = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,
             Spacing = 2, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-        bar.Children.Add(Qb("save", "Speichern (" + K("S") + ")", Save_Click));
-        bar.Children.Add(Qb("printer", "Drucken (" + K("P") + ")", Print_Click));
+        bar.Children.Add(QuickAccessButton("save", "Speichern (" + K("S") + ")", Save_Click));
+        bar.Children.Add(QuickAccessButton("printer", "Drucken (" + K("P") + ")", Print_Click));
         bar.Children.Add(new Avalonia.Controls.Border { Classes = { "qsep" } });
-        bar.Children.Add(Qb("undo-2", "Rückgängig (" + K("Z") + ")", Undo_Click));
-        bar.Children.Add(Qb("redo-2", mac ? "Wiederholen (⇧⌘Z)" : "Wiederholen (Strg+Y)", Redo_Click));
+        bar.Children.Add(QuickAccessButton("undo-2", "Rückgängig (" + K("Z") + ")", Undo_Click));
+        bar.Children.Add(QuickAccessButton("redo-2", mac ? "Wiederholen (⇧⌘Z)" : "Wiederholen (Strg+Y)", Redo_Click));
         bar.Children.Add(new Avalonia.Controls.Border { Classes = { "qsep" } });
-        bar.Children.Add(Qb("panel-left", "Seitenleiste ein/aus (" + K("M") + ")", ToggleThumbs_Click));
-        bar.Children.Add(Qb("maximize", mac ? "Vollbild (⌃⌘F)" : "Vollbild (F11)", FullScreen_Click));
+        bar.Children.Add(QuickAccessButton("panel-left", "Seitenleiste ein/aus (" + K("M") + ")", ToggleThumbs_Click));
+        bar.Children.Add(QuickAccessButton("maximize", mac ? "Vollbild (⌃⌘F)" : "Vollbild (F11)", FullScreen_Click));
         return bar;
     }
 

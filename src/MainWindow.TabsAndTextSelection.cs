@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                 var r = d == _cur ? _redo : d.Redo;
                 // For the open document a throwaway DocState holding only the live bytes is passed
                 // to ava, so it sees the current content.
-                zeilen.Add((d == _cur ? "*" : "") + d.Name + "|dirty=" + (d == _cur ? _dirty : d.Dirty) + "|undo=" + u.Count + "|redo=" + r.Count + "|" + GetCatalogQM(d == _cur ? new DocState { Bytes = b } : d));
+                zeilen.Add((d == _cur ? "*" : "") + d.Name + "|dirty=" + (d == _cur ? _dirty : d.Dirty) + "|undo=" + u.Count + "|redo=" + r.Count + "|" + PageCountAndOrientation(d == _cur ? new DocState { Bytes = b } : d));
             }
             // A line with no documents ends in "(leer)" so an empty tab list still shows up in the
             // log.
