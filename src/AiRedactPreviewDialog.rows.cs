@@ -125,7 +125,7 @@ public partial class AiRedactPreviewDialog : Window
         PreviewSubtitle.Text = L.T(fallback
             ? "Nur diese Abbildung wird gesendet · bei 0 Boxen wird nichts gesendet"
             : "Geschwärzt und ersetzt · bei 0 Boxen wird nichts gesendet");
-        ListTitle.Text = L.T(fallback ? "Erkannte Angaben" : "Erkannte Angaben");
+        ListTitle.Text = L.T("Erkannte Angaben");
         ManualButton.Content = L.T("▭  Bereich schwärzen");
         ManualHint.Text = L.T("Im Dokument aufziehen, um weitere Stellen zu schwärzen. Markierte Box anklicken oder in der Liste über × entfernen.");
         FooterNote.Text = L.T(fallback

@@ -223,7 +223,7 @@ public partial class MainWindow : Window
                 foreach(var h in _aiHistory)msgs.Add(h);
                 var fileMsg=new List<(string,string)>(msgs)
                 {
-                    (fileNameForModel==null?"user":"user",$"Dateiname: {fileNameForModel}"),
+                    ("user",$"Dateiname: {fileNameForModel}"),
                     ("assistant","Dateiname geprüft – Inhalt folgt"),
                     ("user",$"Lies den Inhalt durch und gib die angeforderte Kapitel- und Zusammenfassungsliste als JSON.\n{safeText}")
                 };

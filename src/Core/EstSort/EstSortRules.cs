@@ -256,11 +256,10 @@ internal static class EstSortRules
                 case 'ö': sb.Append("oe"); break;
                 case 'ü': sb.Append("ue"); break;
                 case 'ß': sb.Append("ss"); break;
-                case '§': sb.Append("§"); break;
                 default: sb.Append(c); break;
             }
         }
-        return sb.ToString().Replace("fue", "fue");
+        return sb.ToString();
     }
 
     private static readonly Regex _legalForm = new(
