@@ -69,16 +69,6 @@ public sealed class AnnotFormJobsTests : IDisposable
 
     static void Tool(MainWindow mw, string field) => Call(mw, "ActivateTool", Get<ToggleButton>(mw, field));
 
-    // The dialog the window opened last, once it is there.
-    static async Task<Window> Dialog(MainWindow mw)
-    {
-        await Until(() => mw.OwnedWindows.Count > 0);
-        return mw.OwnedWindows[^1];
-    }
-
-    static T Find<T>(Window w, Func<T, bool>? ok = null) where T : Control =>
-        w.GetLogicalDescendants().OfType<T>().First(c => ok?.Invoke(c) ?? true);
-
     // Clicks the dialog's button whose caption ends with the text ("OK", "3 Felder übernehmen").
     static void Press(Window w, string caption) =>
         Find<Button>(w, b => (b.Content as string)?.EndsWith(caption) == true).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

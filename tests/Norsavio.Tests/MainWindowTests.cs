@@ -3,6 +3,7 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Norsavio.Core;
@@ -72,6 +73,16 @@ public sealed class MainWindowTests : IDisposable
     internal static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any)!.GetValue(o)!;
     internal static void Set(object o, string field, object? v) => o.GetType().GetField(field, Any)!.SetValue(o, v);
     internal static object? Call(object o, string method, params object?[] args) => o.GetType().GetMethod(method, Any)!.Invoke(o, args);
+
+    // The dialog the window opened last, once it is there.
+    internal static async Task<Window> Dialog(MainWindow mw)
+    {
+        await Until(() => mw.OwnedWindows.Count > 0);
+        return mw.OwnedWindows[^1];
+    }
+
+    internal static T Find<T>(Window w, Func<T, bool>? ok = null) where T : Control =>
+        w.GetLogicalDescendants().OfType<T>().First(c => ok?.Invoke(c) ?? true);
     static IList Pages(MainWindow mw) => Get<IList>(mw, "_pages");
     static Image Img(MainWindow mw, int i) => Get<Image>(Pages(mw)[i]!, "Img");
     static double PtW(MainWindow mw, int i) => Get<double>(Pages(mw)[i]!, "PtW");
@@ -162,11 +173,11 @@ public sealed class MainWindowTests : IDisposable
         root.MouseDown(p, Avalonia.Input.MouseButton.Left);
         root.MouseUp(p, Avalonia.Input.MouseButton.Left);
 
-        await Until(() => mw.OwnedWindows.Count > 0);
-        Assert.Equal("Wasserzeichen", mw.OwnedWindows[^1].Title);
+        var dlg = await Dialog(mw);
+        Assert.Equal("Wasserzeichen", dlg.Title);
         Assert.False(popup.IsOpen);
         Assert.Equal("", mw.SearchBox.Text);
-        mw.OwnedWindows[^1].Close();
+        dlg.Close();
 
         // A new term afterwards shows fresh rows.
         mw.SearchBox.Focus();
@@ -182,14 +193,13 @@ public sealed class MainWindowTests : IDisposable
         var mw = new MainWindow();
         mw.Show();
         Call(mw, "Batch_Click", null, new Avalonia.Interactivity.RoutedEventArgs());
-        await Until(() => mw.OwnedWindows.Count > 0);
-        var win = mw.OwnedWindows[^1];
-        var op = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(win).OfType<ComboBox>().First();
+        var win = await Dialog(mw);
+        var op = Find<ComboBox>(win);
         int redact = Array.IndexOf(Enum.GetValues<BatchOp>(), BatchOp.Redact);
         op.SelectedIndex = redact;
         op.SelectedIndex = 0;
         op.SelectedIndex = redact;
-        Assert.Contains(Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(win).OfType<CheckBox>(), c => c.IsVisible && (string?)c.Content == "IBAN");
+        Assert.Contains(win.GetLogicalDescendants().OfType<CheckBox>(), c => c.IsVisible && (string?)c.Content == "IBAN");
         win.Close();
         Close(mw);
     });
