@@ -35,9 +35,6 @@ public partial class MainWindow : Window
             nameFilter=KiFilter.Pseudonymizer.Pseudonymize(CurrentAiDocumentName()??"");
             userSent=MergeAiPrivacyMap(filter.PlaceholderToOriginal,filter.Text);
             nameSent=MergeAiPrivacyMap(nameFilter.PlaceholderToOriginal,nameFilter.Text);
-            // History holds only pseudonymized text and at most 16 entries. At 17 entries,
-            // RemoveRange(0,1) drops the oldest.
-            _aiHistory.Add(("user",userSent));if(_aiHistory.Count>16)_aiHistory.RemoveRange(0,_aiHistory.Count-16);
             // Both the message and the document name must pass. Otherwise the request stops before
             // anything is sent.
             if(!Norsavio.Core.Ai.AiPrivacy.OutgoingHidesOriginals(userSent,filter)
@@ -48,6 +45,9 @@ public partial class MainWindow : Window
                 _aiChatBusy=false;
                 return;
             }
+            // History holds only pseudonymized text that passed the check, and at most 16 entries.
+            // At 17 entries, RemoveRange(0,1) drops the oldest.
+            _aiHistory.Add(("user",userSent));if(_aiHistory.Count>16)_aiHistory.RemoveRange(0,_aiHistory.Count-16);
         }
         catch(Exception exFilter)
         {

@@ -96,6 +96,12 @@ public sealed class AiTests : IAsyncLifetime
         var bubbles = MainWindowTests.Get<StackPanel>(mw, "_aiChatMessages").Children.OfType<Border>()
             .Select(b => ((TextBlock)((StackPanel)b.Child!).Children[0]).Text).ToList();
         Assert.Equal(new[] { question, question }, bubbles);
+
+        // A message the filter can't clean is stopped, and it does not travel with the next one.
+        await (Task)MainWindowTests.Call(mw, "SendAiChatAsync", "Herr Max Mustermann bittet: Max  Mustermann zurückrufen")!;
+        Assert.Single(await Received());
+        await (Task)MainWindowTests.Call(mw, "SendAiChatAsync", "Und die Miete?")!;
+        Assert.DoesNotContain("Mustermann", (await Received()).Last().Body);
         MainWindowTests.Close(mw);
     });
 
