@@ -1259,7 +1259,7 @@ PDF/A-2b (Archiv)	PDF/A-2b (archive)
 """;
         // Later lines with the same German key overwrite earlier ones in _exact, so the last entry
         // in the table wins for exact texts. Template patterns, by contrast, are all kept, and the
-        // first one in table order that matches is used.
+        // most specific one that matches is used (see the sort below).
         foreach (var line in raw.Split('\n'))
         {
             // Empty lines and lines starting with "#" are section headers or notes and are never
@@ -1299,6 +1299,9 @@ PDF/A-2b (Archiv)	PDF/A-2b (archive)
         // could otherwise replace text inside it before the longer one is tried, and the longer
         // one would then no longer match.
         _frag = _frag.OrderByDescending(f => f.Item1.Length).ToList();
+        // Templates with more fixed text go first, so "{0} Seite(n) gelöscht" is tried before
+        // "{0} gelöscht". The sort is stable: equally long templates keep their table order.
+        _pat = _pat.OrderByDescending(p => Regex.Unescape(Regex.Replace(p.rx.ToString(), @"\(\?<g\d>\.\+\?\)", "")).Length).ToList();
     }
     /// <summary>
     /// Returns the English text, or null when nothing changes. Null and empty input, and any call
@@ -1315,9 +1318,9 @@ PDF/A-2b (Archiv)	PDF/A-2b (archive)
         if (_exact.TryGetValue(s, out var e)) return e;
         // sehr lange Texte nicht mit Platzhaltern abgleichen
         if (s.Length > 600) return Frag(s);
-        // Templates are tried in table order. Because the pattern is anchored at both ends, only a
-        // template that matches the whole text is used. The first one that fits wins, even if a
-        // later one would be more specific.
+        // Templates are tried with the most fixed text first. Because the pattern is anchored at
+        // both ends, only a template that matches the whole text is used. The first one that fits
+        // wins.
         foreach (var (rx, tpl) in _pat)
         {
             var m = rx.Match(s);

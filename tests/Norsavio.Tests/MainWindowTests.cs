@@ -224,6 +224,19 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(w > h);
         Close(mw);
     });
+
+    [Fact]
+    public void English_TextsUseTheirOwnTemplateBeforeAShorterOneThatAlsoFits()
+    {
+        // The table as Init builds it for English; Tr is what the text handlers call.
+        typeof(L).GetMethod("Build", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null);
+        string? Tr(string de) => (string?)typeof(L).GetMethod("Tr", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [de]);
+        Assert.Equal("3 page(s) deleted", Tr("3 Seite(n) gelöscht"));
+        Assert.Equal("Page 2 of 9 read…", Tr("Seite 2 von 9 gelesen …"));
+        Assert.Equal("Page 4 · large preview", Tr("Seite 4 · große Vorschau"));
+        Assert.Equal("Page 4 of 9", Tr("Seite 4 von 9"));
+    }
+
     [Fact]
     public void FormDetect_FindsFieldsWithTheirLabels()
     {
