@@ -87,9 +87,13 @@ public static class SignatureDialog
             });
             var path = files.FirstOrDefault()?.TryGetLocalPath();
             if (path == null) return;
-            loaded = await File.ReadAllBytesAsync(path);
+            byte[] bytes; Bitmap bmp;
+            // A file that can't be read or decoded is reported; the pad keeps what it shows.
+            try { bytes = await File.ReadAllBytesAsync(path); bmp = new Bitmap(new MemoryStream(bytes)); }
+            catch (Exception ex) { await Dialogs.Message(win, "Unterschrift", ex.Message); return; }
+            loaded = bytes;
             canvas.Children.Clear();
-            preview = new Image { Source = new Bitmap(new MemoryStream(loaded)), Width = 500, Height = 180, Stretch = Avalonia.Media.Stretch.Uniform };
+            preview = new Image { Source = bmp, Width = 500, Height = 180, Stretch = Avalonia.Media.Stretch.Uniform };
             canvas.Children.Add(preview);
         };
 
