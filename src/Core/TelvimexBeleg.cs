@@ -60,7 +60,7 @@ public static class TelvimexBeleg
         decimal oblAn = W("obl_alter_an") + W("obl_risiko_an");
         decimal oblAg = W("obl_alter_ag") + W("obl_risiko_ag");
 
-        decimal ueber = ueberAg - oblAn;
+        decimal ueber = ueberAg - oblAg;
 
         var hinweise = new List<string>();
         if (Math.Abs(W("pk_bonus_ag") - W("pk_bonus_an")) > 0.0004m && W("pk_bonus_ag") != 0)

@@ -153,10 +153,10 @@ public class ToolsTests : IDisposable
 
         var e = TelvimexBeleg.Berechne(werte);
         // AG: 1'880 / 4.7 × 9.2 + 1'200 (Kapitalsparplan) + 300 (Bonus) + 900 / 6 × 11.7
-        // + 240 + 480 + 60 + 120, less the mandatory employee part 2'000 + 150.
+        // + 240 + 480 + 60 + 120, less the mandatory employer part 2'400 + 150.
         Assert.Equal(3680m, TelvimexBeleg.Runde2(e.PkRenteAg));
         Assert.Equal(1755m, TelvimexBeleg.Runde2(e.ZvRenteAg));
-        Assert.Equal(5685m, TelvimexBeleg.Runde2(e.Ueberobligatorium));
+        Assert.Equal(5285m, TelvimexBeleg.Runde2(e.Ueberobligatorium));
         Assert.Empty(e.Hinweise);
     }
 
